@@ -1,0 +1,7 @@
+namespace Pelvitix.Webframework {
+    /// <summary>
+    /// Holds no members.
+    /// </summary>
+    public class Colors {
+    } // class
+}

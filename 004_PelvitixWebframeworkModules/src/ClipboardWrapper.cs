@@ -1,0 +1,42 @@
+using System.Windows.Forms;
+using System.Collections.Specialized;
+using System.Threading;
+
+namespace Pelvitix.Webframework.Modules
+{
+    public class ClipboardWrapper
+    {
+        public void CopyFileToClipboard(string fileName)
+        {
+            // Fields hand the argument to the worker, whose start method takes no parameters.
+            _FileName = fileName;
+
+            _WaitHandle = new AutoResetEvent(false);
+
+            Thread thread = new Thread(CopyFileToClipboard);
+            // Clipboard calls require a single-threaded apartment, so the worker is set to STA
+            // whatever the caller's apartment is.
+            thread.SetApartmentState(ApartmentState.STA);
+            thread.Start();
+
+            // Returns only after the worker signals, so the clipboard is already set.
+            _WaitHandle.WaitOne();
+        }
+
+
+
+        private string _FileName;
+        private AutoResetEvent _WaitHandle;
+
+
+        private void CopyFileToClipboard()
+        {
+            StringCollection paths = new StringCollection();
+            paths.Add(_FileName);
+
+            Clipboard.SetFileDropList(paths);
+
+            _WaitHandle.Set();
+        }
+    }
+}

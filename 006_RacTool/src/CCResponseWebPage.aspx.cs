@@ -1,0 +1,6 @@
+public class CCResponseWebPage : Pelvitix.Webframework.DefaultWebPage
+{
+    protected override void PageLoad()
+    {
+    }
+}
