@@ -82,7 +82,7 @@ namespace Pelvitix.GARRITRO.Eec {
         [NonSerialized]
         private string _RegSubKey;
         
-        public enum ValidityStates {Valid, BecomingInvalid, Invalid};
+        public enum ValidityStates {Valid, BecomingInvalid, Invalid, ValidExitedDemo, Ok = Valid, BecombingInvalid = BecomingInvalid};
 
         /// <summary>
         /// just for serializatzion

@@ -198,6 +198,13 @@ namespace Pelvitix.Util {
                 case convertTypes.htmlHeader:
                     inputStr = ProcessHtmlHeader(inputStr);
                     break;
+
+                case convertTypes.ctQuotes | convertTypes.ctBackslash:
+                    // Escapes for a double-quoted script string.
+                    filter = new OStringCharMap();
+                    filter.Put('\"', "\\\"");
+                    filter.Put('\\', "\\\\");
+                    break;
             }
 
             // Path and htmlHeader leave filter null, so their result is returned without char
@@ -336,6 +343,9 @@ namespace Pelvitix.Util {
             formEntry = 4,
             path = 5,
             htmlHeader = 6,
+            otFilename = htmlHeader,
+            ctQuotes = 8,
+            ctBackslash = 16,
         }
 
         #endregion

@@ -13,6 +13,7 @@ namespace Pelvitix.Util {
 			PROF_ID_7 = 7,
 			PROF_ID_8 = 8,
 			PROF_ID_9 = 9,
+			GETDATA = PROF_ID_1,
 			PROF_ID_COUNT = 10
 		};
 		struct ProfItem {

@@ -12,7 +12,8 @@ namespace Pelvitix.Util
     {
         public enum MessageTypes
         { SqlStatement = 1,
-          Error        = 2 }
+          Error        = 2,
+          Statement    = SqlStatement }
 
         public enum DataTypeGroups
         {
@@ -24,11 +25,22 @@ namespace Pelvitix.Util
             DateTime  = 5,
             UnicodeText = 6,
             ByteArray = 7,
-            Bool      = 8
+            Bool      = 8,
+            // Names the callers use: String and Char are Text, the N'' types UnicodeText, IDATYP an
+            // id column (0 = none).
+            String    = Text,
+            Char      = Text,
+            Int       = Integer,
+            IntNumeric = Integer,
+            Date      = DateTime,
+            NTATYP    = UnicodeText,
+            NCTATYP   = UnicodeText,
+            IDATYP    = IntNull
         }
 
         public enum MakeSQLFlags
         {
+            Default = 0,
             DateMinToNull = 1,
         }
 
@@ -603,7 +615,7 @@ namespace Pelvitix.Util
                 return _reader.Read();
             }
 
-            public object GetValue(int index, object defVal)
+            public object GetValue(int index, object defVal = null)
             {
                 object val = _reader.GetValue(index);
 

@@ -29,7 +29,14 @@ namespace Pelvitix.Util
       WARNING = 128,
       RECORDING = 256,
       ALLWAYS = 512,
-      FEEDBACK = 1024
+      FEEDBACK = 1024,
+      // Names the callers use, each on the switchable bit it belongs to.
+      Debug = DEBUG, Calculate = DEBUG, CALCULATION = DEBUG, RESOURCEUSAGE = DEBUG,
+      Error = EXCEPTION, ERROR = EXCEPTION, Err = EXCEPTION, SYS_EXCEPTION = EXCEPTION, Fatal = EXCEPTION,
+      ErrorInProgram = EXCEPTION,
+      Trace = TRACE, Info = TRACE, PAGENAVIGATION = TRACE, Session = TRACE, INIT = TRACE, framework = TRACE,
+      Request = TRACE, Login = TRACE, WEBAPP = TRACE,
+      DATAXCHANGE = DATAOBJECTS
     };
 
     private const string DEFAULT_CONFIG_FILE = @"trace.xml";

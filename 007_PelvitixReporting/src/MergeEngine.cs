@@ -8,7 +8,7 @@ using System.Text.RegularExpressions;
 using Pelvitix.Reporting.DataSources;
 using Aspose;
 
-using stringV2 = Pelvitix.Tools.stringV2;
+using stringV2 = Pelvitix.Reporting.stringV2;
 
 using Aspose.Words;
 using Aspose.Words.Drawing;

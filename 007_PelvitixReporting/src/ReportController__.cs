@@ -1,11 +1,7 @@
 using System;
-using System.Windows.Controls;
-using System.Windows;
 using Aspose.Words;
 using Aspose.Words.Saving;
-using Pelvitix.DataCenter;
 
-using Pelvitix.OrWinHTMLFirstWriter;
 using Aspose.Words.Fields;
 
 namespace Pelvitix.Reporting
