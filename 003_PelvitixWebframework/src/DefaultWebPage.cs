@@ -32,7 +32,13 @@ namespace Pelvitix.Webframework
             /// <summary>Lese Daten (Blob) aus DB</summary>
             ReadFromDB = 2,
             /// <summary>Lese den Dateinamen aus der Session</summary>
-            FileNameOnEnv = 4
+            FileNameOnEnv = 4,
+            BDMNone = 0,
+            BDMDisposition = DownloadDialog,
+            ContentDisposition = DownloadDialog,
+            BDMFromDBBlob = ReadFromDB,
+            BDMNoContentsFile = FileNameOnEnv,
+            RapProject = 8
         }
 
         /// <summary>

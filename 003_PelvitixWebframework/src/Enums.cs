@@ -4,7 +4,8 @@ public enum DocProviderText
   Caption = 0,
   InitialText = 1,
   Finished = 2,
-  Error = 3
+  Error = 3,
+  Intro = InitialText
 }
 
 /// <summary>
@@ -17,7 +18,11 @@ public enum MsgButtons
   Yes = 2,
   No = 4,
   Cancel = 8,
-  Close = 16
+  Close = 16,
+  OK = Ok,
+  OKCancel = Ok | Cancel,
+  YesNo = Yes | No,
+  YesNoCancel = Yes | No | Cancel
 }
 
 public enum MsgIcons
@@ -26,7 +31,9 @@ public enum MsgIcons
   Question = 1,
   Info = 2,
   Warning = 3,
-  Error = 4
+  Error = 4,
+  Information = Info,
+  Exclamation = Warning
 }
 
 /// <summary>
@@ -37,6 +44,16 @@ public enum AlignType
   Left = 0,
   Center = 1,
   Right = 2,
-  Default = 3
+  Default = 3,
+  right = Right,
+  none = Default
+}
+
+/// <summary>
+/// Functions of GetBinData.aspx, sent as its ACTION.
+/// </summary>
+public enum CommandFunction
+{
+  GetPictures = 1
 }
 }

@@ -114,6 +114,7 @@ public interface IAppModule
 
 public interface IAppModuleDef
 {
+  string Name { get; }
   bool FmtAllowThousands { get; }
   string OnlineTabPrefix { get; }
   /// <summary>

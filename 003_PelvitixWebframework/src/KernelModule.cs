@@ -3,7 +3,7 @@ namespace Pelvitix.Webframework {
 	using System.Collections;
 	using System.Collections.Generic;
 	using Pelvitix.Webframework;
-	using Pelvitix.Util.Tracing;
+	using static Pelvitix.Util.Tracing;
 	
 	public class KernelModule: Module {
 		public Hashtable DeepLinkQuery;

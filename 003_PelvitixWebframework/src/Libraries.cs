@@ -51,7 +51,32 @@ public enum Actions
   ShowRoom = 103,
   ShowProduct = 104,
   Search = 105,
-  ShowProductByASN = 106
+  ShowProductByASN = 106,
+
+  /// <summary>
+  /// Names the pages and the client use. The control frame's first request (DataRequest) and its
+  /// forward to the application module (Initialize) start the session; KeyPress is a button press;
+  /// LoadData asks for the data a page exports.
+  /// </summary>
+  DataRequest = StartSession,
+  Initialize = StartSession,
+  KeyPress = ButtonClick,
+  rowSelect = RowSelect,
+  ServerEvent = 200,
+  Menu = 201,
+  ShowPage = 202,
+  ActionLinkClick = 203,
+  CellButtonClick = 204,
+  CellValueChanged = 205,
+  CheckBoxClick = 206,
+  DataExport = 207,
+  LoadData = DataExport,
+  GetDataChanges = 208,
+  ModifyProperty = 209,
+  ModifyPtStrct = 210,
+  CellClick = 211,
+  ValueUpdate = 212,
+  ActionLink = 213
 }
 
 public enum DisplayType
@@ -94,7 +119,25 @@ public enum DisplayType
   Password = 35,
   File = 36,
   MetaTags = 37,
-  TabControl = 38
+  TabControl = 38,
+  /// <summary>
+  /// Types the pages and the reference database name that have no counterpart above.
+  /// </summary>
+  String = 39,
+  Label = 40,
+  Boolean = 41,
+  EditableSwitch = 42,
+  FnDefine = 43,
+  Link = 44,
+  List = 45,
+  Multiline = 46,
+  PbInpLogin = 47,
+  textBoxRight = 48,
+  EditableString = 49,
+  Panel1C = 50,
+  Panel2C = 51,
+  TwoValList = 52,
+  textArea = 53
 }
 
 public enum TabEditStates
@@ -102,7 +145,8 @@ public enum TabEditStates
   unchanged = 0,
   changed = 1,
   toDelete = 2,
-  deleted = 3
+  deleted = 3,
+  ReadOnly = 4
 }
 
 
@@ -117,7 +161,29 @@ public enum ServerEvents
   changeView = 2,
   openDialog = 3,
   updateDialog = 4,
-  clientMessage = 5
+  clientMessage = 5,
+
+  /// <summary>
+  /// Names the pages use. Every "nothing happened" name is inProgress, the base's result for a
+  /// request it did not handle; the others are results of a handled request.
+  /// </summary>
+  SE_None = inProgress,
+  NoChange = inProgress,
+  NoEvent = inProgress,
+  noEvent = inProgress,
+  None = inProgress,
+  unknown = inProgress,
+  SE_EventLoop = updateView,
+  SE_LoopResults = updateView,
+  On = updateView,
+  Handled = updateView,
+  IsUpdating = updateView,
+  DataChange = updateView,
+  DataChanged = updateView,
+  Refresh = updateView,
+  ToBeUpdatedDatabase = updateView,
+  PageReload = changeView,
+  OwnerHandled = updateDialog
 }
 
 /// <summary>

@@ -149,7 +149,7 @@ namespace Pelvitix.Webframework
 		/// </summary>
 		/// <param name="Params">Array of strings for key-value pairs (even indexed number is the Key, followed by Value which is odd)</param>
 		/// <returns>A Dictionary of key and value pairs</returns>
-		public static Hashtable AddFollowUpQuery(Queue queryQueue, string[] Params)
+		public static Hashtable AddFollowUpQuery(Queue queryQueue, params string[] Params)
 		{
 			Hashtable query = null;
 
@@ -169,7 +169,7 @@ namespace Pelvitix.Webframework
 		/// <param name="template">Query template</param>
 		/// <param name="Params">Array of strings for key-value pairs (even indexed number is the Key, followed by Value which is odd)</param>
 		/// <returns>A Dictionary of key and value pairs</returns>
-		public Hashtable AddFollowUpQuery(Queue queryQueue, Hashtable template, string[] Params)
+		public Hashtable AddFollowUpQuery(Queue queryQueue, Hashtable template, params string[] Params)
 		{
 			Hashtable query = null;
 

@@ -7,7 +7,6 @@ using System.Data.SqlClient;
 using System.Net.Mail;
 
 using Pelvitix.Util;
-using Pelvitix.Data;
 
 namespace Pelvitix.Webframework
 {

@@ -1,7 +1,6 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
-using OriUtil;
 using Pelvitix.Webframework;
 
 namespace Pelvitix.Webframework

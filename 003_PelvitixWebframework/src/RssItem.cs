@@ -1,6 +1,5 @@
 using System.Xml.Serialization;
 using Pelvitix.Util;
-using Pelvitix.UI;
 using System;
 using System.Web;
 using System.Xml;

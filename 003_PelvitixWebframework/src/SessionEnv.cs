@@ -537,7 +537,12 @@ namespace Pelvitix.Webframework
             None = 0,
             ForceChange = 0x01,
             Static = 0x02,
-            Silent = 0x04
+            Silent = 0x04,
+            // Names the modules use: a silent change, a value kept in the settings store.
+            NoOnline = None,
+            OmitChangedEvent = Silent,
+            ApplyToDb = Static,
+            SaveValue = Static
         }
     }
 }

@@ -50,7 +50,15 @@ namespace Pelvitix.Webframework
       /// <summary>Flag "Do also generate a container panel".</summary>
       AddContainerPanel = 4,
       /// <summary>Flag "Add a page parameter".</summary>
-      AddPageParam = 8
+      AddPageParam = 8,
+      /// <summary>Hints for the client's rendering of the table, named by the pages.</summary>
+      NoDataStructure = 16,
+      WithBorder = 32,
+      SortByTableHeader = 64,
+      NoSelectCheckbox = 128,
+      NoButtons = 256,
+      NoASearch = 512,
+      Minimal = 1024
     }
 
     /// <summary>

@@ -3,7 +3,6 @@ using System.Collections;
 using System.Collections.Generic;
 using System.IO;
 using System.Web;
-using OriUtil;
 
 namespace Pelvitix.Webframework
 {
@@ -21,7 +20,9 @@ namespace Pelvitix.Webframework
         public enum ErrorCodes
         {
             NoError = 0,
-            OverSized = 1
+            OverSized = 1,
+            OK = NoError,
+            SizeExceeded = OverSized
         }
         public class PostedFile
         {

@@ -31,6 +31,16 @@ namespace Pelvitix.Webframework {
 			public const string MAIL_DMeth = "MailDeliveryMethod";
 		} // class
 
+		/// <summary>
+		/// Names of the URL parameters of a request (see URLParamNames).
+		/// </summary>
+		public const string ModArg = URLParamNames.MODULE;
+		public const string DlgArg = URLParamNames.DLGID;
+		public const string PageArg = URLParamNames.PAGE;
+		public const string ActionArg = URLParamNames.ACTION;
+		public const string KeyArg = URLParamNames.KEY;
+		public const string ValueArg = URLParamNames.VALUE;
+
 		#endregion
 
 		#region Menu

@@ -272,7 +272,7 @@ namespace Pelvitix.Webframework
 			return sb.ToString();
 		}
 
-        public enum CommandKeys { YART, Reset, Timer, LoadCC, TraceDoc, TracePage, TimeoutMessage, MessageOfDeath, Dirtyflag };
+        public enum CommandKeys { YART, Reset, Timer, LoadCC, TraceDoc, TracePage, TimeoutMessage, MessageOfDeath, Dirtyflag, PeriodicAction, CKHideBusyDialog };
 
         /*****************************************************
         * Section of Utiltity-Functions, to add one item

@@ -247,7 +247,7 @@ namespace Pelvitix.GARRITRO.Rac.DB
                         this._AttTabIndex[record.Id] = table.TabName;
                         // Only combo boxes carrying a FormatStr are recorded as referring to
                         // another table.
-                        if ((record.DisplayTp != DisplayType.ComboBox) || (record.FormatStr == null))
+                        if ((record.DisplayTp != DisplayType.Combobox) || (record.FormatStr == null))
                         {
                             continue;
                         }

@@ -1,7 +1,3 @@
-using Ori.Base;
-using Pelvitix.GARRITRO.NetLogic.DB;
-using Pelvitix.GARRITRO.NetLogic;
-using Pelvitix.General;
 
 namespace Pelvitix.GARRITRO.Rac.DB
 {
