@@ -66,7 +66,15 @@ public class BusyDialog : ObdelinDialog {
     /// <summary>
     /// Show close button only in case of an error
     /// </summary>
-    ShowError = 0x40
+    ShowError = 0x40,
+
+    /// <summary>
+    /// Kinds of download the callers name: a document of the report engine, opened apart from the
+    /// program through a download link.
+    /// </summary>
+    ApartViewer = 0x80,
+    ReportEngine = 0x100,
+    DownloadLink = 0x200
   };
 
   /// <summary>

@@ -13,6 +13,15 @@ namespace Pelvitix.Webframework
     /// </summary>
     public class ClientAction
     {
+        /// <summary>
+        /// Actions of the property tables, sent to the client and parsed back against Actions.
+        /// </summary>
+        public static class Actions
+        {
+            public const Pelvitix.Webframework.Actions ModifyProperty = Pelvitix.Webframework.Actions.ModifyProperty;
+            public const Pelvitix.Webframework.Actions ModifyPtStrct = Pelvitix.Webframework.Actions.ModifyPtStrct;
+        }
+
         private List<ActionItem> _Items = new List<ActionItem>();
 
         public class EventNames
@@ -228,7 +237,7 @@ namespace Pelvitix.Webframework
         public static string CreateActionOwfcDoc(string resKey, string url)
         {
             return CreateUserActionString("MODULE", "Kernel", 
-                "ACTION", Convert.ToString(Actions.PrepareOwfcShowExtWin),
+                "ACTION", Convert.ToString(Pelvitix.Webframework.Actions.PrepareOwfcShowExtWin),
                 "KEY", resKey,
                 "VALUE", url);
         }

@@ -735,7 +735,7 @@ namespace Pelvitix.Webframework
         /// Returns an empty string for null and NaN but returns null for DateTime.MinValue. An
         /// empty format selects the default format of the settings profile.
         /// </summary>
-        public string GetValue(object value, string format)
+        public string GetValue(object value, string format = "")
         {
             if (value == null)
             {
@@ -800,7 +800,7 @@ namespace Pelvitix.Webframework
         /// Returns a string representation of the provided double value rounded 
         /// to the nearest 'roundTo' value using the given number of decimal digits  
         /// </summary>
-        public string GetValue(double value, int roundTo, int numDigits)
+        public string GetValue(double value, int roundTo, int numDigits = 0)
         {
             if (double.IsNaN(value))
             {
@@ -1330,7 +1330,11 @@ namespace Pelvitix.Webframework
             DateTime = 1,
             Bool = 2,
             Integer = 4,
-            Float = 5
+            Float = 5,
+            // Names the modules use for floating point values.
+            Double = Float,
+            DoubleFormated = Float,
+            DecimalFormated = Float
         }
 
         public enum FormatOptions

@@ -61,22 +61,22 @@ public enum Actions
   DataRequest = StartSession,
   Initialize = StartSession,
   KeyPress = ButtonClick,
+  ActionLink = ButtonClick,
   rowSelect = RowSelect,
+  CellClick = TabCellClick,
+  CellButtonClick = TabCellClick,
+  CellValueChanged = Change,
+  ValueUpdate = Change,
   ServerEvent = 200,
   Menu = 201,
   ShowPage = 202,
   ActionLinkClick = 203,
-  CellButtonClick = 204,
-  CellValueChanged = 205,
-  CheckBoxClick = 206,
-  DataExport = 207,
+  CheckBoxClick = 204,
+  DataExport = 205,
   LoadData = DataExport,
-  GetDataChanges = 208,
-  ModifyProperty = 209,
-  ModifyPtStrct = 210,
-  CellClick = 211,
-  ValueUpdate = 212,
-  ActionLink = 213
+  GetDataChanges = 206,
+  ModifyProperty = 207,
+  ModifyPtStrct = 208
 }
 
 public enum DisplayType

@@ -27,7 +27,7 @@ public abstract class ObdelinDialog : ObdelinPage {
   protected System.Collections.Queue _QueryQueue = null;
   public ServerEvents ServerEvent { get { return _ServerEvent; } }
   public List<WebDataStructure> ResultList { get { return _ResultList; } }
-  public enum ReturnCodes : int {OK = 1, Cancel = 2, Back = 3}
+  public enum ReturnCodes : int {OK = 1, Cancel = 2, Back = 3, Ok = OK}
   /// <summary>
   /// Defaults to Cancel so a dialog closed without an explicit OK reports Cancel.
   /// </summary>

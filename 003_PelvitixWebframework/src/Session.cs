@@ -786,7 +786,7 @@ namespace Pelvitix.Webframework
         }
 
         //-------------------------------------------------------------------------
-        public MsgButtons MsgBox(string msgText, MsgButtons buttons, MsgIcons icon, string caption)
+        public MsgButtons MsgBox(string msgText, MsgButtons buttons, MsgIcons icon = MsgIcons.Question, string caption = null)
         //-------------------------------------------------------------------------
         {
             MessageDialog messageDialog = new MessageDialog(this);

@@ -498,6 +498,11 @@ namespace Pelvitix.Webframework
     /// <param name="prio">ExtJS column priority 0(prime)-maxint(low). -1 for auto.</param>
     /// <param name="maxWidth">The maximum width.</param>
     /// <returns>The <see cref="TableDescription.Column">Column</see> object just created.</returns>
+    public Column AddColDef(string name, string caption, int minWidth, AlignType align = AlignType.Default)
+    {
+      return AddColDef(name, caption, minWidth, DisplayType.Text, align);
+    }
+
     public Column AddColDef(string name, string caption, int minWidth, DisplayType dType, AlignType align, int flexgrow = 1, int prio = -1, int maxWidth = -1)
     {
       Column cd = new Column();

@@ -728,7 +728,7 @@ namespace Pelvitix.Webframework
 		/// <summary>
 		/// Add-Function for Combo-Boxes 
 		/// </summary>
-		public static WebDataStructure AddComboBox(List<WebDataStructure> resultList, string ident, string caption, string parentId)
+		public static WebDataStructure AddComboBox(List<WebDataStructure> resultList, string ident, string caption = null, string parentId = null)
 		{
 			WebDataStructure cbx = new WebDataStructure(resultList, DisplayType.Combobox, ident);
 			if (parentId != null) cbx.ParentId = parentId;

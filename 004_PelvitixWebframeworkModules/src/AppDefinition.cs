@@ -10,8 +10,6 @@ using Pelvitix.Webframework.Modules;
 using Pelvitix.Reporting;
 using Pelvitix.GARRITRO.Eec;
 using Pelvitix.GARRITRO.Rac.DB;
-using eecApp = Pelvitix.GARRITRO.Eec.App;
-using RAP = Pelvitix.GARRITRO.Rac.CostCalc.RAP;
 
 namespace Pelvitix.Webframework.Modules
 {
@@ -161,6 +159,10 @@ namespace Pelvitix.Webframework.Modules
 
   public class RacModule : Module, IAppModule
   {
+    /// <summary>
+    /// Pages the navigation starts from: a new or opened project starts in the project container.
+    /// </summary>
+    public enum PageKeys { NavStart = RacDefinition.Pages.PageContainer }
 
     public class ControlIdents
     {
@@ -980,7 +982,7 @@ namespace Pelvitix.Webframework.Modules
           string mail = "mailto:" + mailTo;
           MessageDialog dlg = new MessageDialog(_Session, 500, 260);
           MsgLink[] msgLinks = new MsgLink[] { new MsgLink("id1", mail, dl) };
-          dlg.Show(Translation.Text("lic_NoOutlookInstr", mailTo), msgLinks, MsgButtons.OK, MsgIcons.None);
+          dlg.Show(Translation.Text("lic_NoOutlookInstr", mailTo), msgLinks[0], MsgButtons.OK, MsgIcons.None, null);
         }
       }
       catch(Exception e)

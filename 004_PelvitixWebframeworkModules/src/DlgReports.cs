@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Drawing.Imaging;
-using RAC;
 
 namespace Pelvitix.Webframework.Modules
 {

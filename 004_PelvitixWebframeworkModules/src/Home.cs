@@ -122,12 +122,12 @@ namespace Pelvitix.Webframework.Modules
         _AppMod.CurrentProject.SetDefaults(_Session);
       }
 
-      Pelvitix.Webframework.Modules.
-        ObdelinPage page = _Module.CreatePageObject((ulong)
+      Pelvitix.Webframework.
+        ObdelinPage page = _Module.CreatePageObject((int)
           RacModule.PageKeys.NavStart);
       _Session.MainMenu.Navigation.Append(_Module,
-        (ulong)RacModule.PageKeys.NavStart, page,
-        (ulong)Pelvitix.Webframework.MenuNavigation.NavOptions.Join);
+        (int)RacModule.PageKeys.NavStart, page,
+        (int)Pelvitix.Webframework.MenuNavigation.NavOptions.Join);
 
       _AppMod.CreateHeader(resultList, false);
 

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using Pelvitix.GARRITRO.Rac.DB;
-using RAC;
 
 namespace Pelvitix.Webframework.Modules
 {

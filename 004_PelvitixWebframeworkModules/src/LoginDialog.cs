@@ -11,8 +11,6 @@ using Pelvitix.Webframework;
 using Pelvitix.Util;
 
 using Pelvitix.GARRITRO.Rac.DB;
-using Pelvitix.Rap;
-using Pelvitix.EEC;
 
 
 namespace Pelvitix.Webframework.Modules
@@ -23,7 +21,7 @@ namespace Pelvitix.Webframework.Modules
         private User _User;
         private Mode _Mode;
 
-        public LoginDialog(Session session) : base(session, session.AppMod, true)
+        public LoginDialog(Session session) : base(session, (Module)session.AppMod, true)
         {
             this._MaxWidth = 400;
         }

@@ -1,8 +1,6 @@
 using Pelvitix.GARRITRO.Rac.DB;
 
-using Pelvitix.Rap;
 
-using Pelvitix.EEC;
 
 namespace Pelvitix.Webframework.Modules
 {

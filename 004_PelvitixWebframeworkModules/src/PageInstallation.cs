@@ -1,4 +1,3 @@
-using RacDatabase;
 using Pelvitix.GARRITRO.Rac.DB;
 
 namespace Pelvitix.Webframework.Modules {

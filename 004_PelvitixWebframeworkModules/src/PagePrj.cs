@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using RacDatabase;
 using Pelvitix.GARRITRO.Rac.DB;
 
 namespace Pelvitix.Webframework.Modules {

@@ -56,7 +56,7 @@ namespace Pelvitix.Webframework.Modules {
 					
 					// Two-value lists and radio buttons are created with the flag set to true, all
 					// other types with false.
-					if (propRec.DisplayTp == DisplayType.TwoValList || propRec.DisplayTp == DisplayType.RadioButton) {
+					if (propRec.DisplayTp == DisplayType.TwoValList || propRec.DisplayTp == DisplayType.Radiobutton) {
 						rowItem		=	new STTabRowItem (_SelectionTable, propRec, true);
 						rowItem.SetValue ("name", null, propRec.Name);
 					} else {

@@ -2,7 +2,6 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using Pelvitix.GARRITRO.Rac.DB;
-using RacDatabase;
 namespace Pelvitix.Webframework.Modules {
 	/// <summary>
 	/// Results page with three sub-tabs: building figures, cost overview per section and room, and

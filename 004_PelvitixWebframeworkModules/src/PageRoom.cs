@@ -2,7 +2,6 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using Pelvitix.GARRITRO.Rac.DB;
-using RacDatabase;
 
 namespace Pelvitix.Webframework.Modules {
 	/// <summary>
@@ -201,7 +200,7 @@ namespace Pelvitix.Webframework.Modules {
 			//	Vorgabedialog erstellen
 			InputDialog.DlgData [] 			inputCtrl				=	new InputDialog.DlgData [1];
 			
-			inputCtrl [0]					=	new InputDialog.DlgData (string.Empty, "ID_NEW", DisplayType.ComboBox);
+			inputCtrl [0]					=	new InputDialog.DlgData (string.Empty, "ID_NEW", DisplayType.Combobox);
 			inputCtrl [0].DomainValues		=	new List<DomainValue> ();
 			
 			DomainValue						domVal				=	new DomainValue ("ID_NEW", trnsl.Text ("roomNewName"));

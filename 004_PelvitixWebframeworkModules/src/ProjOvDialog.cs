@@ -1,10 +1,7 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
-using DefaultWebPage;
-using ISAH = Pelvitix.Webframework.Html.ISyncableAttrHolder;
 using Pelvitix.Util;
-using Pelvitix.Util.Dbg;
 
 namespace Pelvitix.Webframework.Modules {
 	/// <summary>
@@ -311,11 +308,11 @@ namespace Pelvitix.Webframework.Modules {
 			Translation tl = _Module.Translation;
 			WebDataStructure result = WebDataStructure.AddViewPanel(resultList, ControlIdents.VsMain, tl.Text("poCaption"));
 			if (this._SaveAsSelectMode)
-				result.AddButton(ControlIdents.BtnSave, tl.Text("btnSaveProj"), DefaultWebPage.AlignType.Right, (this._CurrentPrjName != null));
+				result.AddButton(ControlIdents.BtnSave, tl.Text("btnSaveProj"), AlignType.Right, (this._CurrentPrjName != null));
 			else {
 				bool somethingSelected = (this._TabValues.SelectedKey != null);
-				result.AddButton(ControlIdents.BtnOpen, tl.Text("btnOpenProj"), DefaultWebPage.AlignType.Right, somethingSelected); 
-				DomainValue btn = result.AddButton(ControlIdents.BtnDownload, tl.Text("btnDownloadProj"), DefaultWebPage.AlignType.Right, somethingSelected);
+				result.AddButton(ControlIdents.BtnOpen, tl.Text("btnOpenProj"), AlignType.Right, somethingSelected); 
+				DomainValue btn = result.AddButton(ControlIdents.BtnDownload, tl.Text("btnDownloadProj"), AlignType.Right, somethingSelected);
 				
 				// can't use result.AddLink() because 'decoration' UI styles for buttons and links are different
 				// use logic from WebDataStructure.AddButton, but use 'new' Action.ShowDoc
@@ -324,9 +321,9 @@ namespace Pelvitix.Webframework.Modules {
 				// PrepareBinData, which reads the selected row at that moment.
 				ca.AddActionShowDoc(this._Session.ID, null, DefaultWebPage.BinDataModes.RapProject, this._Session.CurrentBrowser.OS);
 				btn.Auxiliaries["action"] = ca.ToString();
-				result.AddButton(ControlIdents.BtnUpload, tl.Text("btnUploadProj"), DefaultWebPage.AlignType.Right, true); 
+				result.AddButton(ControlIdents.BtnUpload, tl.Text("btnUploadProj"), AlignType.Right, true); 
 				}
-			result.AddButton(ControlIdents.BtnCancel, this._Session.KernelTranslation.Text("btnCancel"),   DefaultWebPage.AlignType.Right, true);
+			result.AddButton(ControlIdents.BtnCancel, this._Session.KernelTranslation.Text("btnCancel"),   AlignType.Right, true);
 			return result;
 			}
 

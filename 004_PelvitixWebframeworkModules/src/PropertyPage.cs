@@ -3,7 +3,6 @@ using System.Collections.Generic;
 
 using Pelvitix.GARRITRO.Rac.DB;
 
-using Pelvitix.Rap;
 
 namespace Pelvitix.Webframework.Modules
 {

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 
 using Pelvitix.GARRITRO.Rac.DB;
 using Pelvitix.Webframework;
-using Pelvitix.Webframework.Kernel;
 
 namespace Pelvitix.Webframework.Modules {
 	// ---------------------------------------------------------------------
@@ -54,7 +53,7 @@ namespace Pelvitix.Webframework.Modules {
 		}
 		
 		// -------------------------------------------------------------------
-    public PropertyTable(ObdelinPage page, string tabId, PtAutoRefresh updater, DbPropertyRecord.Styles style)
+    public PropertyTable(ObdelinPage page, string tabId, PtAutoRefresh updater, DbPropertyRecord.Styles style = DbPropertyRecord.Styles.Default)
                                                                       : base(page, tabId) {
 			// The column set depends on the style flags, so the client column order follows the
 			// order of the AddColDef calls below.
@@ -68,30 +67,30 @@ namespace Pelvitix.Webframework.Modules {
 			// The group checkbox column goes first so that each group's checkbox sits at the left
 			// edge of its first row.
 			if ((_Style & DbPropertyRecord.Styles.GroupSelect) != 0)
-        AddColDef(COL_GRP_BOX, "", 20, DisplayType.textBox, AlignType.none, 0, 4);	// must be first column
+        AddColDef(COL_GRP_BOX, "", 20, DisplayType.Textbox, AlignType.none, 0, 4);	// must be first column
 			// With a single group the group name column is left out and its 110 width goes to the
 			// name column (150 + 110 = 260).
 			if ((_Style & DbPropertyRecord.Styles.OneGroupOnly) == 0) {
-				AddColDef(COL_GRP_NAME, "", 110, DisplayType.textBox, AlignType.none, 0, 3);
-				AddColDef(COL_PROP_NAME, "", 150, DisplayType.textBox, AlignType.none, 0, 0);
+				AddColDef(COL_GRP_NAME, "", 110, DisplayType.Textbox, AlignType.none, 0, 3);
+				AddColDef(COL_PROP_NAME, "", 150, DisplayType.Textbox, AlignType.none, 0, 0);
 				}
 			else {
-				AddColDef(COL_PROP_NAME, "", 260, DisplayType.textBox, AlignType.none, 0, 0);
+				AddColDef(COL_PROP_NAME, "", 260, DisplayType.Textbox, AlignType.none, 0, 0);
 				}
-			AddColDef(COL_PROP_VALUE, "", 150, DisplayType.textBox, AlignType.right, 0, 1);
-			AddColDef(COL_PROP_UNIT, "", 50, DisplayType.textBox, AlignType.none, 0, 2);
+			AddColDef(COL_PROP_VALUE, "", 150, DisplayType.Textbox, AlignType.right, 0, 1);
+			AddColDef(COL_PROP_UNIT, "", 50, DisplayType.Textbox, AlignType.none, 0, 2);
 
 			if ((_Style & DbPropertyRecord.Styles.PriceList) != 0) {
-        AddColDef(COL_CHK_PRICE, " ", 20, DisplayType.checkBox, AlignType.right);
+        AddColDef(COL_CHK_PRICE, " ", 20, DisplayType.Checkbox, AlignType.right);
         AddColDef(COL_PRICE, _Transl.Text("col_Price", dataBase.LocalCurrency), 80, DisplayType.textBoxRight, AlignType.right);
 				}
 			if ((_Style & DbPropertyRecord.Styles.WithCount) != 0) {
-        AddColDef(COL_COUNT, _Transl.Text("col_Count"), 50, DisplayType.textBox, AlignType.right);
+        AddColDef(COL_COUNT, _Transl.Text("col_Count"), 50, DisplayType.Textbox, AlignType.right);
 				}
 			
 			// The help column is the only one added with a nonzero value in this parameter slot,
 			// and it is the last column before the priorities are finalized.
-			AddColDef(COL_HELP, "", 100, DisplayType.textBox, AlignType.none, 1, 5);
+			AddColDef(COL_HELP, "", 100, DisplayType.Textbox, AlignType.none, 1, 5);
 			FinalizeColPrio();
 
 			// A shared refresher passed in by the caller is reused as it is. Otherwise a new one
@@ -105,7 +104,7 @@ namespace Pelvitix.Webframework.Modules {
 			}
 		
 		// -------------------------------------------------------------------
-		public bool GetDataChanges(List<WebDataStructure> resultList, ClientAction.Actions action, string key, string value, string colName) {
+		public bool GetDataChanges(List<WebDataStructure> resultList, Actions action, string key, string value, string colName) {
 			bool ok = false;
 			PtTabRowItem ri, sri;
 
@@ -194,7 +193,7 @@ namespace Pelvitix.Webframework.Modules {
 			
 			// dependencies
 			if (_AutoRefresh != null 
-				&& item.GetDisplayType(COL_PROP_VALUE) == DisplayType.comboBox)
+				&& item.GetDisplayType(COL_PROP_VALUE) == DisplayType.Combobox)
 				_AutoRefresh.Dependencies.Add(item.GetRangeName(COL_PROP_VALUE), item.GetRangeName(COL_HELP));
 			if (_AutoRefresh != null) {
 				if ((((PtTabRowItem)item).Style & DbPropertyRecord.Styles.GroupSelect) != 0)

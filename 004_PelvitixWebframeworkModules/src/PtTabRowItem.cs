@@ -5,7 +5,6 @@ using System.Collections.Generic;
 
 using Pelvitix.GARRITRO.Rac.DB;
 using Pelvitix.Webframework;
-using Pelvitix.Webframework.Kernel;
 
 namespace Pelvitix.Webframework.Modules {
 
@@ -64,7 +63,7 @@ namespace Pelvitix.Webframework.Modules {
 		public string HelpText {
 			get {
 				string text = _AttDef.HelpText;
-				if (_AttDef.DisplayTp == DisplayType.comboBox && _AttDef.FormatStr != null) {
+				if (_AttDef.DisplayTp == DisplayType.Combobox && _AttDef.FormatStr != null) {
 					Database dataBase = ((RacModule)_OwnerTable.Session.AppMod).DataBase;
 					// For list properties, a description found in the norm table for the current
 					// value replaces the record's own help text.
@@ -125,7 +124,7 @@ namespace Pelvitix.Webframework.Modules {
 			}
 		
 		// -------------------------------------------------------------------
-        public PtTabRowItem(PropertyTable ownerTable, DbPropertyRecord dbRec, string sectionKey) {
+        public PtTabRowItem(PropertyTable ownerTable, DbPropertyRecord dbRec, string sectionKey = null) {
 			_OwnerTable = ownerTable;
 			_AttDef = dbRec;
 			_SectionKey = sectionKey;
@@ -282,12 +281,12 @@ namespace Pelvitix.Webframework.Modules {
 					 || DataTp == Format.DataType.DecimalFormated ) {
 					// Formatted numbers shown in a list are sent in culture-independent form so
 					// that they match the list item ids.
-					if (dspTp == DisplayType.comboBox)
+					if (dspTp == DisplayType.Combobox)
 						return Format.ToCultIndepStr(GetValue(colName), Format.DataType.DoubleFormated);
 					else return fmt.GetValue(Value, "{0:" + _AttDef.FormatStr + "}");
 					}
 				else {
-					if (dspTp == DisplayType.textBox) {
+					if (dspTp == DisplayType.Textbox) {
 						Database dataBase = ((RacModule)_OwnerTable.Session.AppMod).DataBase;
 						string txtValue = base.GetFormatedValue(colName, fmt);
 						DbRecord dbItem = dataBase.GetRecord<DbRecord>(_AttDef.FormatStr, txtValue);
@@ -320,7 +319,7 @@ namespace Pelvitix.Webframework.Modules {
 					// Values of numeric list properties arrive as culture-independent ids and are
 					// parsed the same way they were written.
 					if (_AttDef.DataTp == Format.DataType.DoubleFormated
-					 && _AttDef.DisplayTp == DisplayType.comboBox) {
+					 && _AttDef.DisplayTp == DisplayType.Combobox) {
 						value = Format.FromCultIndepStr(valueFormated, Format.DataType.DoubleFormated); 
 						success = (value != null);
 					}
@@ -330,7 +329,7 @@ namespace Pelvitix.Webframework.Modules {
 					break;
 				case PropertyTable.COL_GRP_BOX :
 					attDef = GetGroupSelectionAttDef();
-					success = fmt.TryParse(valueFormated, Format.DataType.Short, out value);
+					success = fmt.TryParse(valueFormated, Format.DataType.Bool, out value);
 					break;
 				case PropertyTable.COL_PROP_NAME :
 					// The name and price checkboxes only accept "1" or "0". They set the used flag
@@ -396,7 +395,7 @@ namespace Pelvitix.Webframework.Modules {
 			// "GrpSelected_" plus the group id.
 			if (_GroupAttDef == null)
 				_GroupAttDef = new DbPropertyRecord("GrpSelected_" + GroupId, null,
-												DisplayType.checkBox, Format.DataType.Short,
+												DisplayType.Checkbox, Format.DataType.Bool,
 										 		DbPropertyRecord.StorageLocations.RacClobs);
 			return _GroupAttDef;
 			}
@@ -408,18 +407,18 @@ namespace Pelvitix.Webframework.Modules {
 					return _AttDef.DisplayTp;
 				case PropertyTable.COL_GRP_BOX :
 					if (!_IsFirstOfGroup)
-						return DisplayType.textBox;
-					return DisplayType.checkBox;
+						return DisplayType.Textbox;
+					return DisplayType.Checkbox;
 				case PropertyTable.COL_PRICE :
 					if ((_AttDef.Style & DbPropertyRecord.Styles.EditablePrice) != 0)
 						return DisplayType.textBoxRight;
-					return DisplayType.textBox;
+					return DisplayType.Textbox;
 				case PropertyTable.COL_CHK_PRICE :
 					if (HasPriceCheckbox())
-						return DisplayType.checkBox;
-					return DisplayType.textBox;
+						return DisplayType.Checkbox;
+					return DisplayType.Textbox;
 				}
-			return DisplayType.none;
+			return DisplayType.Unknown;
 			}
 
 		// -------------------------------------------------------------------
@@ -438,7 +437,7 @@ namespace Pelvitix.Webframework.Modules {
 		// -------------------------------------------------------------------
 		public override string GetCbxId(string colName) {
 			if (colName == PropertyTable.COL_PROP_VALUE 
-			 && _AttDef.DisplayTp == DisplayType.comboBox
+			 && _AttDef.DisplayTp == DisplayType.Combobox
 			 && !string.IsNullOrEmpty(_AttDef.FormatStr)) {
 				// The list id joins the row key and the list source, so each row gets its own
 				// list.
@@ -462,7 +461,7 @@ namespace Pelvitix.Webframework.Modules {
 						
         if (dv.Ident == "groupCheckbox") {
 					string displayTp = dv.Auxiliaries["displaytype"] as string;
-					if (displayTp == Convert.ToString(DisplayType.checkBox))
+					if (displayTp == Convert.ToString(DisplayType.Checkbox))
 						dv.Auxiliaries["action"] = ClientAction.CreateActionString(null, _OwnerTable.TabId,
 																				null, Convert.ToString(ClientAction.Actions.ModifyPtStrct),
 																				RowKey, "value", "groupCheckbox");
@@ -473,7 +472,7 @@ namespace Pelvitix.Webframework.Modules {
 					if (dspTp == DisplayType.textArea) {
 						dv.Auxiliaries["rowCount"] = 5;
 						}
-					else if (dspTp == DisplayType.image) {
+					else if (dspTp == DisplayType.Image) {
 						string imagePath = GetImagePath(PropertyTable.COL_PROP_VALUE);
 						if (imagePath != null) {
 							dv.Auxiliaries["image"] = imagePath;
@@ -481,7 +480,7 @@ namespace Pelvitix.Webframework.Modules {
 							dv.Auxiliaries["align"] = Convert.ToString(AlignType.none);
 							}
 						}
-					else if (dspTp == DisplayType.checkBox) {
+					else if (dspTp == DisplayType.Checkbox) {
 						dv.Auxiliaries["action"] = ClientAction.CreateActionString(null, _OwnerTable.TabId,
 																				null, Convert.ToString(ClientAction.Actions.ModifyProperty),
 																				RowKey, "value", dv.Ident);
@@ -520,7 +519,7 @@ namespace Pelvitix.Webframework.Modules {
     public override void FinalizeUpdateWds(WebDataStructure wds, string colName) {
 			if (colName == PropertyTable.COL_PROP_VALUE) {
 				DisplayType dspTp = GetDisplayType(colName);
-				if (dspTp == DisplayType.image) {
+				if (dspTp == DisplayType.Image) {
 					string imagePath = GetImagePath(colName);
 						if (imagePath != null)
 							wds.Auxiliaries["image"] = imagePath;

@@ -126,20 +126,20 @@ namespace Pelvitix.Webframework.Modules {
 				// Assumes an open project with a current variant. Deleting a room is only enabled
 				// while at least two rooms exist, so one always remains.
 				RapVariant var = _AppMod.CurrentProject.CurrentVariant;
-				result.AddButton("btnAddRoom", _AppMod.Translation.Text("btnAddRoom"), DefaultWebPage.AlignType.Right, true);
-				result.AddButton("btnDelRoom", _AppMod.Translation.Text("btnDelRoom"), DefaultWebPage.AlignType.Right, (var.Rooms.Count >= 2));
+				result.AddButton("btnAddRoom", _AppMod.Translation.Text("btnAddRoom"), AlignType.Right, true);
+				result.AddButton("btnDelRoom", _AppMod.Translation.Text("btnDelRoom"), AlignType.Right, (var.Rooms.Count >= 2));
 				}
 			else
 				if (op is PageResults) {
 				string to = ((PageResults)op).GetDbgBtnText();
 				if (to != null)
-					result.AddButton("btnDbgCols", to, DefaultWebPage.AlignType.Right, true);
+					result.AddButton("btnDbgCols", to, AlignType.Right, true);
 				}
 			bool isCreateDocEnabled = true;
-			result.AddButton(ControlIdents.BtnCreateDoc, _AppMod.Translation.Text("btnCreateDoc"), DefaultWebPage.AlignType.Right, isCreateDocEnabled);
-			result.AddButton(ControlIdents.BtnSave,      _Session.KernelTranslation.Text("btnSave"),    DefaultWebPage.AlignType.Right, true);
-			result.AddButton(ControlIdents.BtnSaveAs,    _Session.KernelTranslation.Text("btnSaveAs"),  DefaultWebPage.AlignType.Right, true);
-			result.AddButton(ControlIdents.BtnCancel,    _Session.KernelTranslation.Text("btnCancel"),  DefaultWebPage.AlignType.Right, true);
+			result.AddButton(ControlIdents.BtnCreateDoc, _AppMod.Translation.Text("btnCreateDoc"), AlignType.Right, isCreateDocEnabled);
+			result.AddButton(ControlIdents.BtnSave,      _Session.KernelTranslation.Text("btnSave"),    AlignType.Right, true);
+			result.AddButton(ControlIdents.BtnSaveAs,    _Session.KernelTranslation.Text("btnSaveAs"),  AlignType.Right, true);
+			result.AddButton(ControlIdents.BtnCancel,    _Session.KernelTranslation.Text("btnCancel"),  AlignType.Right, true);
 			return result;
 			}
 

@@ -4,7 +4,6 @@ using System.Xml.Serialization;
 using Pelvitix.GARRITRO.Rac.DB;
 using Pelvitix.Util;
 using Pelvitix.Webframework;
-using Pelvitix.Webframework.Text;
 
 // ReSharper disable once CheckNamespace
 namespace Pelvitix.Webframework.Modules

@@ -7,7 +7,6 @@ using Aspose.Words;
 using Pelvitix.Reporting;
 using Pelvitix.GARRITRO.Rac.DB;
 using Pelvitix.Util;
-using Pelvitix.Webframework.Rdb.DataModel;
 
 
 namespace Pelvitix.Webframework.Modules
@@ -269,7 +268,7 @@ namespace Pelvitix.Webframework.Modules
             // The heading styles above are looked up by name, so the template must define "Heading
             // 2" and "Heading 3".
             Aspose.Words.Node insertAfterNode = null;
-            ObdelinPage page = null;
+            ISubPage page = null;
             // Passed as the subpage data selector: null for the plain pages, and a cost section
             // key in the results case.
             string dummy = null;
@@ -560,4 +559,34 @@ namespace Pelvitix.Webframework.Modules
 
     }
 
+    /// <summary>
+    /// The tab pages of the project container, for the report's events.
+    /// </summary>
+    public static class ReportPages
+    {
+        public static ISubPage FindSubPage(this ObdelinPage container, string key)
+        {
+            return ((PageContainer)container).FindSubPage(key) as ISubPage;
+        }
+    }
+
+    /// <summary>
+    /// Names of the template's resource tables, one for each part of the report.
+    /// </summary>
+    public enum EnReport
+    {
+        pInf,
+        requiHeader,
+        requirements,
+        building,
+        rooms,
+        installation_senHeader,
+        installation,
+        tcpBuilding,
+        tcpCost,
+        results_cost,
+        tcpComp,
+        results_comHeader,
+        results_comp
+    }
 }

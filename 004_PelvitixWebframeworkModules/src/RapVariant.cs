@@ -125,7 +125,7 @@ namespace Pelvitix.Webframework.Modules
                 // The added room becomes the current room, so CurrentRoom returns it right away.
                 CurrentRoomIndex = Rooms.Count - 1;
                 if (srcIndex < 0)
-                    result.Content.SetDefaults(prj.Database, DbPropertyRecord.StorageLocations.DB_RAC_PROJECT);
+                    result.Content.SetDefaults(prj.Database, DbPropertyRecord.StorageLocations.Room);
             }
 
             return result;
@@ -180,7 +180,7 @@ namespace Pelvitix.Webframework.Modules
         /// <param name="db">Component database that defines the reference functions.</param>
         /// <param name="room">Count only selected room, or, if null, count all rooms.</param>
         /// <returns>Rounded usage count.</returns>
-        public int CountUsage(String costAttId, Database db, RapRoom room)
+        public int CountUsage(String costAttId, Database db, RapRoom room = null)
         {
             double Count = 0;
             // The ID is expected as three parts, e.g. "cost_hw_X" gives costRef {"cost","hw","X"};

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 
-using Pelvitix.Webframework.Rdb.DataModel;
 using Pelvitix.GARRITRO.Rac.DB;
 
 

@@ -3,7 +3,6 @@ using System.Net;
 using System.Net.Mail;
 using System.Security.Cryptography;
 using Pelvitix.Util;
-using Pelvitix.Webframework.Text;
 
 namespace Pelvitix.Webframework.Modules
 {

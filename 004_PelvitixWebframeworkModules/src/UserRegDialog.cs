@@ -4,7 +4,6 @@ using System.Collections;
 
 using Pelvitix.Util;
 using eecCommon;
-using eecCommon.DataStructures;
 
 namespace Pelvitix.Webframework.Modules
 {
@@ -46,7 +45,7 @@ namespace Pelvitix.Webframework.Modules
         private string _NewLogin = null;
 
         //constructor
-        public UserRegDialog(Session session) : base(session, session.AppMod, true) 
+        public UserRegDialog(Session session) : base(session, (Module)session.AppMod, true) 
         { 
             _MaxWidth = 600;
         }
@@ -100,7 +99,7 @@ namespace Pelvitix.Webframework.Modules
         private WebDataStructure SetButtonsEnabled(List<WebDataStructure> resultList, bool initial)
         {
             Translation transl = _Module.Translation;
-            WebDataStructure wds;
+            DomainValue wds;
             WebDataStructure wdsVP =
                 WebDataStructure.AddViewPanel(resultList, ControlIdents.VsMain,
                     transl.Text("uregCaption"));

@@ -79,7 +79,14 @@ namespace Pelvitix.GARRITRO.Rac.DB
             /// <summary>
             /// SignalTypesCount marks how many signal types come before it, not a real signal.
             /// </summary>
-            SignalTypesCount
+            SignalTypesCount,
+            // Names the configuration uses: the segment range of distribution units and
+            // controllers, the channels of IO and KNX modules; UIN_KNX1 stands for no channel.
+            LandK_KL147 = SegmentsMin,
+            LandK_KL258 = SegmentsMax,
+            UIN_IO_Modules1 = HostIO,
+            UIN_DimChannel_Modules1 = DALI,
+            UIN_KNX1 = SignalTypesCount
         }
     }
 }

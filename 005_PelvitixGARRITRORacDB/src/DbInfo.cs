@@ -23,7 +23,10 @@ namespace Pelvitix.GARRITRO.Rac.DB
             Text,
             Title,
             Link,
-            Weblink
+            Weblink,
+            Heading,
+            Document,
+            Video
         }
     }
 }

@@ -36,7 +36,7 @@ namespace Pelvitix.GARRITRO.Rac.DB
         {
         }
 
-        public DbPropertyRecord(string id, string name, DisplayType dispTp, Format.DataType dataTp, StorageLocations storageLocation, string group, object defVal, string unitId, string helpText, double price, string styleXml, string fmt) : base(id, name)
+        public DbPropertyRecord(string id, string name, DisplayType dispTp, Format.DataType dataTp, StorageLocations storageLocation, string group = null, object defVal = null, string unitId = null, string helpText = null, double price = double.NaN, string styleXml = null, string fmt = null) : base(id, name)
         {
             this.DisplayTp = dispTp;
             this.DataTp = dataTp;
@@ -111,7 +111,13 @@ namespace Pelvitix.GARRITRO.Rac.DB
             None,
             Prj,
             Var,
-            Room
+            Room,
+            Temp,
+            AttVals,
+            RacClobs,
+            // Names the modules use.
+            Project = Prj,
+            Variant = Var
         }
 
         [Flags]
@@ -124,7 +130,13 @@ namespace Pelvitix.GARRITRO.Rac.DB
             ShowCount = 8,
             ShowPrice = 0x40,
             ShowPriceColumns = 4,
-            PriceSelectable = 0x20
+            PriceSelectable = 0x20,
+            WithPriceCheckbox = 0x80,
+            PriceList = 0x100,
+            EditablePrice = 0x200,
+            GroupSelect = 0x400,
+            OneGroupOnly = 0x800,
+            WithCount = ShowCount
         }
     }
 }

@@ -3,7 +3,6 @@ using System.Web;
 using System.Web.UI;
 using System.Collections.Generic;
 using Pelvitix.Util;
-using Pelvitix.Util.Exceptions;
 using System.Text;
 using Pelvitix.Webframework;
 

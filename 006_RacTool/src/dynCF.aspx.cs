@@ -4,7 +4,6 @@ using System.Collections;
 using Pelvitix.Webframework;
 using Pelvitix.Util;
 using Pelvitix.Webframework.Modules;
-using Pelvitix.Util.Exceptions;
 using System.Text;
 
 

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 
 using eecCommon;
-using eecCommon.DataStructures;
 
 using Pelvitix.Webframework.Modules;
 
@@ -70,7 +69,7 @@ namespace Pelvitix.Webframework
                 }
                 else if (!double.IsNaN(cv.Value))
                 {
-                    return eecCommon.Format.ToCultIndepStr(cv.Value, eecCommon.Format.DataType.Int32);
+                    return Format.ToCultIndepStr(cv.Value, Format.DataType.Integer);
                 }
                 else
                 {

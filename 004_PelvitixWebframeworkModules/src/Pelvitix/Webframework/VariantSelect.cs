@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Collections;
 
 using eecCommon;
-using eecCommon.DataStructures;
 
 namespace Pelvitix.Webframework
 {
@@ -107,7 +106,7 @@ namespace Pelvitix.Webframework
             InfoText = transl.Text("dlgvar_Info");
             TabDesc = new TableDescription(this, ControlIdentsVSel.TabVar, 0);
             TabDesc.AddColDef(ControlIdentsVSel.ColName, transl.Text("dlgvar_ColName"), 200,
-                DisplayType.TextBox, AlignType.Left, 1, 0, -1);
+                DisplayType.Textbox, AlignType.Left, 1, 0, -1);
             TabDesc.AddColDef(ControlIdentsVSel.ColCopy, transl.Text("dlgvar_ColCopy"), 60,
                 DisplayType.Image, AlignType.Center, -1, 1, -1);
             TabDesc.AddColDef(ControlIdentsVSel.ColDelete, transl.Text("dlgvar_ColDelete"), 60,

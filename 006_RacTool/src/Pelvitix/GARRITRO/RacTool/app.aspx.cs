@@ -4,7 +4,6 @@ using System.Collections;
 using Pelvitix.Webframework;
 using Pelvitix.Webframework.Modules;
 using Pelvitix.Util;
-using Pelvitix.Util.Exceptions;
 using System.Text;
 using System.Collections.Generic;
 
