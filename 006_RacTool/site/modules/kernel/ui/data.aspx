@@ -1,0 +1,1 @@
+<%@ Page Language="C#" Inherits="modules_kernel_ui_data" ContentType="text/plain" %><%= result %>
