@@ -8,7 +8,7 @@ cd "$(dirname "$0")"
 SITE=$PWD/006_RacTool/site
 PORT=${RAC_PORT:-8931}
 FCGI=${RAC_FCGI_PORT:-9031}
-dotnet build RAC.csproj -nologo -v q >/dev/null
+[ -n "$RAC_NOBUILD" ] || dotnet build RAC.csproj -nologo -v q >/dev/null
 RUN=$(mktemp -d "${TMPDIR:-/tmp}/ractool-run.XXXXXX")
 # WebApplication.Init counts the folders of the session root and fails while it is missing.
 mkdir -p "${TMPDIR:-/tmp}/RacTool/Sessions"
