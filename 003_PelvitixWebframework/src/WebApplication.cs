@@ -328,6 +328,7 @@ namespace Pelvitix.Webframework {
             ht[".bmp"]  = "image/bmp";
             ht[".css"]  = "text/css";
             ht[".doc"]  = "application/msword";
+            ht[".docx"] = "application/vnd.openxmlformats-officedocument.wordprocessingml.document";
             ht[".dsf"]  = "application/dsf"; 
             ht[".gif"]  = "image/gif";
             ht[".hit"]  = "application/hit";

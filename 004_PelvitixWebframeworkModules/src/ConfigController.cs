@@ -216,12 +216,11 @@ namespace Pelvitix.Webframework.Modules {
 			get {
 				RacProject prj = this.CurrentProject;
 				double noRooms = 0;
-				foreach (RapVariant var in prj.Variants) {
-					foreach (RapRoom rm in var.Rooms) {
+				// The rooms of the current variant, whose total _MainResult is.
+				foreach (RapRoom rm in prj.CurrentVariant.Rooms) {
 						// A room without "roomCount" contributes NaN, which makes the whole
 						// per-room cost NaN; zero rooms in total gives infinity.
 						noRooms += rm.Content.GetValue("roomCount", Double.NaN);
-					}
 				}
 				return _MainResult/noRooms;
 			}
@@ -234,12 +233,10 @@ namespace Pelvitix.Webframework.Modules {
             get {
                 RacProject prj = this.CurrentProject;
                 double noRooms = 0;
-                foreach (RapVariant var in prj.Variants) {
-                    foreach (RapRoom rm in var.Rooms) {
+                foreach (RapRoom rm in prj.CurrentVariant.Rooms) {
                         // Segments are sgmPerRoom times roomCount per room type, for example 1.5
                         // segments and 20 rooms count as 30 segments.
                         noRooms += rm.Content.GetValue("sgmPerRoom", 0.0) * rm.Content.GetValue("roomCount", Double.NaN);
-                    }
                 }
                 return _MainResult / noRooms;
             }

@@ -348,7 +348,7 @@ namespace Pelvitix.Webframework.Modules
                             {
                                 case "createPageRooms":
                                     // Caption each room with its name, ideally it should already appear within the table, but we can't use the first column
-                                    for (int k = 0; k < _RacModule.CurrentProject.RoomsCount; k++)
+                                    for (int k = 0; k < theVar.Rooms.Count; k++)
                                     {
                                         // Setting the room index makes the tabRooms page return
                                         // data for that room; k > 0 passes true so rooms after the

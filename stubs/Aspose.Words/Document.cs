@@ -9,14 +9,10 @@ using Aspose.Words.MailMerging;
 
 namespace Aspose.Words
 {
-    /// <summary>
-    /// Only DOCX is written.
-    /// </summary>
+    /// <summary>Only DOCX is written.</summary>
     public enum SaveFormat { Docx }
 
-    /// <summary>
-    /// Both modes import alike: styles are shared by name with the target document.
-    /// </summary>
+    /// <summary>Both modes import alike: styles are shared by name with the target document.</summary>
     public enum ImportFormatMode { UseDestinationStyles, KeepSourceFormatting }
 
     /// <summary>
@@ -40,9 +36,7 @@ namespace Aspose.Words
             EnsureMinimum();
         }
 
-        /// <summary>
-        /// Reads a DOCX file; the format is told by the content, not by the file name.
-        /// </summary>
+        /// <summary>Reads a DOCX file; the format is told by the content, not by the file name.</summary>
         public Document(string fileName) : base(null)
         {
             doc = this;
@@ -60,15 +54,9 @@ namespace Aspose.Words
         /// Field results (TOC, PAGE, ...) are not computed here: the saved file asks Word to update
         /// the fields when it opens the document.
         /// </summary>
-        public void UpdateFields()
-        {
-            UpdateFieldsOnOpen = true;
-        }
+        public void UpdateFields() => UpdateFieldsOnOpen = true;
 
-        public void Save(string fileName, SaveFormat saveFormat)
-        {
-            File.WriteAllBytes(fileName, Docx.Writer.Save(this));
-        }
+        public void Save(string fileName, SaveFormat saveFormat) => File.WriteAllBytes(fileName, Docx.Writer.Save(this));
 
         /// <summary>
         /// Returns a copy of the node that belongs to this document. The package (styles, images) is
@@ -81,9 +69,7 @@ namespace Aspose.Words
             return copy;
         }
 
-        /// <summary>
-        /// A clone shares the package of the original document.
-        /// </summary>
+        /// <summary>A clone shares the package of the original document.</summary>
         protected override Node CloneShallow()
         {
             Document copy = (Document)base.CloneShallow();
@@ -119,9 +105,7 @@ namespace Aspose.Words
 
     public class Section : CompositeNode
     {
-        /// <summary>
-        /// The w:sectPr of the section (page size, margins, header and footer references).
-        /// </summary>
+        /// <summary>The w:sectPr of the section (page size, margins, header and footer references).</summary>
         internal XElement SectPr;
 
         public Section(Document doc) : base(doc) { }
@@ -129,14 +113,10 @@ namespace Aspose.Words
         public override NodeType NodeType => NodeType.Section;
         public Body Body => this.OfType<Body>().FirstOrDefault();
 
-        /// <summary>
-        /// Headers and footers stay untouched parts of the package: the collection is empty.
-        /// </summary>
+        /// <summary>Headers and footers stay untouched parts of the package: the collection is empty.</summary>
         public NodeCollection<HeaderFooter> HeadersFooters => new NodeCollection<HeaderFooter>(this, NodeType.HeaderFooter, false);
 
-        /// <summary>
-        /// Only BaseReport.InsertDocument uses the page setup, and nothing calls that method.
-        /// </summary>
+        /// <summary>Only BaseReport.InsertDocument uses the page setup, and nothing calls that method.</summary>
         public PageSetup PageSetup => throw new NotSupportedException("PageSetup is not supported by the Aspose.Words stand-in.");
 
         protected override Node CloneShallow()
@@ -163,9 +143,7 @@ namespace Aspose.Words
         public double RightMargin { get; set; }
     }
 
-    /// <summary>
-    /// A node holding paragraphs and tables: body, header/footer, table cell.
-    /// </summary>
+    /// <summary>A node holding paragraphs and tables: body, header/footer, table cell.</summary>
     public abstract class Story : CompositeNode
     {
         protected Story(Document doc) : base(doc) { }
@@ -201,9 +179,7 @@ namespace Aspose.Words.MailMerging
             this.document = document;
         }
 
-        /// <summary>
-        /// Removes every MERGEFIELD that is left, code and result, from its start to its matching end.
-        /// </summary>
+        /// <summary>Removes every MERGEFIELD that is left, code and result, from its start to its matching end.</summary>
         public void DeleteFields()
         {
             foreach (Fields.FieldStart start in document.GetChildNodes(NodeType.FieldStart, true).ToArray())

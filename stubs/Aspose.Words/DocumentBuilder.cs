@@ -13,9 +13,7 @@ namespace Aspose.Words
 
         private readonly Document document;
         private Paragraph paragraph;
-        /// <summary>
-        /// The builder inserts after this node of the current paragraph, at its start when null.
-        /// </summary>
+        /// <summary>The builder inserts after this node of the current paragraph, at its start when null.</summary>
         private Node cursor;
 
         public DocumentBuilder(Document doc)
@@ -31,26 +29,14 @@ namespace Aspose.Words
             cursor = null;
         }
 
-        /// <summary>
-        /// Moves to the end of a paragraph, or behind any other node.
-        /// </summary>
+        /// <summary>Moves to the end of a paragraph, or behind any other node.</summary>
         public void MoveTo(Node node)
         {
-            if (node is Paragraph)
-            {
-                paragraph = (Paragraph)node;
-                cursor = paragraph.LastChild;
-            }
-            else
-            {
-                paragraph = (Paragraph)node.GetAncestor(NodeType.Paragraph);
-                cursor = node;
-            }
+            paragraph = node as Paragraph ?? (Paragraph)node.GetAncestor(NodeType.Paragraph);
+            cursor = node is Paragraph ? paragraph.LastChild : node;
         }
 
-        /// <summary>
-        /// Inserts a MERGEFIELD: start, code, separator, result, end.
-        /// </summary>
+        /// <summary>Inserts a MERGEFIELD: start, code, separator, result, end.</summary>
         public void InsertField(string fieldCode, string fieldValue)
         {
             Insert(new FieldStart(document, FieldType.FieldMergeField));
@@ -60,9 +46,7 @@ namespace Aspose.Words
             Insert(new FieldEnd(document, FieldType.FieldMergeField));
         }
 
-        /// <summary>
-        /// Splits the current paragraph at the cursor; the builder goes on at the start of the new one.
-        /// </summary>
+        /// <summary>Splits the current paragraph at the cursor; the builder goes on at the start of the new one.</summary>
         public Paragraph InsertParagraph()
         {
             Paragraph newParagraph = new Paragraph(document);
@@ -94,8 +78,9 @@ namespace Aspose.Words
                 {
                     string text = WebUtility.HtmlDecode(Regex.Replace(token.Value, @"\s+", " "));
                     Run run = new Run(document, text);
-                    run.Font.Bold = bold > 0;
-                    newParagraph = InsertHtmlRun(run, newParagraph);
+                    if (bold > 0)
+                        run.Font.Bold = true;
+                    InsertHtmlRun(run, ref newParagraph);
                     continue;
                 }
                 bool isClose = token.Groups["close"].Success;
@@ -106,12 +91,12 @@ namespace Aspose.Words
                         bold += isClose ? -1 : 1;
                         break;
                     case "br":
-                        newParagraph = InsertHtmlRun(new Run(document, ControlChar.LineBreak), newParagraph);
+                        InsertHtmlRun(new Run(document, ControlChar.LineBreak), ref newParagraph);
                         break;
                     case "li":
                         newParagraph = true;
                         if (!isClose)
-                            newParagraph = InsertHtmlRun(new Run(document, "\u2022 "), newParagraph);
+                            InsertHtmlRun(new Run(document, "\u2022 "), ref newParagraph);
                         break;
                     case "p":
                     case "div":
@@ -123,20 +108,15 @@ namespace Aspose.Words
             }
         }
 
-        /// <summary>
-        /// Starts a new paragraph first when a block tag came before and the current one has content.
-        /// </summary>
-        private bool InsertHtmlRun(Run run, bool newParagraph)
+        /// <summary>Starts a new paragraph first when a block tag came before and the current one has content.</summary>
+        private void InsertHtmlRun(Run run, ref bool newParagraph)
         {
             if (newParagraph && paragraph.HasChildNodes)
                 InsertParagraph();
+            newParagraph = false;
             Insert(run);
-            return false;
         }
 
-        private void Insert(Node node)
-        {
-            cursor = paragraph.InsertAfter(node, cursor);
-        }
+        private void Insert(Node node) => cursor = paragraph.InsertAfter(node, cursor);
     }
 }

@@ -8,6 +8,8 @@ using System.IO;
 using System.IO.Compression;
 using System.Linq;
 using System.Text;
+using System.Text.RegularExpressions;
+using System.Xml;
 using System.Xml.Linq;
 using Aspose.Words.Drawing;
 using Aspose.Words.Fields;
@@ -28,9 +30,7 @@ namespace Aspose.Words.Docx
 
         public static XElement Copy(XElement element) => element == null ? null : new XElement(element);
 
-        /// <summary>
-        /// An on/off property such as w:b: on when present without w:val, or with a true value.
-        /// </summary>
+        /// <summary>An on/off property such as w:b: on when present without w:val, or with a true value.</summary>
         public static bool Flag(XElement properties, string name)
         {
             XElement element = properties?.Element(W + name);
@@ -48,9 +48,7 @@ namespace Aspose.Words.Docx
         }
     }
 
-    /// <summary>
-    /// The parts of the zip. Word keeps the main part at word/document.xml.
-    /// </summary>
+    /// <summary>The parts of the zip. Word keeps the main part at word/document.xml.</summary>
     internal class Package
     {
         private const string MainPath = "word/document.xml";
@@ -91,9 +89,7 @@ namespace Aspose.Words.Docx
             return package;
         }
 
-        /// <summary>
-        /// An empty document: main part, relationships and content types; Init adds the styles.
-        /// </summary>
+        /// <summary>An empty document: main part, relationships and content types; Init adds the styles.</summary>
         public static Package CreateBlank()
         {
             Package package = new Package();
@@ -123,9 +119,7 @@ namespace Aspose.Words.Docx
             Styles = new StyleCollection(styles.Root);
         }
 
-        /// <summary>
-        /// Adds a PNG part and returns the id of its relationship from the main part.
-        /// </summary>
+        /// <summary>Adds a PNG part and returns the id of its relationship from the main part.</summary>
         public string AddImage(byte[] png)
         {
             imageCount++;
@@ -138,9 +132,7 @@ namespace Aspose.Words.Docx
             return id;
         }
 
-        /// <summary>
-        /// Asks Word to update the fields when it opens the file (only if the template has settings).
-        /// </summary>
+        /// <summary>Asks Word to update the fields when it opens the file (only if the template has settings).</summary>
         public void SetUpdateFields()
         {
             XDocument settings = Load(SettingsPath);
@@ -169,18 +161,14 @@ namespace Aspose.Words.Docx
             return zip.ToArray();
         }
 
-        private XDocument Load(string path)
-        {
-            byte[] data;
-            if (!parts.TryGetValue(path, out data))
-                return null;
-            return XDocument.Load(new MemoryStream(data));
-        }
+        private XDocument Load(string path) => parts.TryGetValue(path, out byte[] data) ? XDocument.Load(new MemoryStream(data)) : null;
 
+        /// <summary>UTF-8 without a byte order mark, as Word writes its parts.</summary>
         private static byte[] Bytes(XDocument xml)
         {
             MemoryStream stream = new MemoryStream();
-            xml.Save(stream, SaveOptions.DisableFormatting);
+            using (XmlWriter writer = XmlWriter.Create(stream, new XmlWriterSettings { Encoding = new UTF8Encoding(false) }))
+                xml.Save(writer);
             return stream.ToArray();
         }
 
@@ -213,8 +201,7 @@ namespace Aspose.Words.Docx
                     section.SectPr = new XElement(element);
                     continue;
                 }
-                XElement sectPr;
-                section.Body.AppendChild(Block(doc, element, out sectPr));
+                section.Body.AppendChild(Block(doc, element, out XElement sectPr));
                 // A w:sectPr in a paragraph ends its section.
                 if (sectPr != null)
                 {
@@ -348,8 +335,8 @@ namespace Aspose.Words.Docx
         }
 
         /// <summary>
-        /// Joins the code runs of each field into one run (ReportField.ReplaceFieldCode rewrites only
-        /// the run after the start) and marks the field characters of MERGEFIELDs.
+        /// Joins the code runs of each field into one run right after the start (ReportField.ReplaceFieldCode
+        /// rewrites only that run) and marks the field characters of MERGEFIELDs.
         /// </summary>
         private static void NormalizeFields(Paragraph paragraph)
         {
@@ -359,13 +346,23 @@ namespace Aspose.Words.Docx
                 if (node is FieldStart start)
                 {
                     open.Push(start);
-                    Run code = node.NextSibling as Run;
-                    while (code != null && code.NextSibling is Run more)
+                    Run code = null;
+                    for (Node next = start.NextSibling; next != null && !(next is FieldChar); )
                     {
-                        code.Text += more.Text;
-                        more.Remove();
+                        Node after = next.NextSibling;
+                        if (code == null)
+                            code = next as Run;
+                        else if (next is Run more)
+                        {
+                            code.Text += more.Text;
+                            more.Remove();
+                        }
+                        next = after;
                     }
-                    if (code != null && code.Text.TrimStart().StartsWith("MERGEFIELD", StringComparison.OrdinalIgnoreCase))
+                    if (code == null)
+                        continue;
+                    paragraph.InsertAfter(code, start);
+                    if (code.Text.TrimStart().StartsWith("MERGEFIELD", StringComparison.OrdinalIgnoreCase))
                         start.FieldType = FieldType.FieldMergeField;
                 }
                 else if (node is FieldChar fieldChar && open.Count > 0)
@@ -464,41 +461,25 @@ namespace Aspose.Words.Docx
             return p;
         }
 
+        /// <summary>Tabs and breaks become w:tab and w:br; other control characters are not allowed in XML.</summary>
         private static XElement Run(Run run, bool isCode)
         {
             XElement r = new XElement(W + "r", X.Copy(run.RPr));
-            StringBuilder text = new StringBuilder();
-            foreach (char c in run.Text ?? "")
+            foreach (string part in Regex.Split(run.Text ?? "", @"(\r\n|[\t\v\f\r\n])"))
             {
-                XElement special = c == '\t' ? new XElement(W + "tab")
-                    : c == '\f' ? new XElement(W + "br", new XAttribute(W + "type", "page"))
-                    : c == '\v' || c == '\n' || c == '\r' ? new XElement(W + "br")
-                    : null;
-                if (special == null)
-                {
-                    // Other control characters are not allowed in XML.
-                    if (c >= ' ')
-                        text.Append(c);
-                    continue;
-                }
-                AddText(r, text, isCode);
-                r.Add(special);
+                if (part == "\t")
+                    r.Add(new XElement(W + "tab"));
+                else if (part == "\f")
+                    r.Add(new XElement(W + "br", new XAttribute(W + "type", "page")));
+                else if (part == "\v" || part == "\n" || part.StartsWith("\r"))
+                    r.Add(new XElement(W + "br"));
+                else if (part.Length > 0)
+                    r.Add(new XElement(W + (isCode ? "instrText" : "t"), new XAttribute(XNamespace.Xml + "space", "preserve"), Regex.Replace(part, @"[\x00-\x1F]", "")));
             }
-            AddText(r, text, isCode);
             return r;
         }
 
-        private static void AddText(XElement r, StringBuilder text, bool isCode)
-        {
-            if (text.Length == 0)
-                return;
-            r.Add(new XElement(W + (isCode ? "instrText" : "t"), new XAttribute(XNamespace.Xml + "space", "preserve"), text.ToString()));
-            text.Clear();
-        }
-
-        /// <summary>
-        /// An inline DrawingML picture of the shape's size, its PNG stored as a part of its own.
-        /// </summary>
+        /// <summary>An inline DrawingML picture of the shape's size, its PNG stored as a part of its own.</summary>
         private static XElement Drawing(Package package, Shape shape)
         {
             long cx = (long)Math.Round(shape.Width * 12700);
@@ -506,6 +487,7 @@ namespace Aspose.Words.Docx
             string relId = package.AddImage(shape.ImageData.Png ?? new byte[0]);
             int id = package.NextDrawingId++;
             return new XElement(W + "drawing",
+                new XAttribute(XNamespace.Xmlns + "wp", X.WP), new XAttribute(XNamespace.Xmlns + "a", X.A), new XAttribute(XNamespace.Xmlns + "pic", X.Pic),
                 new XElement(X.WP + "inline",
                     new XElement(X.WP + "extent", new XAttribute("cx", cx), new XAttribute("cy", cy)),
                     new XElement(X.WP + "docPr", new XAttribute("id", id), new XAttribute("name", "Picture " + id), new XAttribute("descr", shape.AlternativeText ?? "")),

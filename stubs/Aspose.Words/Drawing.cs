@@ -10,9 +10,7 @@ namespace Aspose.Words.Drawing
 {
     public enum ShapeType { Image }
 
-    /// <summary>
-    /// Pictures are always written inline with the text.
-    /// </summary>
+    /// <summary>Pictures are always written inline with the text.</summary>
     public enum WrapType { Inline }
 
     public class ImageSize

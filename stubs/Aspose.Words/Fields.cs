@@ -3,9 +3,7 @@
 // end) that enclose a field code and its result inside a paragraph.
 namespace Aspose.Words.Fields
 {
-    /// <summary>
-    /// The callers tell MERGEFIELDs from all other fields.
-    /// </summary>
+    /// <summary>The callers tell MERGEFIELDs from all other fields.</summary>
     public enum FieldType { FieldMergeField, FieldOther }
 
     public abstract class FieldChar : Inline

@@ -49,9 +49,7 @@ namespace Aspose.Words
                 parent.Unlink(this);
         }
 
-        /// <summary>
-        /// The copy is not in any tree; its own properties are copied, its children only when asked.
-        /// </summary>
+        /// <summary>The copy is not in any tree; its own properties are copied, its children only when asked.</summary>
         public Node Clone(bool isCloneChildren)
         {
             Node copy = CloneShallow();
@@ -63,9 +61,7 @@ namespace Aspose.Words
             return copy;
         }
 
-        /// <summary>
-        /// Copies the node without its links and children; node types holding XML copy it here too.
-        /// </summary>
+        /// <summary>Copies the node without its links and children; node types holding XML copy it here too.</summary>
         protected virtual Node CloneShallow()
         {
             Node copy = (Node)MemberwiseClone();
@@ -130,9 +126,7 @@ namespace Aspose.Words
             return newChild;
         }
 
-        /// <summary>
-        /// Inserts newChild before refChild, or at the end when refChild is null.
-        /// </summary>
+        /// <summary>Inserts newChild before refChild, or at the end when refChild is null.</summary>
         public Node InsertBefore(Node newChild, Node refChild) => InsertAfter(newChild, refChild == null ? last : refChild.prev);
 
         public Node AppendChild(Node newChild) => InsertAfter(newChild, last);
@@ -143,17 +137,7 @@ namespace Aspose.Words
                 first.Remove();
         }
 
-        public int IndexOf(Node child)
-        {
-            int index = 0;
-            for (Node n = first; n != null; n = n.next)
-            {
-                if (n == child)
-                    return index;
-                index++;
-            }
-            return -1;
-        }
+        public int IndexOf(Node child) => this.ToList().IndexOf(child);
 
         internal void ResetChildren()
         {
@@ -189,9 +173,7 @@ namespace Aspose.Words
             }
         }
 
-        /// <summary>
-        /// Enumerates a snapshot, so callers may move or remove the children while looping.
-        /// </summary>
+        /// <summary>Enumerates a snapshot, so callers may move or remove the children while looping.</summary>
         public IEnumerator<Node> GetEnumerator()
         {
             List<Node> children = new List<Node>();
@@ -200,10 +182,7 @@ namespace Aspose.Words
             return children.GetEnumerator();
         }
 
-        IEnumerator IEnumerable.GetEnumerator()
-        {
-            return GetEnumerator();
-        }
+        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
 
     /// <summary>
@@ -232,10 +211,7 @@ namespace Aspose.Words
         public int Count => Items().Count;
         public T this[int index] => Items()[index];
 
-        public void Add(Node node)
-        {
-            owner.AppendChild(node);
-        }
+        public void Add(Node node) => owner.AppendChild(node);
 
         public void Clear()
         {
@@ -249,15 +225,10 @@ namespace Aspose.Words
 
         public IEnumerator<T> GetEnumerator() => Items().GetEnumerator();
 
-        IEnumerator IEnumerable.GetEnumerator()
-        {
-            return GetEnumerator();
-        }
+        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
 
-    /// <summary>
-    /// The document range of a node; the callers only ask it to update its fields.
-    /// </summary>
+    /// <summary>The document range of a node; the callers only ask it to update its fields.</summary>
     public class Range
     {
         private readonly Node node;
@@ -267,9 +238,6 @@ namespace Aspose.Words
             this.node = node;
         }
 
-        public void UpdateFields()
-        {
-            node.Document.UpdateFields();
-        }
+        public void UpdateFields() => node.Document.UpdateFields();
     }
 }

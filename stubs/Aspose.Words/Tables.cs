@@ -53,9 +53,7 @@ namespace Aspose.Words.Tables
         public override NodeType NodeType => NodeType.Cell;
         public NodeCollection<Table> Tables => new NodeCollection<Table>(this, NodeType.Table, false);
 
-        /// <summary>
-        /// A cell must end with a paragraph.
-        /// </summary>
+        /// <summary>A cell must end with a paragraph.</summary>
         public void EnsureMinimum()
         {
             if (!(LastChild is Paragraph))

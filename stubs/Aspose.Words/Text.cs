@@ -16,9 +16,7 @@ namespace Aspose.Words
 
     public static class ConvertUtil
     {
-        /// <summary>
-        /// A resolution of 0 (Mono reports it for bitmaps made in memory) counts as 96 dpi.
-        /// </summary>
+        /// <summary>A resolution of 0 (Mono reports it for bitmaps made in memory) counts as 96 dpi.</summary>
         public static double PixelToPoint(double pixels, double resolution) => pixels * 72.0 / (resolution > 0 ? resolution : 96.0);
 
         public static double MillimeterToPoint(double millimeters) => millimeters * 72.0 / 25.4;
@@ -26,9 +24,7 @@ namespace Aspose.Words
 
     public class Paragraph : CompositeNode
     {
-        /// <summary>
-        /// The w:pPr of the paragraph, without a w:sectPr (that belongs to the section).
-        /// </summary>
+        /// <summary>The w:pPr of the paragraph, without a w:sectPr (that belongs to the section).</summary>
         internal XElement PPr;
 
         public Paragraph(Document doc) : base(doc) { }
@@ -53,9 +49,7 @@ namespace Aspose.Words
         }
     }
 
-    /// <summary>
-    /// The setters write into the w:pPr of the paragraph.
-    /// </summary>
+    /// <summary>The setters write into the w:pPr of the paragraph.</summary>
     public class ParagraphFormat
     {
         private readonly Paragraph paragraph;
@@ -75,20 +69,11 @@ namespace Aspose.Words
             }
         }
 
-        public bool KeepWithNext
-        {
-            set { Docx.X.SetFlag(paragraph.GetPPr(), "keepNext", value); }
-        }
-
-        public bool KeepTogether
-        {
-            set { Docx.X.SetFlag(paragraph.GetPPr(), "keepLines", value); }
-        }
+        public bool KeepWithNext { set { Docx.X.SetFlag(paragraph.GetPPr(), "keepNext", value); } }
+        public bool KeepTogether { set { Docx.X.SetFlag(paragraph.GetPPr(), "keepLines", value); } }
     }
 
-    /// <summary>
-    /// Content of a paragraph: runs, field characters and pictures; each keeps the w:rPr of its w:r.
-    /// </summary>
+    /// <summary>Content of a paragraph: runs, field characters and pictures; each keeps the w:rPr of its w:r.</summary>
     public abstract class Inline : Node
     {
         internal XElement RPr;
