@@ -113,11 +113,12 @@ namespace Pelvitix.GARRITRO.Rac.DB
             Var,
             Room,
             Temp,
-            AttVals,
             RacClobs,
-            // Names the modules use.
+            // Names the modules use; AttVals are values calculated on display, kept with the
+            // temporary ones.
             Project = Prj,
-            Variant = Var
+            Variant = Var,
+            AttVals = Temp
         }
 
         [Flags]
