@@ -6,6 +6,7 @@ using Xunit;
 
 namespace RAC.Tests
 {
+    [Collection("app")]
     public class UtilTests
     {
         [Fact]
