@@ -530,12 +530,12 @@ namespace Pelvitix.Webframework
 					get { return _Path; }
 					set
 					{
-						// Folder paths always end in a backslash so Path.Combine and prefix checks
+						// Folder paths always end in the directory separator so Path.Combine and prefix checks
 						// behave the same for drives and subfolders.
-						if (_NodeType == FileTree.NODE_TYPE_FOLDER && value != null && !value.EndsWith("\\"))
+						if (_NodeType == FileTree.NODE_TYPE_FOLDER && value != null && !value.EndsWith(System.IO.Path.DirectorySeparatorChar.ToString()))
 						{
 							// Make sure directory sign is added
-							_Path = value + "\\";
+							_Path = value + System.IO.Path.DirectorySeparatorChar;
 						}
 						else
 							_Path = value; 
