@@ -527,9 +527,9 @@ namespace Pelvitix.Webframework.Modules
         string scheme = _Session.Scheme;
         foreach(RcSettings.Link link in _RcSettings.Links)
         {
-          // A link is shown only when its language matches the database language, ignoring case,
-          // and it has a URL. The session scheme is put in front of the URL.
-          if((string.Compare(_DataBase.ContextLang, link.Language, true) == 0) && (link.Url != null))
+          // A link is shown when it has no language or its language matches the database language,
+          // ignoring case, and it has a URL. The session scheme is put in front of the URL.
+          if(link.CheckLanguage(_DataBase.ContextLang) && (link.Url != null))
             wds.AddExternalLink(link.Id, trans.Text(link.Id), scheme + "://" + link.Url);
         }
       }
@@ -847,7 +847,7 @@ namespace Pelvitix.Webframework.Modules
       {
         foreach(RcSettings.Link link in _RcSettings.Links)
         {
-          if((string.Compare(link.Language, _DataBase.ContextLang, true) == 0) && (string.Compare(link.Id, key, true) == 0))
+          if(link.CheckLanguage(_DataBase.ContextLang) && (string.Compare(link.Id, key, true) == 0))
             return _Session.Scheme + "://" + link.Url;
         }
       }
