@@ -25,5 +25,22 @@ namespace RAC.Tests
             // No licKey.bin: the client is told to repeat the licence check.
             Assert.Contains("btnLicenceCheck", home.Field("PeriodicAction", "action"));
         }
+    
+        [Fact]
+        public void DataPageAnswersTheBusyPollAndEndsTheSession()
+        {
+            Client c = new Client(_Site);
+            c.Start("GB", "en");
+            Assert.Equal("", c.GetText("modules/kernel/ui/data.aspx?ACTION=CheckBusy").Trim());
+            c.Do("ACTION=Menu&KEY=lnkMenuNew");
+            c.Do("ACTION=ButtonClick&KEY=btnCreateDoc");
+            // While the busy dialog is open the poll gives its text.
+            Assert.NotEqual("", c.GetText("modules/kernel/ui/data.aspx?ACTION=CheckBusy").Trim());
+            Assert.Equal("", c.GetText("modules/kernel/ui/data.aspx?ACTION=MatchBox&KEY=x&VALUE=a").Trim());
+            Assert.Equal("", c.GetText("modules/kernel/ui/data.aspx?ACTION=Trace&KEY=Help").Trim());
+            c.GetText("modules/kernel/ui/data.aspx?ACTION=Exit");
+            // The session is gone: the next request tells the window to restart.
+            Assert.Contains("top.restart()", c.Do("ACTION=Menu&KEY=lnkMenuNew").Text);
+        }
     }
 }
