@@ -56,7 +56,8 @@ public enum Actions
   /// <summary>
   /// Names the pages and the client use. The control frame's first request (DataRequest) and its
   /// forward to the application module (Initialize) start the session; KeyPress is a button press;
-  /// LoadData asks for the data a page exports.
+  /// LoadData asks for the data a page exports; a modified property (ModifyProperty) is the change
+  /// the pages handle as DataExport.
   /// </summary>
   DataRequest = StartSession,
   Initialize = StartSession,
@@ -75,7 +76,7 @@ public enum Actions
   DataExport = 205,
   LoadData = DataExport,
   GetDataChanges = 206,
-  ModifyProperty = 207,
+  ModifyProperty = DataExport,
   ModifyPtStrct = 208
 }
 
