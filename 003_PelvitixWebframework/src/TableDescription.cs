@@ -1017,7 +1017,7 @@ namespace Pelvitix.Webframework
       if (item != null)
       {
         string value = item.GetFormatedValue(colName, fmt);
-        UpdateTabCell(resultList, item, rowKey, colName, value);
+        UpdateTabCell(resultList, item, rowKey, colName, value, fmt);
       }
     }
 
@@ -1029,7 +1029,7 @@ namespace Pelvitix.Webframework
     /// <param name="rowKey">The row of the cell.</param>
     /// <param name="colName">The column of the cell.</param>
     /// <param name="value">The new value.</param>
-    protected void UpdateTabCell(List<WebDataStructure> resultList, ITabRowItem tri, string rowKey, string colName, string value)
+    protected void UpdateTabCell(List<WebDataStructure> resultList, ITabRowItem tri, string rowKey, string colName, string value, Format fmt = null)
     {
       DisplayType displayType = DisplayType.Unknown;
       if (tri != null)
@@ -1056,6 +1056,9 @@ namespace Pelvitix.Webframework
             ws.Sections[SectionKey] = true;
 
             tri.FillCbx(ws, colName, false);
+            // Refilling the list may store another value (one the list still offers), so it is formatted again.
+            if (fmt != null)
+              value = tri.GetFormatedValue(colName, fmt);
           }
         }
         WebDataStructure structure = WebDataStructure.UpdateTabCell(resultList, SectionKey, rowKey, colName, value, displayType);  // ok, now value has the formated content
