@@ -482,6 +482,12 @@ namespace Pelvitix.Webframework.Modules
         // 3.
         if((rpc != null) && rpc.IsVariantPage() && (CurrentProject.CurrentVariant.Name == null))
           CurrentProject.CurrentVariant.Name = Translation.Text("txtVarNameNew", CurrentProject.CurrentVariantIndex + 1);
+        // On the variant pages the variant's name opens the variant selection (menBarVarName).
+        if((rpc != null) && rpc.IsVariantPage())
+        {
+          dVal = MenBar.AddDomVal(ControlIdents.MenBarVarName, CurrentProject.CurrentVariant.Name);
+          dVal.Auxiliaries["action"] = ClientAction.CreateActionString(Definition.Name, null, null, Convert.ToString(Actions.ServerEvent), dVal.Ident, null, null);
+        }
       }
     }
 
