@@ -104,7 +104,15 @@ namespace RAC.Tests
             Assert.Equal("1", Cell(added, Sgm, perDistr, "val"));
             Assert.Equal("True", added.Field("btnDelRoom", "Selected"));
 
-            Reply confirm = c.Do(Reply.Query(added.Field("btnDelRoom", "action")));
+            // Formulas over the rooms follow the copy: the cost per m2 and the automated area are those of both rooms.
+            Reply details = c.Do("MODULE=RAC&ACTION=ServerEvent&KEY=txtMainResult");
+            string tab = "tabResults" + Dialog(details);
+            double total = Number(Cell(details, tab, "ROWx0", "1"));
+            Assert.InRange(Number(Cell(details, tab, "ROWx7", "1")) * 291.6, total * 0.9, total * 1.1);
+            c.Do("DLGID=" + Dialog(details) + "&ACTION=ButtonClick&KEY=btnCancel");
+            Assert.Equal("291.60", Price(c.Do(Tab("tabBuilding")), "tabContent0", "Automated floor area (room types)"));
+
+            Reply confirm = c.Do(Reply.Query(c.Do(Tab("tabRooms")).Field("btnDelRoom", "action")));
             Reply deleted = c.Do("DLGID=" + Dialog(confirm) + "&ACTION=ButtonClick&KEY=Yes");
             Assert.Equal(new[] { "Office" }, Values(deleted.Block("tabsRooms")));
         }

@@ -292,6 +292,9 @@ namespace Pelvitix.Webframework.Modules {
 			_RtCostParts.Clear();
 			_BldgCostParts.Clear();
 			var.Components.Clear();
+			// The building's automated area is a formula over the current variant's rooms, which may have been
+			// copied, deleted or exchanged (another variant) since it was evaluated.
+			this.CurrentProject.Content.CalculateDefaultAttValue("bldgArea");
 			
 			List<DbHardware> distrDel = tab.GetRecords<DbHardware>().FindAll(delegate(DbHardware r) { return r.GroupId=="distr"; });
 
