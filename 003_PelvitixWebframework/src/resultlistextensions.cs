@@ -103,7 +103,7 @@ namespace Pelvitix.Webframework {
 										: null;
 									// substDecisions must hold at least two entries, index 0 for
 									// "0" and index 1 for "1".
-									if (displayType == "Checkbox" && substDecisions != null) {
+									if ((displayType == "Checkbox" || displayType == "EditableSwitch") && substDecisions != null) {
 										if (dv.Value == "0") {
 											DsrcHelper.AddStringValue(values, substDecisions[0]);
 										} else if (dv.Value == "1") {
@@ -138,7 +138,8 @@ namespace Pelvitix.Webframework {
 								if (image != null) {
 									try {
 										using (Stream memoryStream = new MemoryStream()) {
-											Bitmap mybmp = new Bitmap(image);
+											// Read through the file system (which takes the path's separators as they are), not by GDI+.
+											Bitmap mybmp = new Bitmap(new MemoryStream(File.ReadAllBytes(image)));
 											mybmp.Save(memoryStream, ImageFormat.Png);
 											DsrcHelper.AddImageValue(values, memoryStream);
 											memoryStream.Close();
