@@ -1106,12 +1106,12 @@ namespace Pelvitix.Reporting
             string postText = field.PostText;
             // Pre- and post-text get their $Name$ constants replaced before they are joined to the
             // value, and the format switch then applies to the joined text.
-            if (!string.IsNullOrEmpty(preText))
+            if (!string.IsNullOrEmpty(preText) && !string.IsNullOrEmpty(content))
             {
                 content = ReplaceConstants(preText) + content;
             }
 
-            if (!string.IsNullOrEmpty(postText))
+            if (!string.IsNullOrEmpty(postText) && !string.IsNullOrEmpty(content))
             {
                 content = content + ReplaceConstants(postText);
             }

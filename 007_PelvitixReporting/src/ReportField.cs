@@ -526,8 +526,8 @@ namespace Pelvitix.Reporting
                                         [:] (?<FieldName>[\w]+) 
                                         )[\""]? [\s]*
                                         ( 
-                                        ((\\b[\s]+[\""](?<PreText>.+)[\""] [\s]+) | (\\b[\s]+(?<PreText>[^\s]+) [\s]+)) | 
-                                        ((\\f[\s]+[\""](?<PostText>.+)[\""] [\s]+) | (\\f[\s]+(?<PostText>[^\s]+) [\s]+)) |
+                                        ((\\b[\s]+[\""](?<PreText>.+?)[\""] [\s]+) | (\\b[\s]+(?<PreText>[^\s]+) [\s]+)) | 
+                                        ((\\f[\s]+[\""](?<PostText>.+?)[\""] [\s]+) | (\\f[\s]+(?<PostText>[^\s]+) [\s]+)) |
                                         (\\[*][\s]+(?<Format>[\w]+) [\s]*)
                                         )*
                                        ";
