@@ -265,6 +265,9 @@ namespace Pelvitix.Webframework.Modules
                             smtpDel = SmtpDeliveryMethod.Network;
                         }
                         smtpClient.DeliveryMethod = smtpDel;
+                        // Mono's SmtpClient does not read the pickup folder of <system.net><mailSettings> itself.
+                        if (smtpDel == SmtpDeliveryMethod.SpecifiedPickupDirectory)
+                            smtpClient.PickupDirectoryLocation = ((System.Net.Configuration.SmtpSection)System.Configuration.ConfigurationManager.GetSection("system.net/mailSettings/smtp")).SpecifiedPickupDirectory.PickupDirectoryLocation;
 
                         string mailLogin = WebApplication.ReadWebCfgAppSetting("MailLogin");
                         string mailPwdEnc = WebApplication.ReadWebCfgAppSetting("MailPwd");
