@@ -455,6 +455,9 @@ namespace Pelvitix.Webframework.Modules
                 {
                     LoginDialog newPwdDlg = new LoginDialog(_Session);
                     newPwdDlg.Show(Mode.MustChangePwd, user);
+                    // cancelled: the password must still be changed, so there is no login
+                    if (user.ValidationKey != null)
+                        user = null;
                 }
             }
 
