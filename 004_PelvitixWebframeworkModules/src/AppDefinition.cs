@@ -360,6 +360,12 @@ namespace Pelvitix.Webframework.Modules
       if(user != null)
       {
         _Session.SetCurrentUser(user);
+        // The user's settings are loaded now: his language takes effect (not under an open project).
+        if(CurrentProject == null)
+        {
+          SetCurrentDB(rc, _Session.Environment.GetValue("Language") as string);
+          _Session.Environment.ForceChange("Language");
+        }
         result = true;
       }
 
