@@ -19,17 +19,27 @@ namespace RAC.Tests
         public readonly string BaseUrl;
         private readonly Process _Server;
 
-        public SiteFixture()
+        public SiteFixture() : this("", 18000, new Dictionary<string, string>())
         {
-            int port = 18000 + Process.GetCurrentProcess().Id % 1000;
+        }
+
+        /// <summary>
+        /// start.sh with these arguments and environment; the http port is portBase plus the process id's
+        /// last three digits, FastCGI's 1000 above it.
+        /// </summary>
+        protected SiteFixture(string args, int portBase, Dictionary<string, string> env)
+        {
+            int port = portBase + Process.GetCurrentProcess().Id % 1000;
             BaseUrl = "http://127.0.0.1:" + port + "/RacTool/";
-            ProcessStartInfo psi = new ProcessStartInfo("setsid", "bash start.sh");
+            ProcessStartInfo psi = new ProcessStartInfo("setsid", "bash start.sh " + args);
             psi.WorkingDirectory = RepoDir;
             psi.UseShellExecute = false;
             psi.RedirectStandardOutput = true;
-            psi.EnvironmentVariables["RAC_PORT"] = port.ToString();
-            psi.EnvironmentVariables["RAC_FCGI_PORT"] = (port + 1000).ToString();
-            psi.EnvironmentVariables["RAC_NOBUILD"] = "1";
+            env["RAC_PORT"] = port.ToString();
+            env["RAC_FCGI_PORT"] = (port + 1000).ToString();
+            env["RAC_NOBUILD"] = "1";
+            foreach (KeyValuePair<string, string> e in env)
+                psi.EnvironmentVariables[e.Key] = e.Value;
             _Server = Process.Start(psi);
             for (int i = 0; i < 120; i++)
             {
@@ -121,7 +131,7 @@ namespace RAC.Tests
             return Send(url, null).Text;
         }
 
-        public Download Send(string url, string postBody)
+        public Download Send(string url, string postBody, string contentType = "application/x-www-form-urlencoded")
         {
             HttpWebRequest req = (HttpWebRequest)WebRequest.Create(_Site.BaseUrl + url);
             req.CookieContainer = _Cookies;
@@ -129,7 +139,7 @@ namespace RAC.Tests
             if (postBody != null)
             {
                 req.Method = "POST";
-                req.ContentType = "application/x-www-form-urlencoded";
+                req.ContentType = contentType;
                 using (StreamWriter w = new StreamWriter(req.GetRequestStream()))
                     w.Write(postBody);
             }
