@@ -234,11 +234,11 @@ namespace RAC.Tests
             return Regex.Match(r.Text, @"Ident=(ROWx\d+)\];\r\n(?:\t.*\r\n)*?\t\tValue=" + Regex.Escape(name) + ";").Groups[1].Value;
         }
 
-        private static void SaveAs(Client c, Reply dlg, string name)
+        private static Reply SaveAs(Client c, Reply dlg, string name)
         {
             string d = "DLGID=" + Dialog(dlg, "dlg") + "&ACTION=";
             c.Do(d + "Change&KEY=inpPrjName&VALUE=" + Uri.EscapeDataString(name));
-            c.Do(d + "ButtonClick&KEY=btnSave");
+            return c.Do(d + "ButtonClick&KEY=btnSave");
         }
 
         [Fact]
@@ -249,23 +249,24 @@ namespace RAC.Tests
             c.Start("GB", "en");
             c.Do("ACTION=Menu&KEY=lnkMenuNew");
             c.Do("PAGE=tabContentpInfPanel&ACTION=ModifyProperty&KEY=ROWx0&COL=val&VALUE=Harbour%20Office");
-            // Saving asks for the login first, then for the name.
-            Reply login = c.Do("ACTION=ButtonClick&KEY=btnSave");
-            SaveAs(c, Ok(c, Dialog(login, "postBox"), "Login", "sara@example.com", "Pwd", "Secret1"), "Harbour");
-            c.Do("ACTION=ButtonClick&KEY=btnSave");
+            // Closed unsaved while logged out: saving asks for the login, then for the name.
+            Reply login = Answer(c, c.Do("ACTION=ButtonClick&KEY=btnCancel"), "Yes");
+            Reply dlg = Ok(c, Dialog(login, "postBox"), "Login", "sara@example.com", "Pwd", "Secret1");
+            Assert.True(SaveAs(c, dlg, "Harbour").Has("lnkMenuOpen"));
+            Reply list = c.Do("ACTION=Menu&KEY=lnkMenuOpen");
+            Reply prj = c.Do("DLGID=" + Dialog(list, "dlg") + "&ACTION=ButtonClick&KEY=btnOpen");
+            Assert.Contains("Value=Harbour Office;", prj.Text);
             // Save as under a stored name asks before it overwrites.
-            Reply dlg = c.Do("ACTION=ButtonClick&KEY=btnSaveAs");
+            dlg = c.Do("ACTION=ButtonClick&KEY=btnSaveAs");
             Assert.Equal("Harbour", dlg.Field("inpPrjName", "Description"));
             Answer(c, c.Do("DLGID=" + Dialog(dlg, "dlg") + "&ACTION=ButtonClick&KEY=btnSave"), "Yes");
             SaveAs(c, c.Do("ACTION=ButtonClick&KEY=btnSaveAs"), "Harbour 2");
+            c.Do("ACTION=ButtonClick&KEY=btnSave");
             c.Do("ACTION=ButtonClick&KEY=btnCancel");
-            Reply list = c.Do("ACTION=Menu&KEY=lnkMenuOpen");
-            Assert.Equal(2, Regex.Matches(list.Text, @"Value=Harbour(?: 2)?;").Count);
-            string d = "DLGID=" + Dialog(list, "dlg") + "&ACTION=";
-            c.Do(d + "rowSelect&KEY=" + Row(list, "Harbour"));
-            Reply prj = c.Do(d + "ButtonClick&KEY=btnOpen");
-            Assert.Contains("Value=Harbour Office;", prj.Text);
-            Assert.True(prj.Has("txtMainResult"));
+            list = c.Do("ACTION=Menu&KEY=lnkMenuOpen");
+            Assert.Equal(2, Regex.Matches(list.Text, @"Ident=ROWx\d+\]").Count);
+            Assert.NotEmpty(Row(list, "Harbour"));
+            Assert.NotEmpty(Row(list, "Harbour 2"));
         }
 
         [Fact]

@@ -344,7 +344,9 @@ namespace Pelvitix.Webframework.Modules
       // Home page mode applies when there is no first breadcrumb or it points at page 0.
       MainMenu.BreadCrumb bc = _Session.MainMenu.GetBreadCrumb(0);
       bool homePageMode = bc == null || bc.PageNbr == 0;
-      CreateMenuBar(resultList, homePageMode);
+      // Saving on close (AskAndSave) has no result list.
+      if(resultList != null)
+        CreateMenuBar(resultList, homePageMode);
     }
 
     /// <summary>
