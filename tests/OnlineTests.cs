@@ -198,7 +198,7 @@ namespace RAC.Tests
             string dlg = Dialog(c.Do("MODULE=RAC&ACTION=ServerEvent&KEY=lnkLogInOut"), "postBox");
             // Cancelled, the change leaves the user logged out.
             Reply change = Ok(c, dlg, "Login", "paul@example.com", "Pwd", "Start1");
-            Reply cancel = c.Post("MODULE=RAC&DLGID=" + Dialog(change, "postBox") + "&ACTION=GetDataChanges&KEY=btnCancel", new Dictionary<string, string>());
+            Reply cancel = c.Do(Reply.Query(change.Field("btnCancel", "action")));
             Assert.False(cancel.Has("lnkLogInOut"));
             change = Ok(c, dlg, "Login", "paul@example.com", "Pwd", "Start1");
             string pwdDlg = Dialog(change, "postBox");

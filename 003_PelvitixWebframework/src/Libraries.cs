@@ -55,8 +55,8 @@ public enum Actions
 
   /// <summary>
   /// Names the pages and the client use. The control frame's first request (DataRequest) and its
-  /// forward to the application module (Initialize) start the session; KeyPress is a button press;
-  /// LoadData asks for the data a page exports; a modified property (ModifyProperty) is the change
+  /// forward to the application module (Initialize) start the session; KeyPress is a button press,
+  /// and so is a dialog's GetDataChanges (its form's submit); LoadData asks for the data a page exports; a modified property (ModifyProperty) is the change
   /// the pages handle as DataExport.
   /// </summary>
   DataRequest = StartSession,
@@ -75,7 +75,7 @@ public enum Actions
   CheckBoxClick = 204,
   DataExport = 205,
   LoadData = DataExport,
-  GetDataChanges = 206,
+  GetDataChanges = ButtonClick,
   ModifyProperty = DataExport,
   ModifyPtStrct = 208
 }
