@@ -22,15 +22,6 @@ namespace RAC.Tests
             _Site = site;
         }
 
-        /// <summary>
-        /// The ident of the dialog (prefix "dlg" or "msg") the reply opens last.
-        /// </summary>
-        private static string Dialog(Reply r, string prefix)
-        {
-            MatchCollection m = Regex.Matches(r.Text, @"Ident=(" + prefix + @"\d+)\];");
-            return m[m.Count - 1].Groups[1].Value;
-        }
-
         private static string NodeKey(Reply r, string caption)
         {
             return Regex.Match(r.Text, @"Ident=(\w+)\];\r\n\tDescription=" + Regex.Escape(caption) + ";\r\n\tDisplayType=Node").Groups[1].Value;
@@ -41,7 +32,7 @@ namespace RAC.Tests
         /// </summary>
         private static void Pick(Client c, Reply dialog, string path)
         {
-            string dlg = "DLGID=" + Dialog(dialog, "dlg") + "&ACTION=";
+            string dlg = "DLGID=" + dialog.Dialog("dlg") + "&ACTION=";
             string key = NodeKey(dialog, "/");
             foreach (string name in path.Split(new[] { '/' }, StringSplitOptions.RemoveEmptyEntries))
                 key = NodeKey(c.Do(dlg + "GetChildNodes&KEY=" + key), name);
@@ -60,14 +51,14 @@ namespace RAC.Tests
             // The first save asks for the file: a folder picked in the tree, a name typed, OK.
             Reply dlg = c.Do("ACTION=ButtonClick&KEY=btnSave");
             Pick(c, dlg, dir);
-            c.Do("DLGID=" + Dialog(dlg, "dlg") + "&ACTION=Change&KEY=txtFilename&VALUE=Harbour");
-            c.Do("DLGID=" + Dialog(dlg, "dlg") + "&ACTION=ButtonClick&KEY=btnOk");
+            c.Do("DLGID=" + dlg.Dialog("dlg") + "&ACTION=Change&KEY=txtFilename&VALUE=Harbour");
+            c.Do("DLGID=" + dlg.Dialog("dlg") + "&ACTION=ButtonClick&KEY=btnOk");
             Assert.True(File.Exists(Path.Combine(dir, "Harbour.rap")));
             // Saved: closing asks nothing and goes home.
             Assert.True(c.Do("ACTION=ButtonClick&KEY=btnCancel").Has("lnkMenuOpen"));
             dlg = c.Do("ACTION=Menu&KEY=lnkMenuOpen");
             Pick(c, dlg, Path.Combine(dir, "Harbour.rap"));
-            Reply prj = c.Do("DLGID=" + Dialog(dlg, "dlg") + "&ACTION=ButtonClick&KEY=btnOk");
+            Reply prj = c.Do("DLGID=" + dlg.Dialog("dlg") + "&ACTION=ButtonClick&KEY=btnOk");
             Directory.Delete(dir, true);
             Assert.Contains("Value=Harbour Office;", prj.Text);
             Assert.True(prj.Has("txtMainResult"));
@@ -83,9 +74,9 @@ namespace RAC.Tests
             Reply ask = c.Do("ACTION=ButtonClick&KEY=btnCancel");
             Assert.True(ask.Has("Yes") && ask.Has("No") && ask.Has("Cancel"));
             // Cancel keeps the project open.
-            Assert.False(c.Do("DLGID=" + Dialog(ask, "msg") + "&ACTION=ButtonClick&KEY=Cancel").Has("lnkMenu"));
+            Assert.False(c.Do("DLGID=" + ask.Dialog("msg") + "&ACTION=ButtonClick&KEY=Cancel").Has("lnkMenu"));
             ask = c.Do("MODULE=Kernel&ACTION=Quit");
-            Reply quit = c.Do("DLGID=" + Dialog(ask, "msg") + "&ACTION=ButtonClick&KEY=No");
+            Reply quit = c.Do("DLGID=" + ask.Dialog("msg") + "&ACTION=ButtonClick&KEY=No");
             Assert.Equal("{MODULE:\"CliWin\",ACTION:\"Quit\"}", quit.Field("CC", "action"));
         }
 
@@ -96,7 +87,7 @@ namespace RAC.Tests
             string before = c.Start("GB", "en").Field("lnkRc", "Value");
             Reply dlg = c.Do("MODULE=RAC&ACTION=ServerEvent&KEY=lnkRc");
             // One entry per DB/<RC>/<lang> folder; its action picks it.
-            Reply home = c.Do("DLGID=" + Dialog(dlg, "dlg") + "&" + Reply.Query(dlg.Field("de_de", "action")));
+            Reply home = c.Do("DLGID=" + dlg.Dialog("dlg") + "&" + Reply.Query(dlg.Field("de_de", "action")));
             Assert.NotEqual(before, home.Field("lnkRc", "Value"));
             Assert.Contains("Value=Projektname;", c.Do("ACTION=Menu&KEY=lnkMenuNew").Text);
         }
@@ -140,8 +131,8 @@ namespace RAC.Tests
             c.Start("GB", "en");
             Reply msg = c.Do("MODULE=RAC&ACTION=ServerEvent&KEY=btnLicenceCheck");
             // The order button: the request goes to the mail program, which says so first.
-            Reply sent = c.Do("DLGID=" + Dialog(msg, "msg") + "&ACTION=ButtonClick&KEY=btnOk");
-            c.Do("DLGID=" + Dialog(sent, "msg") + "&ACTION=ButtonClick&KEY=Ok");
+            Reply sent = c.Do("DLGID=" + msg.Dialog("msg") + "&ACTION=ButtonClick&KEY=btnOk");
+            c.Do("DLGID=" + sent.Dialog("msg") + "&ACTION=ButtonClick&KEY=Ok");
             string mail = Directory.GetDirectories(outbox).Except(before).Single();
             LicenceRequest req = (LicenceRequest)BinFile.Load(Path.Combine(mail, "RAC_Key_Info.eki"), false);
             Directory.Delete(mail, true);

@@ -74,12 +74,6 @@ namespace RAC.Tests
             _Site = site;
         }
 
-        private static string Dialog(Reply r, string prefix)
-        {
-            MatchCollection m = Regex.Matches(r.Text, @"Ident=(" + prefix + @"\d+)\];");
-            return m[m.Count - 1].Groups[1].Value;
-        }
-
         /// <summary>
         /// What the program shows for a text of the RAC module's translations (English), "*key*" for a missing one.
         /// </summary>
@@ -123,13 +117,13 @@ namespace RAC.Tests
 
         private static Reply Answer(Client c, Reply msg, string button)
         {
-            return c.Do("DLGID=" + Dialog(msg, "msg") + "&ACTION=ButtonClick&KEY=" + button);
+            return c.Do("DLGID=" + msg.Dialog("msg") + "&ACTION=ButtonClick&KEY=" + button);
         }
 
         private static Reply Login(Client c, string login, string pwd)
         {
             Reply dlg = c.Do("MODULE=RAC&ACTION=ServerEvent&KEY=lnkLogInOut");
-            return Ok(c, Dialog(dlg, "postBox"), "Login", login, "Pwd", pwd);
+            return Ok(c, dlg.Dialog("postBox"), "Login", login, "Pwd", pwd);
         }
 
         [Fact]
@@ -139,8 +133,8 @@ namespace RAC.Tests
             Client c = new Client(_Site);
             c.Start("GB", "en");
             Reply login = c.Do("MODULE=RAC&ACTION=ServerEvent&KEY=lnkLogInOut");
-            Reply reg = c.Do("MODULE=RAC&DLGID=" + Dialog(login, "postBox") + "&ACTION=GetDataChanges&KEY=lnkRegister");
-            string dlg = "DLGID=" + Dialog(reg, "dlg") + "&ACTION=";
+            Reply reg = c.Do("MODULE=RAC&DLGID=" + login.Dialog("postBox") + "&ACTION=GetDataChanges&KEY=lnkRegister");
+            string dlg = "DLGID=" + reg.Dialog("dlg") + "&ACTION=";
             c.Do(dlg + "ValueUpdate&KEY=optAgreement&VALUE=optYes");
             c.Do(dlg + "ValueUpdate&KEY=inpMail&VALUE=anna.example.com");
             Reply msg = c.Do(dlg + "ButtonClick&KEY=btnNext");
@@ -152,9 +146,9 @@ namespace RAC.Tests
             Answer(c, msg, "Ok");
             c.Do(dlg + "ValueUpdate&KEY=inpMail&VALUE=anna@example.com");
             Reply done = Answer(c, c.Do(dlg + "ButtonClick&KEY=btnNext"), "btnFinish");
-            Assert.Contains("Visible=False", done.Block(Dialog(reg, "dlg")));
+            Assert.Contains("Visible=False", done.Block(reg.Dialog("dlg")));
             // The mailed password logs in, and has to be changed then.
-            Reply change = Ok(c, Dialog(login, "postBox"), "Login", "anna@example.com", "Pwd", Password("anna@example.com", "ValidationMail.txt"));
+            Reply change = Ok(c, login.Dialog("postBox"), "Login", "anna@example.com", "Pwd", Password("anna@example.com", "ValidationMail.txt"));
             Assert.True(change.Has("pbInpinpPwd2"));
         }
 
@@ -164,7 +158,7 @@ namespace RAC.Tests
             _Site.AddUser("lena@example.com", "Secret1");
             Client c = new Client(_Site);
             string loggedOut = Menu(c.Start("GB", "en"));
-            string dlg = Dialog(c.Do("MODULE=RAC&ACTION=ServerEvent&KEY=lnkLogInOut"), "postBox");
+            string dlg = c.Do("MODULE=RAC&ACTION=ServerEvent&KEY=lnkLogInOut").Dialog("postBox");
             Reply msg = Ok(c, dlg, "Login", "lena@example.com", "Pwd", "secret1");
             Assert.Equal(Text("msgAccessDenied"), msg.Field("itm0", "Value"));
             Answer(c, msg, "Ok");
@@ -178,7 +172,7 @@ namespace RAC.Tests
             _Site.AddUser("otto@example.com", "Secret1");
             Client c = new Client(_Site);
             c.Start("GB", "en");
-            string dlg = Dialog(c.Do("MODULE=RAC&ACTION=ServerEvent&KEY=lnkLogInOut"), "postBox");
+            string dlg = c.Do("MODULE=RAC&ACTION=ServerEvent&KEY=lnkLogInOut").Dialog("postBox");
             Reply msg = Ok(c, dlg, "Login", "nobody@example.com", "chkSendPwd", "on");
             Assert.Equal(Text("ldlgErr_WrongLogin"), msg.Field("itm0", "Value"));
             Answer(c, msg, "Ok");
@@ -195,13 +189,13 @@ namespace RAC.Tests
             _Site.AddUser("paul@example.com", "Start1", true);
             Client c = new Client(_Site);
             string loggedOut = Menu(c.Start("GB", "en"));
-            string dlg = Dialog(c.Do("MODULE=RAC&ACTION=ServerEvent&KEY=lnkLogInOut"), "postBox");
+            string dlg = c.Do("MODULE=RAC&ACTION=ServerEvent&KEY=lnkLogInOut").Dialog("postBox");
             // Cancelled, the change leaves the user logged out.
             Reply change = Ok(c, dlg, "Login", "paul@example.com", "Pwd", "Start1");
             Reply cancel = c.Do(Reply.Query(change.Field("btnCancel", "action")));
             Assert.False(cancel.Has("lnkLogInOut"));
             change = Ok(c, dlg, "Login", "paul@example.com", "Pwd", "Start1");
-            string pwdDlg = Dialog(change, "postBox");
+            string pwdDlg = change.Dialog("postBox");
             Reply msg = Ok(c, pwdDlg, "Pwd", "Changed1", "inpPwd2", "Changed2");
             Assert.Equal(Text("ldlgErr_WrongPwd"), msg.Field("itm0", "Value"));
             Answer(c, msg, "Ok");
@@ -216,9 +210,9 @@ namespace RAC.Tests
             _Site.AddUser("rita@example.com", "Old1");
             Client c = new Client(_Site);
             string loggedOut = Menu(c.Start("GB", "en"));
-            string dlg = Dialog(c.Do("MODULE=RAC&ACTION=ServerEvent&KEY=lnkLogInOut"), "postBox");
+            string dlg = c.Do("MODULE=RAC&ACTION=ServerEvent&KEY=lnkLogInOut").Dialog("postBox");
             Reply change = Ok(c, dlg, "Login", "rita@example.com", "Pwd", "Old1", "chkChgPwd", "on");
-            Assert.NotEqual(loggedOut, Menu(Ok(c, Dialog(change, "postBox"), "Pwd", "New1", "inpPwd2", "New1")));
+            Assert.NotEqual(loggedOut, Menu(Ok(c, change.Dialog("postBox"), "Pwd", "New1", "inpPwd2", "New1")));
             c.Do("MODULE=RAC&ACTION=ServerEvent&KEY=lnkLogInOut");
             Assert.Equal(Text("msgAccessDenied"), Login(c, "rita@example.com", "Old1").Field("itm0", "Value"));
             Client d = new Client(_Site);
@@ -236,7 +230,7 @@ namespace RAC.Tests
 
         private static Reply SaveAs(Client c, Reply dlg, string name)
         {
-            string d = "DLGID=" + Dialog(dlg, "dlg") + "&ACTION=";
+            string d = "DLGID=" + dlg.Dialog("dlg") + "&ACTION=";
             c.Do(d + "Change&KEY=inpPrjName&VALUE=" + Uri.EscapeDataString(name));
             return c.Do(d + "ButtonClick&KEY=btnSave");
         }
@@ -251,15 +245,15 @@ namespace RAC.Tests
             c.Do("PAGE=tabContentpInfPanel&ACTION=ModifyProperty&KEY=ROWx0&COL=val&VALUE=Harbour%20Office");
             // Closed unsaved while logged out: saving asks for the login, then for the name.
             Reply login = Answer(c, c.Do("ACTION=ButtonClick&KEY=btnCancel"), "Yes");
-            Reply dlg = Ok(c, Dialog(login, "postBox"), "Login", "sara@example.com", "Pwd", "Secret1");
+            Reply dlg = Ok(c, login.Dialog("postBox"), "Login", "sara@example.com", "Pwd", "Secret1");
             Assert.True(SaveAs(c, dlg, "Harbour").Has("lnkMenuOpen"));
             Reply list = c.Do("ACTION=Menu&KEY=lnkMenuOpen");
-            Reply prj = c.Do("DLGID=" + Dialog(list, "dlg") + "&ACTION=ButtonClick&KEY=btnOpen");
+            Reply prj = c.Do("DLGID=" + list.Dialog("dlg") + "&ACTION=ButtonClick&KEY=btnOpen");
             Assert.Contains("Value=Harbour Office;", prj.Text);
             // Save as under a stored name asks before it overwrites.
             dlg = c.Do("ACTION=ButtonClick&KEY=btnSaveAs");
             Assert.Equal("Harbour", dlg.Field("inpPrjName", "Description"));
-            Answer(c, c.Do("DLGID=" + Dialog(dlg, "dlg") + "&ACTION=ButtonClick&KEY=btnSave"), "Yes");
+            Answer(c, c.Do("DLGID=" + dlg.Dialog("dlg") + "&ACTION=ButtonClick&KEY=btnSave"), "Yes");
             SaveAs(c, c.Do("ACTION=ButtonClick&KEY=btnSaveAs"), "Harbour 2");
             c.Do("ACTION=ButtonClick&KEY=btnSave");
             c.Do("ACTION=ButtonClick&KEY=btnCancel");
@@ -280,7 +274,7 @@ namespace RAC.Tests
             SaveAs(c, c.Do("ACTION=ButtonClick&KEY=btnSave"), "Plan A");
             c.Do("ACTION=ButtonClick&KEY=btnCancel");
             Reply list = c.Do("ACTION=Menu&KEY=lnkMenuOpen");
-            string d = "DLGID=" + Dialog(list, "dlg") + "&ACTION=";
+            string d = "DLGID=" + list.Dialog("dlg") + "&ACTION=";
             c.Do(d + "Change&KEY=" + Row(list, "Plan A") + "&COL=name&VALUE=Plan%20B");
             Download rap = c.Send("modules/kernel/ui/GetBinData.aspx?KEY=9", null);
             Assert.Matches("Plan.*B\\.rap", rap.Disposition);
@@ -289,7 +283,7 @@ namespace RAC.Tests
             Reply upload = c.Do(d + "ButtonClick&KEY=btnUpload");
             string b = "----rac" + Guid.NewGuid().ToString("N");
             string body = "--" + b + "\r\nContent-Disposition: form-data; name=\"pbInptxtFilename\"; filename=\"Plan C.rap\"\r\n\r\n" + rap.Text + "\r\n--" + b + "--\r\n";
-            list = new Reply(c.Send("modules/kernel/ui/controller/dynCF.aspx?DLGID=" + Dialog(upload, "postBox") + "&ACTION=ButtonClick&KEY=btnOk", body, "multipart/form-data; boundary=" + b).Text);
+            list = new Reply(c.Send("modules/kernel/ui/controller/dynCF.aspx?DLGID=" + upload.Dialog("postBox") + "&ACTION=ButtonClick&KEY=btnOk", body, "multipart/form-data; boundary=" + b).Text);
             Assert.NotEmpty(Row(list, "Plan C"));
             // Deleted after a question.
             list = Answer(c, c.Do(d + "CellButtonClick&KEY=" + Row(list, "Plan B") + "&COL=delete"), "Yes");
@@ -305,7 +299,7 @@ namespace RAC.Tests
             c.Start("GB", "en");
             Login(c, "vera@example.com", "Secret1");
             Reply country = c.Do("MODULE=RAC&ACTION=ServerEvent&KEY=lnkRc");
-            string german = c.Do("DLGID=" + Dialog(country, "dlg") + "&ACTION=KeyPress&KEY=de&VALUE=de").Field("lnkRc", "Value");
+            string german = c.Do("DLGID=" + country.Dialog("dlg") + "&ACTION=KeyPress&KEY=de&VALUE=de").Field("lnkRc", "Value");
             c.Do("MODULE=RAC&ACTION=ServerEvent&KEY=lnkLogInOut");
             Client d = new Client(_Site);
             Assert.NotEqual(german, d.Start("GB", "en").Field("lnkRc", "Value"));

@@ -97,7 +97,7 @@ namespace RAC.Tests
             Assert.DoesNotContain("disabled", CellBlock(Set(c, Room, op, "innovative"), Room, users, "val"));
 
             Reply ask = c.Do(Reply.Query(rooms.Field("btnAddRoom", "action")));
-            Reply added = c.Post("DLGID=" + Dialog(ask) + "&ACTION=ButtonClick&KEY=btnOk", new Dictionary<string, string> { { "0", "0" } });
+            Reply added = c.Post("DLGID=" + ask.Dialog() + "&ACTION=ButtonClick&KEY=btnOk", new Dictionary<string, string> { { "0", "0" } });
             List<string> tabs = Values(added.Block("tabsRooms"));
             Assert.Equal(2, tabs.Count);
             Assert.Equal("Office", tabs[0]);
@@ -106,14 +106,14 @@ namespace RAC.Tests
 
             // Formulas over the rooms follow the copy: the cost per m2 and the automated area are those of both rooms.
             Reply details = c.Do("MODULE=RAC&ACTION=ServerEvent&KEY=txtMainResult");
-            string tab = "tabResults" + Dialog(details);
+            string tab = "tabResults" + details.Dialog();
             double total = Number(Cell(details, tab, "ROWx0", "1"));
             Assert.InRange(Number(Cell(details, tab, "ROWx7", "1")) * 291.6, total * 0.9, total * 1.1);
-            c.Do("DLGID=" + Dialog(details) + "&ACTION=ButtonClick&KEY=btnCancel");
+            c.Do("DLGID=" + details.Dialog() + "&ACTION=ButtonClick&KEY=btnCancel");
             Assert.Equal("291.60", Price(c.Do(Tab("tabBuilding")), "tabContent0", "Automated floor area (room types)"));
 
             Reply confirm = c.Do(Reply.Query(c.Do(Tab("tabRooms")).Field("btnDelRoom", "action")));
-            Reply deleted = c.Do("DLGID=" + Dialog(confirm) + "&ACTION=ButtonClick&KEY=Yes");
+            Reply deleted = c.Do("DLGID=" + confirm.Dialog() + "&ACTION=ButtonClick&KEY=Yes");
             Assert.Equal(new[] { "Office" }, Values(deleted.Block("tabsRooms")));
         }
 
@@ -193,7 +193,7 @@ namespace RAC.Tests
             Client c = NewProject(out _);
             Reply rooms = c.Do(Tab("tabRooms"));
             Reply ask = c.Do(Reply.Query(rooms.Field("btnAddRoom", "action")));
-            c.Post("DLGID=" + Dialog(ask) + "&ACTION=ButtonClick&KEY=btnOk", new Dictionary<string, string> { { "0", "ID_NEW" } });
+            c.Post("DLGID=" + ask.Dialog() + "&ACTION=ButtonClick&KEY=btnOk", new Dictionary<string, string> { { "0", "ID_NEW" } });
             Set(c, Room, Key(rooms, Room, "Number of rooms"), "4");
             Set(c, Sgm, Key(rooms, Sgm, "Segments per room"), "1.5");
             // RoomsPerBuilding, SegmentsPerBuilding, BuildingArea and ResultValue("distrPerBldg") over both rooms
@@ -221,7 +221,7 @@ namespace RAC.Tests
         {
             Client c = NewProject(out Reply prj);
             Reply details = c.Do(Reply.Query(prj.Field("txtMainResult", "action")));
-            string dlg = Dialog(details);
+            string dlg = details.Dialog();
             Assert.Equal(new[] { "6,158", "5,355", "803", "0", "0", "616", "616", "42" }, Rows(details, "tabResults" + dlg).ConvertAll(m => Cell(details, "tabResults" + dlg, m.Groups[1].Value, "1")));
             Reply closed = c.Do("DLGID=" + dlg + "&" + Reply.Query(details.Field("btnCancel", "action")));
             Assert.Equal("False", closed.Field(dlg, "Visible"));
@@ -234,17 +234,17 @@ namespace RAC.Tests
             Reply rooms = c.Do(Tab("tabRooms"));
             string first = rooms.Field("menBarVarName", "Value");
             Reply sel = c.Do(Reply.Query(rooms.Field("menBarVarName", "action")));
-            string dlg = "DLGID=" + Dialog(sel) + "&";
+            string dlg = "DLGID=" + sel.Dialog() + "&";
             c.Do(dlg + "ACTION=CellClick&KEY=ROWx0&COL=colCopy");
             c.Do(dlg + "ACTION=ValueUpdate&KEY=ROWx1&COL=colName&VALUE=Option%20B");
             c.Do(dlg + "ACTION=CellClick&KEY=ROWx1&COL=colUp");
             Reply copied = c.Do(dlg + "ACTION=CellClick&KEY=ROWx1&COL=colCopy");
-            string tab = "tabVar" + Dialog(sel);
+            string tab = "tabVar" + sel.Dialog();
             Assert.Equal("Option B", Cell(copied, tab, "ROWx0", "colName"));
             Assert.Equal(first, Cell(copied, tab, "ROWx1", "colName"));
             Assert.Equal("True", copied.Field("ROWx2", "Selected"));
             Reply ask = c.Do(dlg + "ACTION=CellClick&KEY=ROWx2&COL=colDelete");
-            Reply deleted = c.Do("DLGID=" + Dialog(ask) + "&ACTION=ButtonClick&KEY=Yes");
+            Reply deleted = c.Do("DLGID=" + ask.Dialog() + "&ACTION=ButtonClick&KEY=Yes");
             Assert.Equal(2, Rows(deleted, tab).Count);
             c.Do(dlg + "ACTION=RowSelect&KEY=ROWx0");
             Reply closed = c.Do(dlg + "ACTION=ButtonClick&KEY=btnCancel");
@@ -253,7 +253,7 @@ namespace RAC.Tests
             // The picked variant is calculated on its own: costs per room are those of its 5 rooms.
             Set(c, Room, Key(rooms, Room, "Number of rooms"), "5");
             Reply details = c.Do("MODULE=RAC&ACTION=ServerEvent&KEY=txtMainResult");
-            tab = "tabResults" + Dialog(details);
+            tab = "tabResults" + details.Dialog();
             double total = Number(Cell(details, tab, "ROWx0", "1"));
             Assert.InRange(Number(Cell(details, tab, "ROWx5", "1")) * 5, total - 5, total + 5);
         }
@@ -286,15 +286,6 @@ namespace RAC.Tests
         {
             string action = Regex.Match(cell, @"action=(.*);\r").Groups[1].Value;
             return c.Do(Reply.Query(action.Replace("VALUE:\"value\"", "VALUE:\"" + value + "\"")));
-        }
-
-        /// <summary>
-        /// The ident of the dialog the reply opens.
-        /// </summary>
-        private static string Dialog(Reply r)
-        {
-            MatchCollection m = Regex.Matches(r.Text, @"\[WebDataStructure Ident=(\w+)\];\r\n\tDescription=[^\r]*;\r\n\tDisplayType=Dialog;");
-            return m[m.Count - 1].Groups[1].Value;
         }
 
         private static List<string> Values(string block)

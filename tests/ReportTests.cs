@@ -24,7 +24,7 @@ namespace RAC.Tests
             c.Do("ACTION=Menu&KEY=lnkMenuNew");
             c.Do("PAGE=tabContentpInfPanel&ACTION=ModifyProperty&KEY=ROWx0&COL=val&VALUE=Harbour%20Office");
             Reply busy = c.Do("ACTION=ButtonClick&KEY=btnCreateDoc");
-            string dlg = Regex.Match(busy.Text, @"Ident=(\w+)\];\r\n\tDescription=dlgBusy").Groups[1].Value;
+            string dlg = busy.Dialog();
             // The busy dialog's timer asks until the document is ready; the reply then loads the download.
             string url = null;
             for (int i = 0; i < 60 && url == null; i++)

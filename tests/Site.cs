@@ -200,6 +200,15 @@ namespace RAC.Tests
         }
 
         /// <summary>
+        /// The ident of the dialog (of the kind whose idents start with prefix: "dlg", "msg", "postBox") the reply names last.
+        /// </summary>
+        public string Dialog(string prefix = "")
+        {
+            MatchCollection m = Regex.Matches(Text, @"\[WebDataStructure Ident=(" + prefix + @"\w*)\];\r\n\tDescription=[^\r]*;\r\n\tDisplayType=Dialog;");
+            return m[m.Count - 1].Groups[1].Value;
+        }
+
+        /// <summary>
         /// The query a client sends for an action literal such as {MODULE:"RAC",ACTION:"ServerEvent",KEY:"lnkRc"}.
         /// </summary>
         public static string Query(string action)
