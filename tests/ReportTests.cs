@@ -23,15 +23,18 @@ namespace RAC.Tests
             c.Start("GB", "en");
             c.Do("ACTION=Menu&KEY=lnkMenuNew");
             c.Do("PAGE=tabContentpInfPanel&ACTION=ModifyProperty&KEY=ROWx0&COL=val&VALUE=Harbour%20Office");
-            Reply busy = c.Do("ACTION=ButtonClick&KEY=btnCreateDoc");
-            string dlg = busy.Dialog();
-            // The busy dialog's timer asks until the document is ready; the reply then loads the download.
-            string url = null;
-            for (int i = 0; i < 60 && url == null; i++)
-            {
+            // A copy of the variant made current: the report prints the first, the copy stays current.
+            Reply rooms = c.Do("ACTION=TabClick&KEY=tabsMain&VALUE=tabRooms");
+            string dlg = "DLGID=" + c.Do(Reply.Query(rooms.Field("menBarVarName", "action"))).Dialog() + "&ACTION=";
+            c.Do(dlg + "CellClick&KEY=ROWx0&COL=colCopy");
+            string copy = c.Do(dlg + "ButtonClick&KEY=btnCancel").Field("menBarVarName", "Value");
+            Assert.NotEqual(rooms.Field("menBarVarName", "Value"), copy);
+            string busy = c.Do("ACTION=ButtonClick&KEY=btnCreateDoc").Dialog();
+            // As the client does: poll until the worker has ended, then the busy dialog's btnFinished loads the download.
+            for (int i = 0; i < 120 && !c.GetText("modules/kernel/ui/data.aspx?ACTION=CheckBusy").StartsWith("EOF::"); i++)
                 Thread.Sleep(500);
-                url = new Reply(c.GetText("modules/kernel/ui/controller/dynCF.aspx?DLGID=" + dlg + "&ACTION=ButtonClick&KEY=btnFinished")).Field("LoadCC", "action");
-            }
+            string url = c.Do("DLGID=" + busy + "&ACTION=ButtonClick&KEY=btnFinished").Field("LoadCC", "action");
+            Assert.Equal(copy, c.Do("ACTION=TabClick&KEY=tabsMain&VALUE=tabRooms").Field("menBarVarName", "Value"));
             Download doc = c.Send(url.Substring("/RacTool/".Length), null);
             Assert.Equal("application/vnd.openxmlformats-officedocument.wordprocessingml.document", doc.ContentType);
             using (ZipArchive zip = new ZipArchive(new MemoryStream(doc.Bytes)))

@@ -430,11 +430,9 @@ namespace Pelvitix.Webframework.Modules
                     // Anyway, reset the GUI index
                     finally
                     {
-                        // The variant index only changed when there was more than one variant, so
-                        // only then is it restored; the room index is restored in every case
-                        // because the rooms loop changes it.
-                        if (!isSingle)
-                            _RacModule.CurrentProject.CurrentVariantIndex = srcVariantIdx;        // Revert original GUI index
+                        // The variant loop sets the printed variant current, and the rooms loop the
+                        // room index, so both are restored in every case.
+                        _RacModule.CurrentProject.CurrentVariantIndex = srcVariantIdx;        // Revert original GUI index
                         _RacModule.CurrentProject.CurrentVariant.CurrentRoomIndex = roomIdx;
                     }
                     break;
