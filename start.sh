@@ -4,7 +4,8 @@
 # fallback needs a display). Ports: RAC_PORT (http, 8931) and RAC_FCGI_PORT (9031).
 # --online: the online version. MariaDB (on RAC_DB_PORT, 3316) runs on a new database with the
 # schema App_Data/schema.sql; the site is served from a copy made of links, whose web.config points
-# SqlServer at it and drops mails as files into RAC_MAIL_DIR (default: mail/ in the run folder).
+# SqlServer at it and drops mails as files into RAC_MAIL_DIR (default: mail/ in the run folder),
+# and whose trace.xml logs to log/RacTool-online_<date>.log.
 # What the online version stores is gone after the stop.
 # Stops cleanly on Ctrl+C or SIGTERM.
 set -e
@@ -34,7 +35,9 @@ SQL
   # The site's entries as links, with a web.config of its own. SqlPwd is Cryptography.Encrypt("rac").
   mkdir -p "$SITE/log" "$RUN/site" "$PICKUP"
   ln -s "$SITE"/* "$RUN/site/"
-  rm "$RUN/site/web.config"
+  rm "$RUN/site/web.config" "$RUN/site/trace.xml"
+  # A log of its own: two servers appending to one file overwrite each other's lines.
+  sed 's|name="RacTool"|name="RacTool-online"|' "$SITE/trace.xml" >"$RUN/site/trace.xml"
   sed -e "s|\"SqlServer\" value=\"\"|\"SqlServer\" value=\"Server=127.0.0.1;Port=$DBPORT;Database=rac;User ID=rac\"|" \
       -e 's|"SqlPwd" value=""|"SqlPwd" value="aMqSSHqjqJu+7HRbNb8d1Q=="|' \
       -e 's|"MailServer" value=""|"MailServer" value="127.0.0.1"|' \

@@ -1,3 +1,4 @@
+using System.IO;
 using System.Text.RegularExpressions;
 using Xunit;
 
@@ -38,6 +39,9 @@ namespace RAC.Tests
             Assert.NotEqual("", c.GetText("modules/kernel/ui/data.aspx?ACTION=CheckBusy").Trim());
             Assert.Equal("", c.GetText("modules/kernel/ui/data.aspx?ACTION=MatchBox&KEY=x&VALUE=a").Trim());
             Assert.Equal("", c.GetText("modules/kernel/ui/data.aspx?ACTION=Trace&KEY=Help").Trim());
+            // The event is recorded (key C) for this session in the site's log.
+            string recorded = "C:\t" + c.SessionId + @" *:\tHelp\.* :";
+            Assert.Contains(Directory.GetFiles(SiteFixture.SitePath("log")), f => Regex.IsMatch(File.ReadAllText(f), recorded));
             c.GetText("modules/kernel/ui/data.aspx?ACTION=Exit");
             // The session is gone: the next request tells the window to restart.
             Assert.Contains("top.restart()", c.Do("ACTION=Menu&KEY=lnkMenuNew").Text);

@@ -137,6 +137,7 @@ public class modules_kernel_ui_data : Pelvitix.Webframework.DefaultWebPage
 
     private void TraceRecording(string traceIdent)
     {
+        Tracing.Trace(_Session.ID, Tracing.Keys.RECORDING, traceIdent);
     }
 #endregion
 
