@@ -51,6 +51,10 @@ namespace RAC.Tests
             // The first save asks for the file: a folder picked in the tree, a name typed, OK.
             Reply dlg = c.Do("ACTION=ButtonClick&KEY=btnSave");
             Pick(c, dlg, dir);
+            // An emptied name keeps the dialog open and writes nothing.
+            c.Do("DLGID=" + dlg.Dialog("dlg") + "&ACTION=Change&KEY=txtFilename&VALUE=");
+            c.Do("DLGID=" + dlg.Dialog("dlg") + "&ACTION=ButtonClick&KEY=btnOk");
+            Assert.Empty(Directory.GetFiles(dir));
             c.Do("DLGID=" + dlg.Dialog("dlg") + "&ACTION=Change&KEY=txtFilename&VALUE=Harbour");
             c.Do("DLGID=" + dlg.Dialog("dlg") + "&ACTION=ButtonClick&KEY=btnOk");
             Assert.True(File.Exists(Path.Combine(dir, "Harbour.rap")));
@@ -124,7 +128,7 @@ namespace RAC.Tests
         {
             string outbox = Environment.GetEnvironmentVariable("RAC_OUTBOX");
             if (string.IsNullOrEmpty(outbox))
-                outbox = Path.Combine(Path.GetTempPath(), "RacTool-Outbox");
+                outbox = Path.Combine(_Site.TempDir, "RacTool-Outbox");
             Directory.CreateDirectory(outbox);
             string[] before = Directory.GetDirectories(outbox);
             Client c = new Client(_Site);

@@ -102,7 +102,7 @@ namespace Pelvitix.Webframework
 					{
 						// OK closes only once a folder is known and either a file name is set or
 						// only folders are wanted; otherwise the dialog stays open.
-						if (SelectedFolder != null && (SelectedFileName != null || (_Flags & Flags.DirOnly) != 0) &&
+						if (SelectedFolder != null && (!String.IsNullOrEmpty(SelectedFileName) || (_Flags & Flags.DirOnly) != 0) &&
 							CheckFilename())
 						{
 							_rc = ReturnCodes.OK;
