@@ -17,6 +17,10 @@ namespace RAC.Tests
     {
         public static readonly string RepoDir = FindRepo();
         public readonly string BaseUrl;
+        /// <summary>
+        /// The site's own temp folder (TMPDIR): its session root, outbox and run folder.
+        /// </summary>
+        public readonly string TempDir = Path.Combine(Path.GetTempPath(), "rac-site-" + Guid.NewGuid().ToString("N"));
         private readonly Process _Server;
 
         public SiteFixture() : this("", 18000, new Dictionary<string, string>())
@@ -38,6 +42,7 @@ namespace RAC.Tests
             env["RAC_PORT"] = port.ToString();
             env["RAC_FCGI_PORT"] = (port + 1000).ToString();
             env["RAC_NOBUILD"] = "1";
+            env["TMPDIR"] = Directory.CreateDirectory(TempDir).FullName;
             foreach (KeyValuePair<string, string> e in env)
                 psi.EnvironmentVariables[e.Key] = e.Value;
             _Server = Process.Start(psi);
@@ -61,6 +66,7 @@ namespace RAC.Tests
             // start.sh stops nginx and the Mono server on SIGTERM.
             Process.Start("kill", "-TERM " + _Server.Id).WaitForExit();
             _Server.WaitForExit(20000);
+            Directory.Delete(TempDir, true);
         }
 
         public static string SitePath(string relative)
@@ -102,6 +108,14 @@ namespace RAC.Tests
         /// <summary>
         /// Opens app.aspx and then its control frame (Kernel StartSession); returns the Home screen.
         /// </summary>
+        /// <summary>
+        /// The ASP.NET session's id, the one the site's log names.
+        /// </summary>
+        public string SessionId
+        {
+            get { return _Cookies.GetCookies(new Uri(_Site.BaseUrl))["ASP.NET_SessionId"].Value; }
+        }
+
         public Reply Start(string rc, string lang)
         {
             string page = GetText("app.aspx?RC=" + rc + "&LANG=" + lang);
