@@ -106,9 +106,6 @@ namespace RAC.Tests
         }
 
         /// <summary>
-        /// Opens app.aspx and then its control frame (Kernel StartSession); returns the Home screen.
-        /// </summary>
-        /// <summary>
         /// The ASP.NET session's id, the one the site's log names.
         /// </summary>
         public string SessionId
@@ -116,6 +113,9 @@ namespace RAC.Tests
             get { return _Cookies.GetCookies(new Uri(_Site.BaseUrl))["ASP.NET_SessionId"].Value; }
         }
 
+        /// <summary>
+        /// Opens app.aspx and then its control frame (Kernel StartSession); returns the Home screen.
+        /// </summary>
         public Reply Start(string rc, string lang)
         {
             string page = GetText("app.aspx?RC=" + rc + "&LANG=" + lang);
