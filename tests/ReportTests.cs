@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.IO;
 using System.IO.Compression;
 using System.Text.RegularExpressions;
@@ -29,12 +30,17 @@ namespace RAC.Tests
             c.Do(dlg + "CellClick&KEY=ROWx0&COL=colCopy");
             string copy = c.Do(dlg + "ButtonClick&KEY=btnCancel").Field("menBarVarName", "Value");
             Assert.NotEqual(rooms.Field("menBarVarName", "Value"), copy);
+            // The copy gets a second room type, so its figures differ from the first variant's.
+            Reply ask = c.Do(Reply.Query(rooms.Field("btnAddRoom", "action")));
+            c.Post("DLGID=" + ask.Dialog() + "&ACTION=ButtonClick&KEY=btnOk", new Dictionary<string, string> { { "0", "ID_NEW" } });
             string busy = c.Do("ACTION=ButtonClick&KEY=btnCreateDoc").Dialog();
             // As the client does: poll until the worker has ended, then the busy dialog's btnFinished loads the download.
             for (int i = 0; i < 120 && !c.GetText("modules/kernel/ui/data.aspx?ACTION=CheckBusy").StartsWith("EOF::"); i++)
                 Thread.Sleep(500);
             string url = c.Do("DLGID=" + busy + "&ACTION=ButtonClick&KEY=btnFinished").Field("LoadCC", "action");
-            Assert.Equal(copy, c.Do("ACTION=TabClick&KEY=tabsMain&VALUE=tabRooms").Field("menBarVarName", "Value"));
+            Reply after = c.Do("ACTION=TabClick&KEY=tabsMain&VALUE=tabRooms");
+            Assert.Equal(copy, after.Field("menBarVarName", "Value"));
+            Assert.True(after.Has("tabRoom_1"));
             Download doc = c.Send(url.Substring("/RacTool/".Length), null);
             Assert.Equal("application/vnd.openxmlformats-officedocument.wordprocessingml.document", doc.ContentType);
             using (ZipArchive zip = new ZipArchive(new MemoryStream(doc.Bytes)))
