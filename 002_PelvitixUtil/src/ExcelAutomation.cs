@@ -4,6 +4,7 @@ using System.IO;
 using System.Text;
 using System.Diagnostics;
 using System.Collections.Generic;
+using System.Globalization;
 
 namespace Pelvitix.Util
 {
@@ -77,11 +78,11 @@ namespace Pelvitix.Util
                         int newIndex = -1;
                         rowCount++;
                         index = (XmlAttribute)tableRow.Attributes.GetNamedItem("ss:Index");
-                        // Rows whose Index is below the running count are renumbered to close the
-                        // gap; a larger Index is a deliberate jump and resets the count to it.
+                        // Rows whose Index is at most one past the running count are renumbered to
+                        // close the gap; a larger Index is a deliberate jump and resets the count to it.
                         // Example: template at 5 removed, next row Index 6 becomes 5, a row at 9
                         // stays 9.
-                        if (int.TryParse(index.Value, out newIndex) && newIndex < rowCount)
+                        if (int.TryParse(index.Value, out newIndex) && newIndex <= rowCount + 1)
                             index.Value = rowCount.ToString();
                         else if (newIndex > rowCount)
                             rowCount = newIndex;
@@ -121,8 +122,9 @@ namespace Pelvitix.Util
             // By default, the template row is deep-cloned...
                 XmlElement elem = (XmlElement)templateNode.CloneNode(true);
                 // ... but not their named cell elements
-            foreach (XmlNode nc in elem.GetElementsByTagName("ss:NamedCell"))
-                elem.RemoveChild(nc);
+            XmlNodeList namedCells = elem.GetElementsByTagName("ss:NamedCell");
+            for (int n = namedCells.Count - 1; n >= 0; n--)
+                namedCells[n].ParentNode.RemoveChild(namedCells[n]);
 
             // To keep everything nice and neat, all Row elements should have a rank index
             string i = refNode.GetAttribute("ss:Index");
@@ -611,9 +613,9 @@ namespace Pelvitix.Util
         {
             string dataTypeStr = null;
             double d;
-            // Uses the current culture, so whether a text with a decimal comma counts as a number
-            // depends on the machine settings.
-            if (double.TryParse(cellValue, out d))
+            // Uses the invariant culture, so only text in the invariant number format counts as a
+            // number, independent of the machine settings.
+            if (double.TryParse(cellValue, NumberStyles.Float, CultureInfo.InvariantCulture, out d))
             {
                 dataTypeStr = DATATYPE_NUMBER;
             }
@@ -1003,7 +1005,8 @@ namespace Pelvitix.Util
                         _TableRowTemplate = GetTableRow(nameSpaceMgr, templateIndex);
                     // Fixed heights are stripped so every cloned row takes its height from its
                     // content.
-                    RemoveAttributeHeight(_TableRowTemplate);
+                    if (_TableRowTemplate != null)
+                        RemoveAttributeHeight(_TableRowTemplate);
                 }
                 return _TableRowTemplate;
             }
