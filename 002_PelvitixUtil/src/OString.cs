@@ -359,6 +359,8 @@ namespace Pelvitix.Util {
                     int end = src.IndexOf(rangeEnd, start);
                     if (end < 0) {
                         end = src.Length - 1;
+                    } else {
+                        end += Math.Max(rangeEnd.Length - 1, 0);
                     }
                     string newPrefix = src.Substring(0, start);
                     // When the end marker closes the string, only the prefix remains.
