@@ -406,12 +406,16 @@ namespace Pelvitix.Util
                     }
                     cmd.CommandType = CommandType.Text;
                     
-                    rowsAffected = cmd.ExecuteNonQuery();
-
-                    // If ExecuteNonQuery throws, a connection opened here is not closed by this
-                    // method.
-                    if (tract == null)
-                        conn.Close();
+                    try
+                    {
+                        rowsAffected = cmd.ExecuteNonQuery();
+                    }
+                    finally
+                    {
+                        // A connection opened here is closed even if ExecuteNonQuery throws.
+                        if (tract == null)
+                            conn.Close();
+                    }
                 }
             }
             catch (System.Exception ex)
@@ -513,6 +517,8 @@ namespace Pelvitix.Util
                 {
                     ReportError(contextInfo, queryObj.ErrMsgLong, false);
                     errMsg = ErrorNumberReplace(queryObj.ErrMsgNumber, queryObj.ErrMsgShort);
+                    if (tract == null)
+                        conn.Close();
                 }
             }
 
@@ -765,8 +771,9 @@ namespace Pelvitix.Util
                         "SELECT substring({1}, {3}, {4}) FROM {0} {2}",
                         QuoteIdentifier(table), QuoteIdentifier(column), whereClause, retIndex, bufSize);
 
-                    // A new connection is opened for each chunk and is never closed here.
-                    SqlCommand cmd = new SqlCommand(sql, GetConnection(contextInfo));
+                    // A new connection is opened for each chunk and closed after the chunk is read.
+                    SqlConnection conn = GetConnection(contextInfo);
+                    SqlCommand cmd = new SqlCommand(sql, conn);
                     if (CommandTimeout != 0)
                     {
                         cmd.CommandTimeout = CommandTimeout;
@@ -775,7 +782,15 @@ namespace Pelvitix.Util
 
                     // The scalar is null when no row matches or the column is null. ExecuteScalar
                     // returns the first row only when several rows match the key.
-                    outbyte = (byte[])cmd.ExecuteScalar();
+                    try
+                    {
+                        outbyte = (byte[])cmd.ExecuteScalar();
+                    }
+                    finally
+                    {
+                        if (conn != null)
+                            conn.Close();
+                    }
                     if (outbyte != null)
                     {
                         retBytes = outbyte.Length;
@@ -913,6 +928,10 @@ namespace Pelvitix.Util
                         // reused and only its parameter values change.
                         case 2:
                             dataCmd = new SqlCommand(append_write_sql, tract.Tract.Connection, tract.Tract);
+                            if (CommandTimeout != 0)
+                            {
+                                dataCmd.CommandTimeout = CommandTimeout;
+                            }
                             dataCmd.Parameters.Add("@bytes", SqlDbType.VarBinary);
                             dataCmd.Parameters.AddWithValue("@key", key ?? string.Empty);
                             break;
@@ -932,9 +951,10 @@ namespace Pelvitix.Util
             }
             catch (Exception ex)
             {
-                // After an exception, ok keeps the result of the last successful UPDATE. The
-                // finally block may therefore still commit the chunks written before the failure.
+                // After an exception, ok is cleared so the finally block rolls back the chunks
+                // written before the failure.
                 errMsg = ex.Message;
+                ok = 0;
             }
             finally
             {
