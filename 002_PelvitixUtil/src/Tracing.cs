@@ -456,9 +456,12 @@ namespace Pelvitix.Util
         { 
           // The first trace after midnight rolls over to a new dated file. If that open fails,
           // this line is dropped.
-          if (!(now.Date.Equals(_TraceDate)))
+          lock (_ThisLock)
           {
-            continueTracing = ChangeTraceFile(null) == null;
+            if (!(now.Date.Equals(_TraceDate)))
+            {
+              continueTracing = ChangeTraceFile(null) == null;
+            }
           }
         }
 
@@ -468,6 +471,10 @@ namespace Pelvitix.Util
           string traceKeyShort = GetTraceKeyShort(context);
           TraceToFile(stime, traceKeyShort, sessionID, activity, parameter);
           _TraceState |= context;
+          if ((context & Tracing.Keys.WARNING) != 0)
+          {
+            _TracedProblemsCount++;
+          }
         }
       }
     }
