@@ -319,6 +319,8 @@ namespace Pelvitix.Webframework
 			}
 			public CalcValue Calulate(CalcValue[] d)
 			{
+				if (double.IsNaN(d[1].Value))
+					return new CalcValue();
 				return new CalcValue { Value = Format.RoundTo(d[0].Value, Convert.ToInt32(d[1].Value)) };
 			}
 		}
@@ -765,7 +767,10 @@ namespace Pelvitix.Webframework
 							if (chk.OpOrFu == null)
 								level--;
 							else
-								level++;
+							{
+								ICalculatorFunction chkFu = GetFunction(chk.OpOrFu);
+								level += chkFu != null ? chkFu.ParamCount - 1 : 1;
+							}
 
 							if (level == 0)
 							{
