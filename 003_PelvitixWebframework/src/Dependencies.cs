@@ -45,20 +45,21 @@ namespace Pelvitix.Webframework
 
                 KeyCollector collector = new KeyCollector();
                 collector.Collect(src, level, _Relations);
+                list = _Relations.Where(rec => rec.Src == src).Select(rec => rec.Target).Distinct().ToList();
 
                 // start the loop: loop until the number of elements in the collector hasn't grown anymore
                 while (currCount != collector.Count)
                 {
                     level++;
                     currCount = collector.Count;
-                    // The list is rebuilt from every key collected so far, not just the last
-                    // level, so earlier keys are expanded again with the higher level.
-                    collector.ToList(list);
+                    // Only the keys reached on the previous level are expanded with the higher level.
+                    List<string> next = _Relations.Where(rec => list.Contains(rec.Src)).Select(rec => rec.Target).Distinct().ToList();
                     // add all new relations per source key
                     foreach (string src_i in list)
                     {
                         collector.Collect(src_i, level, _Relations);
                     }
+                    list = next;
                 }
                 // The final sort uses the last level stored per key, so a key reachable by both a
                 // short and a long path is placed by the longer one when later passes reach it.
