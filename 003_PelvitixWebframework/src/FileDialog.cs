@@ -144,7 +144,8 @@ namespace Pelvitix.Webframework
 			// gets the required extension appended below.
 			string ext = System.IO.Path.GetExtension(SelectedFileName);
 
-			if (ext != _FileExtension)
+			if (!String.IsNullOrEmpty(_FileExtension) &&
+				!String.Equals(ext, _FileExtension, StringComparison.OrdinalIgnoreCase))
 			{
 				if (ext == String.Empty)
 				{
@@ -154,8 +155,8 @@ namespace Pelvitix.Webframework
 				}
 				else
 				{
-					// A different extension is rejected with a message; the comparison is
-					// case-sensitive, so ".TXT" fails against ".txt".
+					// A different extension is rejected with a message; the comparison ignores
+					// case, so ".TXT" matches ".txt".
 					result = false;
 					_Session.MsgBox(trans.Text("err_FileExtension"));
 				}
@@ -240,7 +241,7 @@ namespace Pelvitix.Webframework
 				startupPath = last.Split('\\');
 
 				// Path to desktop is often deeper
-				if (desktop != null && 
+				if (!String.IsNullOrEmpty(desktop) && 
 					SelectedFolder.StartsWith(desktop, StringComparison.InvariantCultureIgnoreCase))
 				{
 					// For a folder under the desktop, expansion starts at the desktop node instead
@@ -266,9 +267,9 @@ namespace Pelvitix.Webframework
 			_Tree.CreateHeaderWds(resultList);
 			wds = _Tree.CreateNodeTypeWds(resultList, FileTree.NODE_TYPE_FOLDER, false);
 			wds = _Tree.CreateNodeTypeWds(resultList, FileTree.NODE_TYPE_FILE, false);
-			// Throws if desktop is null or empty, as it is for a process without a desktop folder.
-			System.IO.DirectoryInfo di = new DirectoryInfo(desktop);
-			if (di.Exists)
+			// No desktop node is added if desktop is null or empty, as it is for a process without a desktop folder.
+			System.IO.DirectoryInfo di = String.IsNullOrEmpty(desktop) ? null : new DirectoryInfo(desktop);
+			if (di != null && di.Exists)
 			{
 				string inner = System.Environment.GetFolderPath(System.Environment.SpecialFolder.Desktop);
 
