@@ -101,7 +101,7 @@ namespace Pelvitix.Webframework
             private int _DecimalDigits;
 
             /// <summary>
-            /// Values above 16 are capped at 16, and -1 means no rounding. Setting this rebuilds
+            /// Values above 15 are capped at 15, and -1 means no rounding. Setting this rebuilds
             /// FormatString, so the format string always follows the current digit count.
             /// </summary>
             public int DecimalDigits
@@ -112,11 +112,11 @@ namespace Pelvitix.Webframework
                 }
                 set
                 {
-                    // Math.Round(double, int) accepts at most 15 digits, so a value of 16 here
-                    // makes the rounding step in TryParse throw.
-                    if (value > 16)
+                    // Math.Round(double, int) accepts at most 15 digits, so larger values are
+                    // capped here for the rounding step in TryParse.
+                    if (value > 15)
                     {
-                        value = 16;
+                        value = 15;
                     }
                     _DecimalDigits = value;
                     BuildFormatString();
@@ -476,7 +476,7 @@ namespace Pelvitix.Webframework
         #region "Fields"
         private Format.NumberSettings _SettingsForDouble;
         /// <summary>
-        /// Integer settings are fixed for each instance. Double settings are created in only one
+        /// Integer settings are fixed for each instance. Double settings are created in each
         /// constructor.
         /// </summary>
         private readonly NumberSettings _SettingsForInteger = new NumberSettings(typeof(int));
@@ -504,8 +504,8 @@ namespace Pelvitix.Webframework
 
     #region "Constructors"
         /// <summary>
-        /// The only constructor that sets the date format and the double settings, both of which
-        /// GetValue and the date and double parsing use.
+        /// The only constructor that sets the date format, which GetValue and the date parsing
+        /// use.
         /// </summary>
         public Format(Session session, bool allowThousands)
         {
@@ -528,12 +528,12 @@ namespace Pelvitix.Webframework
         }
 
         /// <summary>
-        /// Leaves _DateTimeFormatInfo and _SettingsForDouble null. Date formatting and double
-        /// parsing on such an instance would dereference null.
+        /// Leaves _DateTimeFormatInfo null and uses the default double settings.
         /// </summary>
         public Format(Session session, string language)
         {
             _Session = session;
+            _SettingsForDouble = new NumberSettings();
             try
             {
                 CultureInfo ci = new CultureInfo(language, false);
