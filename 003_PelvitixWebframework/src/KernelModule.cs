@@ -185,7 +185,9 @@ namespace Pelvitix.Webframework {
 			Module m = _Session.MainMenu.GetModuleByMenuKey(menuKey);
 			Trace(_Session.ID, Keys.Session, "SelectMainMenuItem", (m == null ? menuKey : m.ModuleTitle));
 			Hashtable _query = (Hashtable)queryQueue.Peek();
-			AddFollowUpQuery(queryQueue, _query, "MODULE", WebApplication.AppMod.Name, "FORWARD", "true");
+			if (WebApplication.AppMod != null) {
+				AddFollowUpQuery(queryQueue, _query, "MODULE", WebApplication.AppMod.Name, "FORWARD", "true");
+			}
 			return _Session.MainMenu.SelectItem(queryQueue, resultList, menuKey, m);
 		}
 
