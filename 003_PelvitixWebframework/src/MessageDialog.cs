@@ -97,6 +97,7 @@ namespace Pelvitix.Webframework
             this._Text = text;
             this._Buttons = buttons;
             this._BulletList = bulletList;
+            this._UserButtons = null;
             this.Show();
 
             return this._Result;
@@ -113,6 +114,7 @@ namespace Pelvitix.Webframework
             _Buttons = buttons;
             _Icon = icon;
             _BulletList = null;
+            _UserButtons = null;
             _Caption = caption;
             this.Show();
 
@@ -141,6 +143,7 @@ namespace Pelvitix.Webframework
             _Buttons = buttons;
             _Icon = icon;
             this._BulletList = null;
+            _UserButtons = null;
             _Caption = caption;
 
             _Link = link;
@@ -247,6 +250,11 @@ namespace Pelvitix.Webframework
             wds.Auxiliaries["parent_id"] = ControlIdents.VsMain;
             
             wds.AddDomVal("itm0", this._Text);
+            if (this._BulletList != null)
+            {
+                for (int i = 0; i < this._BulletList.Length; i++)
+                    wds.AddDomVal("itm" + (i + 1), this._BulletList[i]);
+            }
 
             // Returns false, unlike the list dialog, which returns true after building.
             return false;
