@@ -126,6 +126,8 @@ namespace Pelvitix.Webframework
             if ((index >= 0) && (index < _SubPages.Count))
             {
                 _SubPages.RemoveAt(index);
+                if (index < _CurrentSubPageIndex)
+                    _CurrentSubPageIndex--;
                 // Pulls the current index back onto the last page when the removed page was at or
                 // past the end; removing the last remaining page leaves -1.
                 if (_CurrentSubPageIndex >= _SubPages.Count)
@@ -272,12 +274,11 @@ namespace Pelvitix.Webframework
                         result = ServerEvents.updateView;
                     }
                 }
-                else if (_SubPages.Count > 0)
+                else if (CurrentSubPage != null)
                 {
                     // Other actions go to the current page, whose result is returned.
-                    // _CurrentSubPageIndex is not range-checked here, so it must point to an
-                    // existing page with a page object.
-                    result = _SubPages[_CurrentSubPageIndex].Page.GetDataChanges(queryQueue, resultList);
+                    // Without a valid current page with a page object, nothing is forwarded.
+                    result = CurrentSubPage.GetDataChanges(queryQueue, resultList);
                 }
             }
             return result;
