@@ -82,6 +82,8 @@ namespace Pelvitix.Webframework
                         break;
                     }
                 }
+                if (!((string)GetKey(minIdx)).StartsWith(searchString))
+                    return false;
                 for (int i = maxIdx; i >= minIdx; i--)
                 {
                     string key = (string)GetKey(i);
