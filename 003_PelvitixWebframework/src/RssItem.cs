@@ -25,9 +25,9 @@ namespace Pelvitix.Webframework
                 System.Globalization.CultureInfo provider = new System.Globalization.CultureInfo("en", false);
                 System.Globalization.DateTimeFormatInfo dateTimeFormat = provider.DateTimeFormat;
                 DateTime ret;
-                // The culture objects above are not passed in, so the string is parsed with the
-                // current culture and a failed parse yields DateTime.MinValue.
-                DateTime.TryParse(this.XML_PubDateStr, out ret);
+                // The string is parsed with the English culture above, and a failed parse
+                // yields DateTime.MinValue.
+                DateTime.TryParse(this.XML_PubDateStr, dateTimeFormat, System.Globalization.DateTimeStyles.None, out ret);
                 return ret;
             }
         }
