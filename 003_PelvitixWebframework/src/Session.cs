@@ -497,9 +497,8 @@ namespace Pelvitix.Webframework
                     }
                 }
 
-                // request is dereferenced here even though it was null-checked above; a null
-                // request is caught and reported as an error string.
-                Pelvitix.Util.Tracing.Trace(_ID, Tracing.Keys.PAGENAVIGATION, "Session.Init done.", new String[] { WebApplication.SessionCnt.ToString(), request.Url.ToString() });
+                // A null request is traced without URL.
+                Pelvitix.Util.Tracing.Trace(_ID, Tracing.Keys.PAGENAVIGATION, "Session.Init done.", new String[] { WebApplication.SessionCnt.ToString(), request != null ? request.Url.ToString() : null });
 
             }
             catch (Exception ex)
@@ -873,8 +872,8 @@ namespace Pelvitix.Webframework
         {
             List<WebDataStructure> messages = new List<WebDataStructure>(1);
             messages.Add(wds);
-            // The target passed in is not forwarded, so messages always go to the main thread.
-            TransferResults(messages);
+            // The target passed in is forwarded; without one, messages go to the main thread.
+            TransferResults(messages, target);
         }
         #endregion
         
