@@ -250,11 +250,11 @@ namespace Pelvitix.Webframework
                     if (value is List<string>)
                     {
                         List<string> cmdList = new List<string>();
-                        // A list is stored as numbered rows key_0001, key_0002 and so on. All rows
-                        // matching key% are deleted first, and that pattern also matches other
-                        // keys starting with the same text.
-                        cmdList.Add("delete from " + _EnvTabName + " where EKey like " +
-                                            SqlClient.MakeSqlString(SqlClient.DataTypeGroups.NTATYP, key + "%") + " and UserId=" +
+                        // A list is stored as numbered rows key_0001, key_0002 and so on. The
+                        // plain key and all its numbered rows are deleted first.
+                        cmdList.Add("delete from " + _EnvTabName + " where (EKey=" +
+                                            SqlClient.MakeSqlString(SqlClient.DataTypeGroups.NTATYP, key) + " or EKey like " +
+                                            SqlClient.MakeSqlString(SqlClient.DataTypeGroups.NTATYP, GetListKeyPattern(key)) + ") and UserId=" +
                                             SqlClient.MakeSqlString(SqlClient.DataTypeGroups.IDATYP, _User.Id));
                         int cnt = 1;
                         foreach (string val in (List<string>)value)
@@ -329,6 +329,11 @@ namespace Pelvitix.Webframework
             return key + "_" + string.Format("{0:0000}", cnt++);
         }
 
+        private static string GetListKeyPattern(string key)
+        {
+            return key.Replace("[", "[[]").Replace("%", "[%]").Replace("_", "[_]") + "[_][0-9][0-9][0-9][0-9]";
+        }
+
         /// <summary>
         /// Which store is used depends on _EnvTabName, not on IsOnlineVersion. With no user online,
         /// nothing is deleted.
@@ -340,8 +345,9 @@ namespace Pelvitix.Webframework
                 if (_User != null)
                 {
                     string cmd = "delete from " + _EnvTabName + " where UserId=" +
-                                            SqlClient.MakeSqlString(SqlClient.DataTypeGroups.IDATYP, _User.Id) + " and EKey=" +
-                                            SqlClient.MakeSqlString(SqlClient.DataTypeGroups.NTATYP, key);
+                                            SqlClient.MakeSqlString(SqlClient.DataTypeGroups.IDATYP, _User.Id) + " and (EKey=" +
+                                            SqlClient.MakeSqlString(SqlClient.DataTypeGroups.NTATYP, key) + " or EKey like " +
+                                            SqlClient.MakeSqlString(SqlClient.DataTypeGroups.NTATYP, GetListKeyPattern(key)) + ")";
                     string err;
                     WebApplication.SqlClient.Execute(cmd, _Session.ID, out err);
                 }
@@ -349,6 +355,14 @@ namespace Pelvitix.Webframework
             else
             {
                 ORegistry.RemoveKey(WebApplication.RegRootKey, key);
+                int cnt = 1;
+                while (true)
+                {
+                    string regKey = GetListKey(key, ref cnt);
+                    if (ORegistry.GetValue(WebApplication.RegRootKey, regKey, false) == null)
+                        break;
+                    ORegistry.RemoveKey(WebApplication.RegRootKey, regKey);
+                }
             }
         }
         public void RemoveValue(string key, bool save = false)
@@ -481,10 +495,12 @@ namespace Pelvitix.Webframework
             if (_Entries.ContainsKey(regKey))
             {
                 var entry = _Entries[regKey];
-                // A counter row for a key that already holds a scalar replaces that value instead
-                // of appending to it.
-                if (hasCounter && entry.Value is List<string>)
+                // A counter row for a key that already holds a scalar replaces that value with a
+                // new list instead of appending to it.
+                if (hasCounter)
                 {
+                    if (!(entry.Value is List<string>))
+                        entry.Value = new List<string>();
                     ((List<string>)(entry.Value)).Add(e.Value as string);
                     return;
                 }
