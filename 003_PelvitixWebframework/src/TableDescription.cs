@@ -782,8 +782,10 @@ namespace Pelvitix.Webframework
     {
       /// <summary>Stores the col indices used for sorting.</summary>
       private List<int> _SortCols;
-      /// <summary>Calculated type of the columns. Currently it must be consistent over all sort cols.</summary>
+      /// <summary>Calculated type of the column currently compared.</summary>
       private System.Type _tp;
+      /// <summary>Calculated types per sort column index.</summary>
+      private Dictionary<int, System.Type> _ColTypes = new Dictionary<int, System.Type>();
 
       /// <summary>Constructs a Columncomparer.</summary>
       /// <param name="sortCols">Stores the col indices used for sorting (1 based).</param>
@@ -810,6 +812,7 @@ namespace Pelvitix.Webframework
           DomainValue vb = y.Domain[colIx];
           object va_value = (va.SortKey != null) ? va.SortKey : va.Value;
           object vb_value = (vb.SortKey != null) ? vb.SortKey : vb.Value;
+          _ColTypes.TryGetValue(colIx, out _tp);
           if (_tp == null)
           {
             if (va_value != null)
@@ -824,6 +827,7 @@ namespace Pelvitix.Webframework
             {
               return 0;
             }
+            _ColTypes[colIx] = _tp;
           }
           if (asc)
           {
