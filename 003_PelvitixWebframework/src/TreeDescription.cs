@@ -387,6 +387,8 @@ namespace Pelvitix.Webframework
 				RemoveNode(node.Key, false);
 				if (node.Expanded)
 					BuildTree(node, null, true, selectedItem);
+				else
+					node.MarkAsLoaded(false);
 				UpdateBranch(resultList, node);
 			}
 		}
