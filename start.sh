@@ -15,8 +15,6 @@ PORT=${RAC_PORT:-8931}
 FCGI=${RAC_FCGI_PORT:-9031}
 [ -n "$RAC_NOBUILD" ] || dotnet build RAC.csproj -nologo -v q >/dev/null
 RUN=$(mktemp -d "${TMPDIR:-/tmp}/ractool-run.XXXXXX")
-# WebApplication.Init counts the folders of the session root and fails while it is missing.
-mkdir -p "${TMPDIR:-/tmp}/RacTool/Sessions"
 if [ "$1" = --online ]; then
   DBPORT=${RAC_DB_PORT:-3316}
   PICKUP=${RAC_MAIL_DIR:-$RUN/mail}

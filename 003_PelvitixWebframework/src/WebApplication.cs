@@ -675,7 +675,7 @@ namespace Pelvitix.Webframework {
 
         /// <summary>
         /// Counts the session folders and, when daysToClear is 0 or more, clears the old ones on a
-        /// background thread, so the return value counts folders before any are deleted. Throws
+        /// background thread, so the return value counts folders before any are deleted. Returns 0
         /// when the session root does not exist yet.
         /// </summary>
         public static int CheckSessionDirectory(string sessionID, int daysToClear) {
@@ -683,7 +683,7 @@ namespace Pelvitix.Webframework {
             DirectoryInfo[] dirs = null;
             if (t != null) {
                 DirectoryInfo diTmp = new DirectoryInfo(t);
-                dirs = diTmp.GetDirectories();
+                dirs = diTmp.Exists ? diTmp.GetDirectories() : null;
                 if ( (dirs != null) && (daysToClear >= 0) ) {
                     Thread th = new Thread(ClearSessionDirectory);
                     ClearSessionDirParams p = new ClearSessionDirParams();
