@@ -62,7 +62,7 @@ namespace Pelvitix.Webframework.WebControls
     {
       if (id != null)
       {
-        return (WebControl) containerlist[ "data" + DefaultWebPage.KEY_DELIM + id];
+        return containerlist[ "data" + DefaultWebPage.KEY_DELIM + id] as WebControl;
       }
 
       return null;
