@@ -149,8 +149,8 @@ namespace Pelvitix.Webframework {
 										throw;
 									}
 								}
-								// A row with an image is merged into the previous row, so it needs
-								// an earlier row to exist, or Rows[Count - 1] throws.
+								// A row with an image is merged into the previous row; without an
+								// earlier row it is added as a new row.
 								if (image != null) { // append to last tuple if exists
 									if (values.Count > dataTable.Columns.Count) {
 										DsrcHelper.AddColumns(dataTable, values.Count - 1);
@@ -158,8 +158,10 @@ namespace Pelvitix.Webframework {
 										// "col:5" for the fifth value.
 										dataTable.Columns.Add("col:" + values.Count, typeof(Image));
 									}
-									Merge(dataTable.Rows[dataTable.Rows.Count - 1], values);
-									values = null;
+									if (dataTable.Rows.Count > 0) {
+										Merge(dataTable.Rows[dataTable.Rows.Count - 1], values);
+										values = null;
+									}
 								} else {
 									DsrcHelper.AddColumns(dataTable, values.Count);
 								}
@@ -195,9 +197,9 @@ namespace Pelvitix.Webframework {
 			for (int i = 0; i < expArray.Length; i++) {
 				Type type = dataRow.Table.Columns[i].DataType;
 				// A cell is replaced when it is null, has the wrong type, or when the new value is
-				// an empty string; a non-empty new value always wins, and a null new value throws
-				// in ToString.
-				if (expArray[i] == null || values[i].ToString() == ""
+				// an empty string; a non-empty new value always wins, and a null new value changes
+				// nothing.
+				if (expArray[i] == null || Convert.ToString(values[i]) == ""
 					|| (!(expArray[i] is String) && expArray[i].GetType() != type)) {
 					if (values[i] != null && values[i].ToString() != "") {
 						expArray[i] = values[i];
