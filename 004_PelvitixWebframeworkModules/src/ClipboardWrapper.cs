@@ -1,3 +1,4 @@
+using System;
 using System.Windows.Forms;
 using System.Collections.Specialized;
 using System.Threading;
@@ -10,6 +11,7 @@ namespace Pelvitix.Webframework.Modules
         {
             // Fields hand the argument to the worker, whose start method takes no parameters.
             _FileName = fileName;
+            _Error = null;
 
             _WaitHandle = new AutoResetEvent(false);
 
@@ -21,22 +23,34 @@ namespace Pelvitix.Webframework.Modules
 
             // Returns only after the worker signals, so the clipboard is already set.
             _WaitHandle.WaitOne();
+            if (_Error != null)
+                throw _Error;
         }
 
 
 
         private string _FileName;
         private AutoResetEvent _WaitHandle;
+        private Exception _Error;
 
 
         private void CopyFileToClipboard()
         {
-            StringCollection paths = new StringCollection();
-            paths.Add(_FileName);
+            try
+            {
+                StringCollection paths = new StringCollection();
+                paths.Add(_FileName);
 
-            Clipboard.SetFileDropList(paths);
-
-            _WaitHandle.Set();
+                Clipboard.SetFileDropList(paths);
+            }
+            catch (Exception ex)
+            {
+                _Error = ex;
+            }
+            finally
+            {
+                _WaitHandle.Set();
+            }
         }
     }
 }
