@@ -686,7 +686,7 @@ namespace Pelvitix.Webframework.Modules {
 				ChannelRequest req = requiredChannels[stp];
 				foreach (ChannelRequestCounter cntr in req.Functions) {
 					if (cntr.Count>0 && freeChannels[(int)stp]>0) {
-						int source = cntr.AssignChannel(freeChannels, stp, freeChannels[(int)stp]*numContr);
+						int source = cntr.AssignChannel(freeChannels, stp, freeChannels[(int)stp]);
 						// Source counts are shown per room, so the assigned channels are divided
 						// by the room count, e.g. 40 over 20 rooms gives 2.
 						source = (int)Math.Round(Convert.ToDouble(source)/roomCount);
@@ -789,8 +789,7 @@ namespace Pelvitix.Webframework.Modules {
 								components.Remove(rh);
 								double usedChannels = rh.CountFrac * channels;
 								ioMod = ioModules[1];
-								int roomCount = room.Content.GetValue("roomCount", 0);
-								CountComponent(components, ioMod.Id, usedChannels / Convert.ToDouble(ioMod.GetConnectionCount(signalType)) * Convert.ToDouble(roomCount), rh.Source);
+								CountComponent(components, ioMod.Id, usedChannels / Convert.ToDouble(ioMod.GetConnectionCount(signalType)), rh.Source);
 							}
 						} else {
 							// Multi-channel functions place each use separately without
