@@ -299,8 +299,10 @@ namespace Pelvitix.Webframework.Modules
                     _Session.MsgBox(transl.Text(mssgKey));
                 }
             }
-            catch
+            catch (Exception ex)
             {
+                Pelvitix.Util.Tracing.Trace(_Session.ID, Pelvitix.Util.Tracing.Keys.Error, "LoginDialog.SendPwd", ex.ToString());
+                _Session.MsgBox(_Module.Translation.Text("ldlgErr_ChangePwd"));
             }
         }
 
