@@ -47,6 +47,11 @@ namespace RAC.Tests
             Client c = new Client(_Site);
             c.Start("GB", "en");
             c.Do("ACTION=Menu&KEY=lnkMenuNew");
+            // A second variant, to be reordered after the project is opened again.
+            Reply sel = c.Do(Reply.Query(c.Do("ACTION=TabClick&KEY=tabsMain&VALUE=tabRooms").Field("menBarVarName", "action")));
+            c.Do("DLGID=" + sel.Dialog() + "&ACTION=CellClick&KEY=ROWx0&COL=colCopy");
+            c.Do("DLGID=" + sel.Dialog() + "&ACTION=ButtonClick&KEY=btnCancel");
+            c.Do("ACTION=TabClick&KEY=tabsMain&VALUE=tabProject");
             c.Do("PAGE=tabContentpInfPanel&ACTION=ModifyProperty&KEY=ROWx0&COL=val&VALUE=Harbour%20Office");
             // The first save asks for the file: a folder picked in the tree, a name typed, OK.
             Reply dlg = c.Do("ACTION=ButtonClick&KEY=btnSave");
@@ -66,6 +71,11 @@ namespace RAC.Tests
             Directory.Delete(dir, true);
             Assert.Contains("Value=Harbour Office;", prj.Text);
             Assert.True(prj.Has("txtMainResult"));
+            // Moving a variant is a change that closing asks to save.
+            sel = c.Do(Reply.Query(c.Do("ACTION=TabClick&KEY=tabsMain&VALUE=tabRooms").Field("menBarVarName", "action")));
+            c.Do("DLGID=" + sel.Dialog() + "&ACTION=CellClick&KEY=ROWx1&COL=colUp");
+            c.Do("DLGID=" + sel.Dialog() + "&ACTION=ButtonClick&KEY=btnCancel");
+            Assert.True(c.Do("ACTION=ButtonClick&KEY=btnCancel").Has("Yes"));
         }
 
         [Fact]

@@ -215,6 +215,7 @@ namespace Pelvitix.Webframework
                         Modules.RapVariant v0 = variants[idx0];
                         variants[idx0] = variants[idx1];
                         variants[idx1] = v0;
+                        CurrentProject.DirtyFlag = true;
                         moved = true;
                         LoadTable(idx1);
                     }
