@@ -297,7 +297,10 @@ namespace Pelvitix.Webframework.Modules {
 					}
 				}
 			else if (colName == PropertyTable.COL_PRICE) {
-				double dVal = (double)GetValue(colName);
+				object priceObj = GetValue(colName);
+				if (priceObj == null)
+					return string.Empty;
+				double dVal = (double)priceObj;
 				// The negative part of the format has no minus sign, so -5 shows as "5.00".
 				return fmt.GetValue(dVal, "{0:#,##0.00;#,##0.00}");
 				}
