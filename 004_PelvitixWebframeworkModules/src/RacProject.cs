@@ -477,7 +477,10 @@ namespace Pelvitix.Webframework.Modules
                 if (hw != null && !double.IsNaN(hw.Price))
                 {
                     AttValue av = GetAttValObj(attName);
-                    return av.Price;
+                    if (av != null)
+                    {
+                        return av.Price;
+                    }
                 }
 
                 return double.NaN;
