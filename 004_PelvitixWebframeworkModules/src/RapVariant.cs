@@ -65,10 +65,10 @@ namespace Pelvitix.Webframework.Modules
                 foreach (RapRoom room in Rooms)
                     newVariant.Rooms.Add((RapRoom)room.Clone());
             }
-            // The new component list starts empty and takes only the old capacity, so a cloned
-            // variant carries no components.
+            // The new component list holds the same components as the original, so a cloned
+            // variant carries its components.
             if (Components != null)
-                newVariant.Components = new List<RapHardware>(Components.Count);
+                newVariant.Components = new List<RapHardware>(Components);
             return newVariant;
         }
 
@@ -112,8 +112,7 @@ namespace Pelvitix.Webframework.Modules
                 // A source index past the end throws ArgumentOutOfRangeException before anything
                 // is added or the project is marked dirty.
                 RapRoom srcRoom = Rooms[srcIndex];
-                // The copy keeps the source room's attributes but starts with an empty component
-                // list, because RapRoom.Clone does not copy components.
+                // The copy keeps the source room's attributes and components.
                 result = (RapRoom)srcRoom.Clone();
             }
 
@@ -280,9 +279,9 @@ namespace Pelvitix.Webframework.Modules
             // Clone elements that would still be referenced otherwise:
             if (Content != null)
                 newRoom.Content = (RacProject.AttValues)Content.Clone();
-            // Components are not copied; the clone starts with an empty list sized like the
-            // original. This throws if Components is null.
-            newRoom.Components = new List<RapHardware>(Components.Count);
+            // Components are copied into a new list, so the clone does not share the
+            // original's list. This throws if Components is null.
+            newRoom.Components = new List<RapHardware>(Components);
             return newRoom;
         }
 
