@@ -45,7 +45,10 @@ public class BinDataPage : Pelvitix.Webframework.DefaultWebPage
             }
             else
             {
-                fileName = value;
+                // A file named in the request is served only from the DB folder, which holds the
+                // documents; a blob is named by its key.
+                string dbDir = Path.GetFullPath(WebApplication.GetPhysicalPath("DB")) + Path.DirectorySeparatorChar;
+                fileName = btlob || (value != null && Path.GetFullPath(value).StartsWith(dbDir)) ? value : null;
             }
 
             if (fileName == null)
