@@ -74,9 +74,9 @@ public class modules_kernel_ui_data : Pelvitix.Webframework.DefaultWebPage
                 {
                     searchString = strlist[i];
                     sb.Append("<a href=\"javascript:void 0\" data-ident=\"");
-                    sb.Append(searchString);
+                    sb.Append(HttpUtility.HtmlAttributeEncode(searchString));
                     sb.Append("\">");
-                    sb.Append(searchString);
+                    sb.Append(HttpUtility.HtmlEncode(searchString));
                     sb.Append("</a>");
                 }
             }
