@@ -363,6 +363,7 @@ namespace Pelvitix.Reporting
 				}
 				catch (Exception)
 				{
+					throw;
 				}
 				if (usePageFormat)
 				{
