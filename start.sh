@@ -1,5 +1,5 @@
 #!/bin/bash
-# Builds RAC.dll and serves the site (006_RacTool/site) under the virtual directory /RacTool on
+# Builds RAC.dll and serves the site (site/) under the virtual directory /RacTool on
 # 127.0.0.1 with nginx and fastcgi-mono-server4, under xvfb-run (the licence order's clipboard
 # fallback needs a display). Ports: RAC_PORT (http, 8931) and RAC_FCGI_PORT (9031).
 # --online: the online version. MariaDB (on RAC_DB_PORT, 3316) runs on a new database with the
@@ -10,7 +10,7 @@
 # Stops cleanly on Ctrl+C or SIGTERM.
 set -e
 cd "$(dirname "$0")"
-SITE=$PWD/006_RacTool/site
+SITE=$PWD/site
 PORT=${RAC_PORT:-8931}
 FCGI=${RAC_FCGI_PORT:-9031}
 [ -n "$RAC_NOBUILD" ] || dotnet build RAC.csproj -nologo -v q >/dev/null

@@ -9,7 +9,7 @@ using Xunit;
 namespace RAC.Tests
 {
     /// <summary>
-    /// Rules of the framework (003) and the reference database (005) the jobs rest on.
+    /// Rules of the framework (Pelvitix.Webframework) and the reference database (Pelvitix.GARRITRO.Rac.DB) the jobs rest on.
     /// </summary>
     [Collection("app")]
     public class FrameworkTests

@@ -8,7 +8,7 @@ using Xunit;
 namespace RAC.Tests
 {
     /// <summary>
-    /// Rules of the planner (004) on tests/data/data.xml: 10 rooms of one segment, 2 segments per distribution
+    /// Rules of the planner (Pelvitix.Webframework.Modules) on tests/data/data.xml: 10 rooms of one segment, 2 segments per distribution
     /// box, per segment 2 DALI lighting groups (2 connectors each) and one blind on 2 relay outputs.
     /// </summary>
     [Collection("app")]

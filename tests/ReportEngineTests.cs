@@ -9,7 +9,7 @@ using Xunit;
 namespace RAC.Tests
 {
     /// <summary>
-    /// The report engine (007) on small templates built here, run as RacReport.CreateReport runs it: data tables
+    /// The report engine (Pelvitix.Reporting) on small templates built here, run as RacReport.CreateReport runs it: data tables
     /// added, ranges merged, unmerged ranges deleted, full merge; events answered with resource tables.
     /// </summary>
     public class ReportEngineTests

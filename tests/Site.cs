@@ -71,7 +71,7 @@ namespace RAC.Tests
 
         public static string SitePath(string relative)
         {
-            return Path.Combine(RepoDir, "006_RacTool", "site", relative);
+            return Path.Combine(RepoDir, "site", relative);
         }
 
         private static string FindRepo()

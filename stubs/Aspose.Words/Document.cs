@@ -1,5 +1,5 @@
 // Small stand-in for the commercial Aspose.Words library (it needs a paid licence), written from the
-// calls in 007_PelvitixReporting and RacReport.cs. This file: the document and its sections, loading
+// calls in Pelvitix/Reporting and RacReport.cs. This file: the document and its sections, loading
 // and saving DOCX (through Docx.cs), node import, and the licence call, which never licenses anything.
 using System;
 using System.IO;

@@ -1,5 +1,5 @@
 // Small stand-in for the commercial Aspose.Words library (it needs a paid licence), written from the
-// calls in 007_PelvitixReporting and RacReport.cs. This file: the builder that inserts fields,
+// calls in Pelvitix/Reporting and RacReport.cs. This file: the builder that inserts fields,
 // paragraphs and the small HTML the report data holds at a cursor position.
 using System.Net;
 using System.Text.RegularExpressions;

@@ -1,5 +1,5 @@
 // Small stand-in for the commercial Aspose.Words library (it needs a paid licence), written from the
-// calls in 007_PelvitixReporting and RacReport.cs. This file: reading and writing DOCX (a zip of
+// calls in Pelvitix/Reporting and RacReport.cs. This file: reading and writing DOCX (a zip of
 // WordprocessingML parts) with ZipArchive and LINQ to XML. The main document part becomes the node
 // tree; every other part is written back unchanged.
 using System;

@@ -1,5 +1,5 @@
 // Small stand-in for the commercial Aspose.Words library (it needs a paid licence), written from the
-// calls in 007_PelvitixReporting and RacReport.cs. This file: inline pictures that the merge engine
+// calls in Pelvitix/Reporting and RacReport.cs. This file: inline pictures that the merge engine
 // creates for image fields; Docx.Writer stores them as PNG parts. Pictures already in a template are
 // kept unchanged as raw content.
 using System.Drawing;

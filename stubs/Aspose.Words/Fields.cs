@@ -1,5 +1,5 @@
 // Small stand-in for the commercial Aspose.Words library (it needs a paid licence), written from the
-// calls in 007_PelvitixReporting and RacReport.cs. This file: the field characters (start, separator,
+// calls in Pelvitix/Reporting and RacReport.cs. This file: the field characters (start, separator,
 // end) that enclose a field code and its result inside a paragraph.
 namespace Aspose.Words.Fields
 {

@@ -1,5 +1,5 @@
 // Small stand-in for the commercial Aspose.Words library (it needs a paid licence), written from the
-// calls in 007_PelvitixReporting and RacReport.cs. This file: the document tree (nodes, composite nodes,
+// calls in Pelvitix/Reporting and RacReport.cs. This file: the document tree (nodes, composite nodes,
 // live child collections) that the merge engine walks and rearranges.
 using System;
 using System.Collections;

@@ -1,5 +1,5 @@
 // Small stand-in for the commercial Aspose.Words library (it needs a paid licence), written from the
-// calls in 007_PelvitixReporting and RacReport.cs. This file: tables, rows and cells; their formatting
+// calls in Pelvitix/Reporting and RacReport.cs. This file: tables, rows and cells; their formatting
 // is kept as the WordprocessingML property elements of the DOCX.
 using System.Xml.Linq;
 

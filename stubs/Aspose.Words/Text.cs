@@ -1,5 +1,5 @@
 // Small stand-in for the commercial Aspose.Words library (it needs a paid licence), written from the
-// calls in 007_PelvitixReporting and RacReport.cs. This file: paragraphs, runs, fonts and styles;
+// calls in Pelvitix/Reporting and RacReport.cs. This file: paragraphs, runs, fonts and styles;
 // their formatting is kept as the WordprocessingML property elements (w:pPr, w:rPr) of the DOCX.
 using System;
 using System.Linq;
