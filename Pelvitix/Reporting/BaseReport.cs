@@ -192,8 +192,8 @@ namespace Pelvitix.Reporting
 			CompositeNode parentNode = insertAfterNode.ParentNode;
 			if (withBreakLine)
 			{
-				Paragraph newChild = new Paragraph(Document);
-				insertAfterNode = parentNode.InsertAfter(newChild, insertAfterNode);
+				Paragraph emptyParagraph = new Paragraph(Document);
+				insertAfterNode = parentNode.InsertAfter(emptyParagraph, insertAfterNode);
 			}
 			Paragraph paragraph = new Paragraph(Document);
 			paragraph.ParagraphFormat.Style = style;
@@ -206,8 +206,8 @@ namespace Pelvitix.Reporting
 			CompositeNode parentNode = insertAfterNode.ParentNode;
 			if (withBreakLine)
 			{
-				Paragraph newChild = new Paragraph(Document);
-				insertAfterNode = parentNode.InsertAfter(newChild, insertAfterNode);
+				Paragraph emptyParagraph = new Paragraph(Document);
+				insertAfterNode = parentNode.InsertAfter(emptyParagraph, insertAfterNode);
 			}
 			Paragraph paragraph = new Paragraph(Document);
 			// Keeps the caption on the same page as the content that follows it.
@@ -268,12 +268,12 @@ namespace Pelvitix.Reporting
 			// The first run of the first paragraph is cloned to keep its character formatting; the
 			// cell needs at least one run there.
 			Run run = (Run)cell.FirstParagraph.Runs[0].Clone(isCloneChildren: true);
-			Node node = (keepParagraphFormat ? cell.FirstParagraph.Clone(isCloneChildren: false) : null);
+			Node paragraphClone = (keepParagraphFormat ? cell.FirstParagraph.Clone(isCloneChildren: false) : null);
 			run.Text = text;
 			cell.RemoveAllChildren();
 			if (keepParagraphFormat)
 			{
-				cell.AppendChild(node);
+				cell.AppendChild(paragraphClone);
 			}
 			else
 			{
@@ -287,78 +287,77 @@ namespace Pelvitix.Reporting
 		{
 			// Clones refChild's section settings with an emptied body, then fills the body with
 			// srcSection's nodes imported into dstDoc.
-			Section node = (Section)refChild.Clone(isCloneChildren: true);
-			node.Body.ChildNodes.Clear();
-			Node node2;
+			Section newSection = (Section)refChild.Clone(isCloneChildren: true);
+			newSection.Body.ChildNodes.Clear();
+			Node insertedNode;
 			if (!insertBefore)
 			{
-				node2 = refChild.ParentNode.InsertAfter(node, refChild);
+				insertedNode = refChild.ParentNode.InsertAfter(newSection, refChild);
 			}
 			else
 			{
-				node2 = dstDoc.InsertBefore(node, refChild);
+				insertedNode = dstDoc.InsertBefore(newSection, refChild);
 			}
-			for (Node node3 = srcSection.Body.FirstChild; node3 != null; node3 = node3.NextSibling)
+			for (Node srcNode = srcSection.Body.FirstChild; srcNode != null; srcNode = srcNode.NextSibling)
 			{
-				Node newChild = dstDoc.ImportNode(node3, true, ImportFormatMode.KeepSourceFormatting);
-				node.Body.AppendChild(newChild);
+				Node importedNode = dstDoc.ImportNode(srcNode, true, ImportFormatMode.KeepSourceFormatting);
+				newSection.Body.AppendChild(importedNode);
 			}
-			return (Section)node2;
+			return (Section)insertedNode;
 		}
 
 		public List<Section> InsertDocument(Document srcDoc, string nameOfRange, int sectionPosition = -1, bool usePageFormat = false, bool useOnlyContentOfBody = false, string sessionID = null)
 		{
-			List<Section> list = new List<Section>();
+			List<Section> insertedSections = new List<Section>();
 			Document document = Document;
 			// With -1 each source section goes after the last section and the anchor moves
 			// forward; with a given index every section goes before that fixed section, in source
 			// order.
-			Node node = ((sectionPosition != -1) ? document.Sections[sectionPosition] : document.LastSection);
-			Node node2 = null;
-			bool flag = true;
+			Node anchorNode = ((sectionPosition != -1) ? document.Sections[sectionPosition] : document.LastSection);
+			Node insertedSection = null;
+			bool isFirstSection = true;
 			int position = -1;
-			_ = document.Sections.Count;
-			foreach (Section item in srcDoc)
+			foreach (Section srcSection in srcDoc)
 			{
 				try
 				{
-					Node node3 = document.ImportNode(item, true, ImportFormatMode.KeepSourceFormatting);
+					Node importedSection = document.ImportNode(srcSection, true, ImportFormatMode.KeepSourceFormatting);
 					if (sectionPosition == -1)
 					{
 						if (useOnlyContentOfBody)
 						{
-							node2 = InsertBodyNodes(document, insertBefore: false, item, (Section)node);
+							insertedSection = InsertBodyNodes(document, insertBefore: false, srcSection, (Section)anchorNode);
 						}
 						else
 						{
-							node2 = node.ParentNode.InsertAfter(node3, node);
+							insertedSection = anchorNode.ParentNode.InsertAfter(importedSection, anchorNode);
 						}
 					}
 					else if (useOnlyContentOfBody)
 					{
-						node2 = InsertBodyNodes(document, insertBefore: true, item, (Section)node);
+						insertedSection = InsertBodyNodes(document, insertBefore: true, srcSection, (Section)anchorNode);
 					}
 					else
 					{
-						node2 = document.InsertBefore(node3, node);
+						insertedSection = document.InsertBefore(importedSection, anchorNode);
 					}
 					// Takes the section break type of the source even when only its body was
 					// copied.
-					if (((Section)node2).PageSetup.SectionStart != item.PageSetup.SectionStart)
+					if (((Section)insertedSection).PageSetup.SectionStart != srcSection.PageSetup.SectionStart)
 					{
-						((Section)node2).PageSetup.SectionStart = item.PageSetup.SectionStart;
+						((Section)insertedSection).PageSetup.SectionStart = srcSection.PageSetup.SectionStart;
 					}
 					// The rBegin field is placed only at the start of the first inserted section.
-					if (flag)
+					if (isFirstSection)
 					{
 						if (nameOfRange != null)
 						{
-							position = document.Sections.IndexOf(node2);
+							position = document.Sections.IndexOf(insertedSection);
 							Pen.MoveToSection(position);
 							Pen.InsertField($" MERGEFIELD rBegin:{nameOfRange} ", $"«rBegin:{nameOfRange}»");
 							Pen.InsertParagraph();
 						}
-						flag = false;
+						isFirstSection = false;
 					}
 				}
 				catch (Exception)
@@ -367,28 +366,28 @@ namespace Pelvitix.Reporting
 				}
 				if (usePageFormat)
 				{
-					((Section)node2).PageSetup.PaperSize = ((Section)node).PageSetup.PaperSize;
-					((Section)node2).PageSetup.PageHeight = ((Section)node).PageSetup.PageHeight;
-					((Section)node2).PageSetup.PageWidth = ((Section)node).PageSetup.PageWidth;
-					((Section)node2).PageSetup.BottomMargin = ((Section)node).PageSetup.BottomMargin;
-					((Section)node2).PageSetup.TopMargin = ((Section)node).PageSetup.TopMargin;
-					((Section)node2).PageSetup.LeftMargin = ((Section)node).PageSetup.LeftMargin;
-					((Section)node2).PageSetup.RightMargin = ((Section)node).PageSetup.RightMargin;
+					((Section)insertedSection).PageSetup.PaperSize = ((Section)anchorNode).PageSetup.PaperSize;
+					((Section)insertedSection).PageSetup.PageHeight = ((Section)anchorNode).PageSetup.PageHeight;
+					((Section)insertedSection).PageSetup.PageWidth = ((Section)anchorNode).PageSetup.PageWidth;
+					((Section)insertedSection).PageSetup.BottomMargin = ((Section)anchorNode).PageSetup.BottomMargin;
+					((Section)insertedSection).PageSetup.TopMargin = ((Section)anchorNode).PageSetup.TopMargin;
+					((Section)insertedSection).PageSetup.LeftMargin = ((Section)anchorNode).PageSetup.LeftMargin;
+					((Section)insertedSection).PageSetup.RightMargin = ((Section)anchorNode).PageSetup.RightMargin;
 				}
 				if (sectionPosition == -1)
 				{
-					node = node2;
+					anchorNode = insertedSection;
 				}
-				list.Add((Section)node2);
+				insertedSections.Add((Section)insertedSection);
 			}
 			// The rEnd field goes at the end of the last inserted section, so the two fields
 			// enclose the whole inserted range.
 			if (nameOfRange != null)
 			{
-				Pen.MoveTo(((Section)node2).Body.LastChild);
+				Pen.MoveTo(((Section)insertedSection).Body.LastChild);
 				Pen.InsertField($" MERGEFIELD rEnd:{nameOfRange} ", $"«rEnd:{nameOfRange}»");
 			}
-			return list;
+			return insertedSections;
 		}
 	}
 }
