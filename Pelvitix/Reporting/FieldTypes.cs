@@ -38,7 +38,7 @@ namespace Pelvitix.Reporting
 		/// Maps every field-type tag to itself; the keys match the constants above, e.g. "rBegin"
 		/// is the prefix InsertDocument writes into its range fields.
 		/// </summary>
-		public static Dictionary<string, string> MappingForFieldTypes = new Dictionary<string, string>(12)
+		public static Dictionary<string, string> MappingForFieldTypes = new Dictionary<string, string>(CountFieldTypes)
 		{
 			{ "unknown", "unknown" },
 			{ "tr", "tr" },

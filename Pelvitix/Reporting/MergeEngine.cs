@@ -169,10 +169,10 @@ namespace Pelvitix.Reporting
         public static void ClearDataSource(IDataSource src)
         {
             src.Reset();
-            Dictionary<string, object> nothing;
-            while ((nothing = src.GetNextRecord()).Count > 0)
+            Dictionary<string, object> record;
+            while ((record = src.GetNextRecord()).Count > 0)
             {
-                foreach (var item in nothing.Values)
+                foreach (var item in record.Values)
                 {
                     if (item != null && item is IDisposable)
                     {
@@ -269,20 +269,20 @@ namespace Pelvitix.Reporting
                 }
 
 
-                Aspose.Words.Node _node = node;
+                Aspose.Words.Node currentNode = node;
 
                 while (!isEnd)
                 {
                     // The walk stops after the paragraph holding the range end field, so its
                     // fields are still included.
-                    if (_node == range.RangeEnd.ParentParagraph)
+                    if (currentNode == range.RangeEnd.ParentParagraph)
                     {
                         isEnd = true; // letzter Durchlauf
                     }
 
-                    if (_node.IsComposite)
+                    if (currentNode.IsComposite)
                     {
-                        foreach (FieldStart fs in ((CompositeNode)_node).GetChildNodes(NodeType.FieldStart, true))
+                        foreach (FieldStart fs in ((CompositeNode)currentNode).GetChildNodes(NodeType.FieldStart, true))
                         {
                             AddReportFieldToList(fs, retList);
                         }
@@ -290,15 +290,15 @@ namespace Pelvitix.Reporting
 
                     // When a section's body ends before the range end, the walk continues in the
                     // body of the next section, since a range may span sections.
-                    if (_node.NextSibling == null && !isEnd)
+                    if (currentNode.NextSibling == null && !isEnd)
                     {
                         // zur nächsten Seite weiterklettern
-                        Section section = (Section)_node.GetAncestor(NodeType.Section).NextSibling;
-                        _node = section.Body.FirstChild;
+                        Section section = (Section)currentNode.GetAncestor(NodeType.Section).NextSibling;
+                        currentNode = section.Body.FirstChild;
                     }
                     else
                     {
-                        _node = _node.NextSibling;
+                        currentNode = currentNode.NextSibling;
                     }
 
                 }
@@ -340,7 +340,7 @@ namespace Pelvitix.Reporting
                     default:
                         foreach (ReportField reportField in _RangeList)
                         {
-                            Range _r;
+                            Range pendingRange;
                             string rangeName = reportField.FieldName;
                             var _MergeError = new MergeErrorEventArgs("Ungültiges Range-Element (Duplette) entfernt: " + reportField.MergeFieldName);
                             // A name that already has a verified range is a duplicate; the extra
@@ -348,28 +348,28 @@ namespace Pelvitix.Reporting
                             // document.
                             if (!_Ranges.ContainsKey(rangeName))
                             {
-                                if (helpDict.TryGetValue(rangeName, out _r))
+                                if (helpDict.TryGetValue(rangeName, out pendingRange))
                                 {
                                     // A second field that cannot serve as begin or end of the
                                     // pending range counts as a duplicate as well.
-                                    if (!_r.TrySetBeginEndField(reportField))
+                                    if (!pendingRange.TrySetBeginEndField(reportField))
                                     {
                                         OnMergeError(_MergeError);
                                         _AllReportFields.Remove(reportField);
                                         reportField.Remove(Options.RemoveEmptyParagraphs);
                                     }
-                                    if (_r.IsVerified)
+                                    if (pendingRange.IsVerified)
                                     {
                                         // The range named "RESOURCES" is kept apart from the
                                         // normal ranges and is reached only through GetResource.
-                                        if (_r.RangeName == "RESOURCES")
+                                        if (pendingRange.RangeName == "RESOURCES")
                                         {
-                                            _ResourceRange = _r;
+                                            _ResourceRange = pendingRange;
                                             helpDict.Remove(reportField.FieldName); 
                                         }
                                         else
                                         {
-                                            _Ranges.Add(_r.RangeName, _r);
+                                            _Ranges.Add(pendingRange.RangeName, pendingRange);
                                             helpDict.Remove(reportField.FieldName); 
                                             
                                         }
@@ -574,7 +574,7 @@ namespace Pelvitix.Reporting
                         {
 
 
-                            var _field = ReportField.Create((_child as FieldStart)); ;
+                            var _field = ReportField.Create((_child as FieldStart));
                             if (_field != null)
                             {
                                 switch (_field.FieldTyp)
@@ -769,14 +769,14 @@ namespace Pelvitix.Reporting
 
         private void RemoveShape(Aspose.Words.Drawing.Shape shape)
         {
-            var prnt = shape.ParentParagraph;
+            var parentParagraph = shape.ParentParagraph;
 
             shape.Remove();
             // The paragraph is removed with the shape only if the option asks for it and nothing
             // else is left in it.
-            if (Options.RemoveEmptyParagraphs && !prnt.HasChildNodes)
+            if (Options.RemoveEmptyParagraphs && !parentParagraph.HasChildNodes)
             {
-                prnt.Remove();
+                parentParagraph.Remove();
             }
         }
 
@@ -1829,16 +1829,16 @@ namespace Pelvitix.Reporting
         {
             if (section != null)
             {
-                Body bod = section.Body;
-                if (!bod.HasChildNodes)
+                Body body = section.Body;
+                if (!body.HasChildNodes)
                 {
                     return true;
                 }
                 // A body with one paragraph has it as both first and last paragraph; it counts as
                 // empty when that paragraph has no children.
-                if (bod.FirstParagraph == bod.LastParagraph)
+                if (body.FirstParagraph == body.LastParagraph)
                 {
-                    if (!bod.FirstParagraph.HasChildNodes)
+                    if (!body.FirstParagraph.HasChildNodes)
                     {
                         return true;
                     }
@@ -1938,7 +1938,7 @@ namespace Pelvitix.Reporting
                 }
 
 
-                foreach (Node node in (Aspose.Words.CompositeNode)para)
+                foreach (Node node in para)
                 {
                     if (node.NodeType == NodeType.Run)
                     {
@@ -1991,7 +1991,7 @@ namespace Pelvitix.Reporting
                 }
 
 
-                foreach (Node node in (Aspose.Words.CompositeNode)tmpDocParagraph)
+                foreach (Node node in tmpDocParagraph)
                 {
                     if (node.NodeType == NodeType.Run)
                     {

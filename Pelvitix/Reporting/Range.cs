@@ -171,25 +171,25 @@ namespace Pelvitix.Reporting
         {
             // Returns false when the slot for that kind of field is already filled; the first
             // field seen wins and later duplicates are ignored.
-            bool returnValll = true;
+            bool slotWasEmpty = true;
             //Aus impliziten Gründen machen wir hier nichts was nicht der Fall sein kann
             if (rangeField.FieldTyp == "rBegin")
             {
                 // The assignment inside the condition stores whether the slot was empty, and that
                 // value is the method's result.
-                if (returnValll = (_RangeBegin == null))//Gewolltes =
+                if (slotWasEmpty = (_RangeBegin == null))//Gewolltes =
                 {
                     _RangeBegin = rangeField;
                 }
             }
             else
             {
-                if (returnValll = (_RangeEnd == null))//Gewolltes =
+                if (slotWasEmpty = (_RangeEnd == null))//Gewolltes =
                 {
                     _RangeEnd = rangeField;
                 }
             }
-            return returnValll;
+            return slotWasEmpty;
         }
 
         /// <summary>
@@ -219,25 +219,25 @@ namespace Pelvitix.Reporting
                     {
                         endNode = endNode.ParentNode;
                     }
-                    Node enmd = currentNode;
+                    Node rangeNode = currentNode;
                     // Nodes are collected first and removed afterwards, because removing while
                     // walking would break the NextSibling chain.
                     while (!end)
                     {
-                        if (enmd == endNode) { end = true; }
-                        stack.Add(enmd);
+                        if (rangeNode == endNode) { end = true; }
+                        stack.Add(rangeNode);
                         // At the end of a body the walk continues with the first node of the next
                         // section; this requires the end to lie in a later section, which
                         // IsVerified checks.
-                        if (enmd.NextSibling == null && !end)
+                        if (rangeNode.NextSibling == null && !end)
                         {
                             //Nächste Section
-                            Section sec = (Section)enmd.GetAncestor(NodeType.Section).NextSibling;
-                            enmd = sec.Body.FirstChild;
+                            Section sec = (Section)rangeNode.GetAncestor(NodeType.Section).NextSibling;
+                            rangeNode = sec.Body.FirstChild;
                         }
                         else
                         {
-                            enmd = enmd.NextSibling;
+                            rangeNode = rangeNode.NextSibling;
                         }
                     }
                     foreach (Node n in stack)
@@ -289,20 +289,20 @@ namespace Pelvitix.Reporting
                 {
                     endNode = endNode.ParentNode;
                 }
-                Node enmd = currentNode;
+                Node rangeNode = currentNode;
                 while (!end)
                 {
-                    if (enmd == endNode) { end = true; }
-                    stack.Add(enmd);
-                    if (enmd.NextSibling == null && !end)
+                    if (rangeNode == endNode) { end = true; }
+                    stack.Add(rangeNode);
+                    if (rangeNode.NextSibling == null && !end)
                     {
                         //Nächste Section
-                        Section sec = (Section)enmd.GetAncestor(NodeType.Section).NextSibling;
-                        enmd = sec.Body.FirstChild;
+                        Section sec = (Section)rangeNode.GetAncestor(NodeType.Section).NextSibling;
+                        rangeNode = sec.Body.FirstChild;
                     }
                     else
                     {
-                        enmd = enmd.NextSibling;
+                        rangeNode = rangeNode.NextSibling;
                     }
                 }
                 foreach (Node n in stack)

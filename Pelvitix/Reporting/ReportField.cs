@@ -412,11 +412,11 @@ namespace Pelvitix.Reporting
             // An empty or null TargetContent inserts nothing; the field can still be removed.
             if (!String.IsNullOrEmpty(TargetContent))
             {
-                Run numberedRow = GetFieldResultRun();
-                numberedRow.Text = TargetContent;
+                Run resultRun = GetFieldResultRun();
+                resultRun.Text = TargetContent;
                 // The new run goes after the FieldEnd, so it survives when the field nodes are
                 // later removed.
-                ParentParagraph.InsertAfter(numberedRow, EndNode);
+                ParentParagraph.InsertAfter(resultRun, EndNode);
             }
             if (removeAfterMerge)
             {
@@ -436,7 +436,7 @@ namespace Pelvitix.Reporting
             {
                 //World around aspose store field elements int various
                 //spans. First step remove the with the end mark
-                Paragraph _P = ParentParagraph;
+                Paragraph fieldParagraph = ParentParagraph;
                 // Removes every sibling up to the FieldEnd, then the FieldEnd itself, then the
                 // start; a FieldEnd from a nested field ends the loop early.
                 while (_FieldStart.NextSibling.NodeType != NodeType.FieldEnd)
@@ -450,9 +450,9 @@ namespace Pelvitix.Reporting
                 _FieldEnd = null;
                 // The paragraph is taken before removal, because ParentParagraph needs the start
                 // node, which is cleared afterwards.
-                if (deleteEmtpyParagraph && !_P.HasChildNodes)
+                if (deleteEmtpyParagraph && !fieldParagraph.HasChildNodes)
                 {
-                    _P.Remove();
+                    fieldParagraph.Remove();
                 }
             }
         }

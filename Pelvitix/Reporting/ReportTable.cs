@@ -166,8 +166,8 @@ public class ReportTable {
 
    public void RemoveRowFields() {
       for (int i = 0; i < _RowFields.Count; i++) {
-         ReportField column = _RowFields[i];
-         column.Remove(false);
+         ReportField rowField = _RowFields[i];
+         rowField.Remove(false);
       }
    }
 

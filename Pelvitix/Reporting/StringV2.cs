@@ -17,7 +17,7 @@ namespace Pelvitix.Reporting
 		/// </summary>
 		public static void TestIsNullOrWhiteSpace()
 		{
-			string[] array = new string[6]
+			string[] samples = new string[6]
 			{
 				null,
 				string.Empty,
@@ -26,8 +26,7 @@ namespace Pelvitix.Reporting
 				"  \t   ",
 				new string('\u2000', 10)
 			};
-			string[] array2 = array;
-			foreach (string value in array2)
+			foreach (string value in samples)
 			{
 				IsNullOrWhiteSpace(value);
 			}
