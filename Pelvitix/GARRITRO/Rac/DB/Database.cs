@@ -141,10 +141,10 @@ namespace Pelvitix.GARRITRO.Rac.DB
         /// </summary>
         public DbPropertyRecord GetAttDef(string attId)
         {
-            string str;
-            if (this._AttTabIndex.TryGetValue(attId, out str))
+            string tabName;
+            if (this._AttTabIndex.TryGetValue(attId, out tabName))
             {
-                return this.GetRecord<DbPropertyRecord>(str, attId);
+                return this.GetRecord<DbPropertyRecord>(tabName, attId);
             }
             return null;
         }
@@ -237,12 +237,12 @@ namespace Pelvitix.GARRITRO.Rac.DB
                     // A property id seen in an earlier table keeps that table when this record is
                     // a Panel; any other display type takes over the mapping, so the later table
                     // wins.
-                    bool flag = true;
+                    bool mapsToThisTable = true;
                     if (this._AttTabIndex.ContainsKey(record.Id) && (record.DisplayTp == DisplayType.Panel))
                     {
-                        flag = false;
+                        mapsToThisTable = false;
                     }
-                    if (flag)
+                    if (mapsToThisTable)
                     {
                         this._AttTabIndex[record.Id] = table.TabName;
                         // Only combo boxes carrying a FormatStr are recorded as referring to
@@ -251,22 +251,22 @@ namespace Pelvitix.GARRITRO.Rac.DB
                         {
                             continue;
                         }
-                        List<string> collection = null;
-                        if (!this._ForeignKeysInvers.TryGetValue(record.FormatStr, out collection))
+                        List<string> referencingIds = null;
+                        if (!this._ForeignKeysInvers.TryGetValue(record.FormatStr, out referencingIds))
                         {
-                            collection = new List<string>();
-                            this._ForeignKeysInvers[record.FormatStr] = collection;
+                            referencingIds = new List<string>();
+                            this._ForeignKeysInvers[record.FormatStr] = referencingIds;
                         }
-                        collection.Add(record.Id);
+                        referencingIds.Add(record.Id);
                     }
                 }
             }
             // Needs the table index filled above; if there is no "Constraints" table, both
             // constraint indexes stay empty.
-            List<DbConstraint> list5 = this.GetRecords<DbConstraint>("Constraints");
-            if (list5 != null)
+            List<DbConstraint> constraints = this.GetRecords<DbConstraint>("Constraints");
+            if (constraints != null)
             {
-                foreach (DbConstraint co in list5)
+                foreach (DbConstraint co in constraints)
                 {
                     // Constraints with a null HwId or RoomFctId throw here, because dictionary
                     // keys cannot be null.

@@ -84,7 +84,7 @@ namespace Pelvitix.GARRITRO.Rac.DB
         public List<T> GetRecords<T>() where T: DbRecord
         {
             // Same length and order as Data; records that are not a T become null.
-            return this.Data.ConvertAll<T>(c => (T)(c as T));
+            return this.Data.ConvertAll<T>(c => c as T);
         }
     }
 }
