@@ -14,7 +14,7 @@ public class BinDataPage : Pelvitix.Webframework.DefaultWebPage
         {
             int           modeInt;
             BinDataModes  mode = BinDataModes.BDMNone;
-            bool          btlob = false;
+            bool          fromBlob = false;
 
             // Avoid request timeout while retrieving document by secondary thread
             if (WebApplication.IsOBDELIN)
@@ -35,7 +35,7 @@ public class BinDataPage : Pelvitix.Webframework.DefaultWebPage
                 if (((int) mode & (int) BinDataModes.BDMDisposition) != 0)
                     disposition = "attachment";
                 if (((int) mode & (int) BinDataModes.BDMFromDBBlob) != 0)
-                    btlob = true;
+                    fromBlob = true;
             }
 
             // Get data from SQL blob or from external document?
@@ -48,7 +48,7 @@ public class BinDataPage : Pelvitix.Webframework.DefaultWebPage
                 // A file named in the request is served only from the DB folder, which holds the
                 // documents; a blob is named by its key.
                 string dbDir = Path.GetFullPath(WebApplication.GetPhysicalPath("DB")) + Path.DirectorySeparatorChar;
-                fileName = btlob || (value != null && Path.GetFullPath(value).StartsWith(dbDir)) ? value : null;
+                fileName = fromBlob || (value != null && Path.GetFullPath(value).StartsWith(dbDir)) ? value : null;
             }
 
             if (fileName == null)
@@ -61,7 +61,7 @@ public class BinDataPage : Pelvitix.Webframework.DefaultWebPage
                     if (altFileName != null)
                     {
                         fileName = altFileName;
-                        btlob = false;
+                        fromBlob = false;
                     }
                 }
             }
@@ -69,7 +69,7 @@ public class BinDataPage : Pelvitix.Webframework.DefaultWebPage
             if (fileName != null)
             {
                 string filepath = fileName.Replace('/','\\');
-                if (filepath != null && filepath != string.Empty && (File.Exists(filepath) || btlob))
+                if (filepath != null && filepath != string.Empty && (File.Exists(filepath) || fromBlob))
                 {
                     Pelvitix.Util.Tracing.Trace(_Session.ID, Tracing.Keys.Trace, "GetBindata", filepath);
 
@@ -78,7 +78,7 @@ public class BinDataPage : Pelvitix.Webframework.DefaultWebPage
                         byte[]  buffer = null;
                         Stream  fs;
 
-                        if (btlob)
+                        if (fromBlob)
                             fs = _Session.AppMod.GetBindataStream(filepath);
                         else
                             fs = new FileStream(filepath, FileMode.Open, FileAccess.Read);

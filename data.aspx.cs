@@ -54,23 +54,23 @@ public class modules_kernel_ui_data : Pelvitix.Webframework.DefaultWebPage
         {
             StringBuilder  sb = new StringBuilder();
             string         footer = null;
-            int            items;
+            int            lastIndex;
 
             sb.Append("<div>");
             if (strlist.Count > 0)
             {
                 if (strlist.Count > 10)
                 {
-                    items = 9;
+                    lastIndex = 9;
                     footer = _Session.AppModTranslation.Text("qslInfoMatchF10");
                 }
                 else
                 {
-                    items = strlist.Count - 1;
+                    lastIndex = strlist.Count - 1;
                     footer = _Session.AppModTranslation.Text("qslInfoMatchAll");
                 }
 
-                for (int i = 0; i <= items; i++)
+                for (int i = 0; i <= lastIndex; i++)
                 {
                     searchString = strlist[i];
                     sb.Append("<a href=\"javascript:void 0\" data-ident=\"");

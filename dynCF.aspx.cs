@@ -101,7 +101,7 @@ public class DynCF : Pelvitix.Webframework.DefaultWebPage
                                                                      null);
                 wds.Description = _Session.KernelTranslation.Text("msgWinIdMismatch");
 
-                Tracing.Trace(_Session.ID, Tracing.Keys.Trace, "Session.PerformDataChangeLoop", "Request blocked by WinId", incomingWinId.ToString(), _Session.WinId.ToString());
+                Tracing.Trace(_Session.ID, Tracing.Keys.Trace, "Session.PerformDataChangeLoop", "Request blocked by WinId", incomingWinId, _Session.WinId.ToString());
             }
             else
             {
