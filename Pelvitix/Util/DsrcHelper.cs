@@ -89,8 +89,7 @@ namespace Pelvitix.Util {
                 }
             }
 
-            text = result;
-            return text;
+            return result;
         }
 
         public static string FormatMultiLine(string text) {
@@ -131,23 +130,23 @@ namespace Pelvitix.Util {
         }
 
         private static bool GetNextList(ref string value, out string text, out List<string> listentries) {
-            string rest1 = null;
+            string listBody = null;
             if (value != null) {
-                rest1 = GetInnerText(ref value, "<UL>", out text);
+                listBody = GetInnerText(ref value, "<UL>", out text);
                 text = GetCorrectedText(text);
             } else {
                 text = null;
             }
 
             listentries = new List<string>();
-            while (rest1 != null) {
-                string listentry = GetInnerText(ref rest1, "<LI>");
+            while (listBody != null) {
+                string listentry = GetInnerText(ref listBody, "<LI>");
                 if (listentry != null) {
                     listentries.Add(listentry);
                 }
             }
             // Ends once the text holds no further <UL> and nothing is left before it.
-            return rest1 != null || text != null;
+            return listBody != null || text != null;
         }
 
         private static string GetCorrectedText(string text, bool hack4Html = false) {

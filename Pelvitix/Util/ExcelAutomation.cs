@@ -42,7 +42,7 @@ namespace Pelvitix.Util
             XmlNode table = tableRowTemplate.ParentNode;
 
             XmlAttribute index;
-            int tablePk = -1;
+            int templatePos = -1;
             int rowCount = 0;
             for (int i = 0; i < table.ChildNodes.Count; i++)
             {
@@ -54,7 +54,7 @@ namespace Pelvitix.Util
                         index = (XmlAttribute)tableRowTemplate.Attributes.GetNamedItem("ss:Index");
                         if (!int.TryParse(index.Value, out rowCount))
                             break;
-                        tablePk = i;
+                        templatePos = i;
                         break;
                     }
                 }
@@ -66,9 +66,9 @@ namespace Pelvitix.Util
             // Fix indices of all following lines
             rowCount--;
             // Scanning restarts at the template's old position, which now holds the row that
-            // followed it; if the template was not found, tablePk stays -1 and ChildNodes[-1]
+            // followed it; if the template was not found, templatePos stays -1 and ChildNodes[-1]
             // fails.
-            for (int i = tablePk; i < table.ChildNodes.Count; i++)
+            for (int i = templatePos; i < table.ChildNodes.Count; i++)
             {
                 if (table.ChildNodes[i] is XmlElement)
                 {
@@ -127,16 +127,16 @@ namespace Pelvitix.Util
                 namedCells[n].ParentNode.RemoveChild(namedCells[n]);
 
             // To keep everything nice and neat, all Row elements should have a rank index
-            string i = refNode.GetAttribute("ss:Index");
+            string refIndex = refNode.GetAttribute("ss:Index");
             // The clone takes the reference row's index and is inserted before it; the reference
             // row then moves down by one, so repeated calls keep appending rows just above it.
-            SetAttribute(elem.OwnerDocument, elem, "Index", i);
+            SetAttribute(elem.OwnerDocument, elem, "Index", refIndex);
 
                 refNode.ParentNode.InsertBefore(elem, refNode);
             IncRowIndex(refNode);
 
             // int.Parse throws when the reference row carries no numeric ss:Index.
-            index = int.Parse(i);
+            index = int.Parse(refIndex);
                 return elem;
         }
 
@@ -297,38 +297,38 @@ namespace Pelvitix.Util
             if (y2 == 0) y2 = int.MaxValue;
             if (x2 == 0) x2 = int.MaxValue;
 
-            string[] ss = referredCells.Split(new char[] { ':' });
-            string s = ss[0];
+            string[] cellRefs = referredCells.Split(new char[] { ':' });
+            string s = cellRefs[0];
             // Example: "R4C3" splits into "", "4", "3"; "R4" or "C3" splits into two parts and the
             // leading letter decides whether it is a row or a column.
-            string[] sss = s.Split(new char[] { 'R', 'C' });
-            if (sss.Length == 2)
+            string[] startParts = s.Split(new char[] { 'R', 'C' });
+            if (startParts.Length == 2)
             {
                 if (s[0] == 'R')
-                    y1 = int.Parse(sss[1]);
+                    y1 = int.Parse(startParts[1]);
                 else
-                    x1 = int.Parse(sss[1]);
+                    x1 = int.Parse(startParts[1]);
             }
             else
             {
-                y1 = int.Parse(sss[1]);
-                x1 = int.Parse(sss[2]);
+                y1 = int.Parse(startParts[1]);
+                x1 = int.Parse(startParts[2]);
             }
-            if (ss.Length >= 2)
+            if (cellRefs.Length >= 2)
             {
-                s = ss[1];
-                string[] ssss = s.Split(new char[] { 'R', 'C' });
-                if (ssss.Length == 2)
+                s = cellRefs[1];
+                string[] endParts = s.Split(new char[] { 'R', 'C' });
+                if (endParts.Length == 2)
                 {
                     if (s[0] == 'R')
-                        y2 = int.Parse(ssss[1]);
+                        y2 = int.Parse(endParts[1]);
                     else
-                        x2 = int.Parse(ssss[1]);
+                        x2 = int.Parse(endParts[1]);
                 }
                 else
                 {
-                    y2 = int.Parse(ssss[1]);
-                    x2 = int.Parse(ssss[2]);
+                    y2 = int.Parse(endParts[1]);
+                    x2 = int.Parse(endParts[2]);
                 }
             }
             else
@@ -359,11 +359,11 @@ namespace Pelvitix.Util
             if (nodes != null)
             {
                 string cellName;
-                string key;
+                string referredCells;
                 foreach (XmlElement n in nodes)
                 {
                     cellName = n.GetAttribute("ss:RefersTo");
-                    if (tableName == null || tableName == GetTableName(cellName, out key))
+                    if (tableName == null || tableName == GetTableName(cellName, out referredCells))
                         names.Add(n.GetAttribute("ss:Name"), cellName);
                 }
             }
@@ -1058,21 +1058,21 @@ namespace Pelvitix.Util
             {
             // Rows without an index continue counting from the previous row
             string xpath = "./ss:Row[./@ss:Index]";
-            XmlNodeList nodes = CurrentTable.SelectNodes(xpath, nameSpaceMgr);
-            string xpath2 = "./ss:Row";
-            XmlNodeList nodes2 = CurrentTable.SelectNodes(xpath2, nameSpaceMgr);
-            if (nodes2 != null)
+            XmlNodeList indexedRows = CurrentTable.SelectNodes(xpath, nameSpaceMgr);
+            string allRowsXpath = "./ss:Row";
+            XmlNodeList allRows = CurrentTable.SelectNodes(allRowsXpath, nameSpaceMgr);
+            if (allRows != null)
             {
-                int xmlNodes = nodes2.Count;
+                int rowCount = allRows.Count;
                 // Nothing is changed when every row already carries an index.
-                if (nodes == null || nodes.Count != xmlNodes)
+                if (indexedRows == null || indexedRows.Count != rowCount)
                 {
                     string uri = nameSpaceMgr.LookupNamespace("ss");
                     XmlElement tableRow;
                     int rowIndex = 0;
-                    for (int i = 0; i < xmlNodes; i++)
+                    for (int i = 0; i < rowCount; i++)
                     {
-                        tableRow = nodes2[i] as XmlElement;
+                        tableRow = allRows[i] as XmlElement;
                         int parserIndex;
                         bool hasRowIndex = int.TryParse(tableRow.GetAttribute("Index", uri), out parserIndex);
                             if (hasRowIndex)

@@ -59,19 +59,19 @@ namespace Pelvitix.Util
 
         public static bool ClearDirectory(string path, bool keepOrCreate, bool recursive)
         {
-            int num;
-            return ClearDirectory(path, keepOrCreate, recursive, out num, null);
+            int deletedCount;
+            return ClearDirectory(path, keepOrCreate, recursive, out deletedCount, null);
         }
 
         /// <summary>
         /// Deletes the files of the folder (and its subfolders when recursive), except the entries
         /// named in exceptions. With keepOrCreate the folder stays, and is created when missing;
-        /// otherwise it is removed. num counts the deleted files. Returns false when anything could
+        /// otherwise it is removed. deletedCount counts the deleted files. Returns false when anything could
         /// not be deleted.
         /// </summary>
-        public static bool ClearDirectory(string path, bool keepOrCreate, bool recursive, out int num, string[] exceptions)
+        public static bool ClearDirectory(string path, bool keepOrCreate, bool recursive, out int deletedCount, string[] exceptions)
         {
-            num = 0;
+            deletedCount = 0;
             bool ok = true;
             DirectoryInfo dir = new DirectoryInfo(path);
             if (dir.Exists)
@@ -90,13 +90,13 @@ namespace Pelvitix.Util
                             {
                                 int sub;
                                 ok &= ClearDirectory(entry.FullName, false, true, out sub, null);
-                                num += sub;
+                                deletedCount += sub;
                             }
                         }
                         else
                         {
                             entry.Delete();
-                            num++;
+                            deletedCount++;
                         }
                     }
                     catch (Exception)

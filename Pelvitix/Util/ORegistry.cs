@@ -23,18 +23,18 @@ namespace Pelvitix.Util
         public static string[] GetKeys(string subkey, bool localMachine)
         {
             subkey = FullSubKey(subkey);
-            RegistryKey ok;
+            RegistryKey rk;
             if (localMachine)
             {
-                ok = Registry.LocalMachine.OpenSubKey(subkey, false);
+                rk = Registry.LocalMachine.OpenSubKey(subkey, false);
             }
             else
             {
-                ok = Registry.CurrentUser.OpenSubKey(subkey, false);
+                rk = Registry.CurrentUser.OpenSubKey(subkey, false);
             }
-            if (ok != null)
+            if (rk != null)
             {
-                return ok.GetValueNames();
+                return rk.GetValueNames();
             }
             else
             {
@@ -57,20 +57,20 @@ namespace Pelvitix.Util
         }
         public static object GetValue(string subkey, string key, bool localMachine)
         {
-            RegistryKey ok;
+            RegistryKey rk;
             object ret = null;
             subkey = FullSubKey(subkey);
             if (localMachine)
             {
-                ok = Registry.LocalMachine.OpenSubKey(subkey, false);
+                rk = Registry.LocalMachine.OpenSubKey(subkey, false);
             }
             else
             {
-                ok = Registry.CurrentUser.OpenSubKey(subkey, false);
+                rk = Registry.CurrentUser.OpenSubKey(subkey, false);
             }
-            if (ok != null)
+            if (rk != null)
             {
-                ret = ok.GetValue(key);
+                ret = rk.GetValue(key);
             }
             return ret;
         }

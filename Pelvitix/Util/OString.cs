@@ -313,19 +313,19 @@ namespace Pelvitix.Util {
         
             #region ** SET/GET **
         
-            public void Put(char char1, string str2) {
+            public void Put(char ch, string replacement) {
                 // Put expects chars in 0..255; a higher code is past the table end and makes the
                 // indexer throw.
-                int index = Convert.ToInt16(char1);
-                arrList[index] = str2;
+                int index = Convert.ToInt16(ch);
+                arrList[index] = replacement;
             }
         
-            public string Get(char char1) {
-                uint index = Convert.ToUInt16(char1);
+            public string Get(char ch) {
+                uint index = Convert.ToUInt16(ch);
                 if (index < arrList.Count) {
                     return Convert.ToString(arrList[(int) index]);
                 } else {
-                    return Convert.ToString(char1);
+                    return Convert.ToString(ch);
                 }
             }
         

@@ -245,8 +245,8 @@ namespace Pelvitix.Util
         //-----------------------------------
         public SimpleRecord[] GetValues(string sql, string contextInfo)
         {
-            string s;
-            return GetValues(sql, new RowReaderFct(SimpleRecord.ReadRow), typeof(SimpleRecord), contextInfo, out s) as SimpleRecord[];
+            string errMsg;
+            return GetValues(sql, new RowReaderFct(SimpleRecord.ReadRow), typeof(SimpleRecord), contextInfo, out errMsg) as SimpleRecord[];
         }
 
         //-----------------------------------
@@ -254,8 +254,8 @@ namespace Pelvitix.Util
         //-----------------------------------
         public object GetValue(string sql, string contextInfo)
         {
-            string s;
-            return GetValue(sql, null, null, contextInfo, out s);
+            string errMsg;
+            return GetValue(sql, null, null, contextInfo, out errMsg);
         }
 
         //-----------------------------------
@@ -357,8 +357,8 @@ namespace Pelvitix.Util
 
         public int Execute(string sql, string contextInfo)
         {
-            string s; 
-            return Execute(sql, null, contextInfo, out s);
+            string errMsg; 
+            return Execute(sql, null, contextInfo, out errMsg);
         }
         public int Execute(string sql, string contextInfo, out string errMsg)
         {
@@ -366,8 +366,8 @@ namespace Pelvitix.Util
         }
         public int Execute(string sql, Transaction tract)
         {
-            string s; 
-            return Execute(sql, tract, tract.ContextInfo, out s);
+            string errMsg; 
+            return Execute(sql, tract, tract.ContextInfo, out errMsg);
         }
         public int Execute(string sql, Transaction tract, out string errMsg)
         {
@@ -1109,47 +1109,47 @@ namespace Pelvitix.Util
             }
         }
 
-        private static string MakeSqlAutoParameter(object param1, MakeSQLFlags flags)
+        private static string MakeSqlAutoParameter(object arg, MakeSQLFlags flags)
         {
             string s = null;
 
-            if (param1 == null)
+            if (arg == null)
             {
-                s = MakeSqlString(DataTypeGroups.Undefined, param1, flags);
+                s = MakeSqlString(DataTypeGroups.Undefined, arg, flags);
             }
 
-            else if (param1 is TypedParam)
+            else if (arg is TypedParam)
             {
-                s = MakeSqlString(((TypedParam)param1).Tp, ((TypedParam)param1).Value, flags);
+                s = MakeSqlString(((TypedParam)arg).Tp, ((TypedParam)arg).Value, flags);
             }
 
-            else if (param1 is string)
+            else if (arg is string)
             {
-                s = MakeSqlString(DataTypeGroups.UnicodeText, param1, flags);
+                s = MakeSqlString(DataTypeGroups.UnicodeText, arg, flags);
             }
 
-            else if (param1 is long || param1 is int || param1 is short)
+            else if (arg is long || arg is int || arg is short)
             {
-                s = MakeSqlString(DataTypeGroups.Integer, param1, flags);
+                s = MakeSqlString(DataTypeGroups.Integer, arg, flags);
             }
 
-            else if (param1 is float || param1 is double)
+            else if (arg is float || arg is double)
             {
-                s = MakeSqlString(DataTypeGroups.Float, param1, flags);
+                s = MakeSqlString(DataTypeGroups.Float, arg, flags);
             }
 
-            else if (param1 is DateTime)
+            else if (arg is DateTime)
             {
-                s = MakeSqlString(DataTypeGroups.DateTime, param1, flags);
+                s = MakeSqlString(DataTypeGroups.DateTime, arg, flags);
             }
-            else if (param1 is Boolean)
+            else if (arg is Boolean)
             {
-                s = MakeSqlString(DataTypeGroups.Bool, param1, flags);
+                s = MakeSqlString(DataTypeGroups.Bool, arg, flags);
             }
 
-            else if (param1 is List<int>)
+            else if (arg is List<int>)
             {
-                List<int> data = param1 as List<int>;
+                List<int> data = arg as List<int>;
                 StringBuilder integers = new StringBuilder();
                 for (int i = 0; i < data.Count; i++)
                 {
@@ -1162,9 +1162,9 @@ namespace Pelvitix.Util
                 s = integers.ToString();
             }
 
-            else if (param1 is List<string>)
+            else if (arg is List<string>)
             {
-                List<string> data = param1 as List<string>;
+                List<string> data = arg as List<string>;
                 StringBuilder strings = new StringBuilder();
                 for (int i = 0; i < data.Count; i++)
                 {
@@ -1179,7 +1179,7 @@ namespace Pelvitix.Util
             {
                 // Other types, such as decimal and byte, are quoted as ANSI text using ToString
                 // under the current culture.
-                s = MakeSqlString(DataTypeGroups.Text, param1.ToString(), flags);
+                s = MakeSqlString(DataTypeGroups.Text, arg.ToString(), flags);
             }
             return s;
         }
@@ -1212,8 +1212,8 @@ namespace Pelvitix.Util
                 {
                     // The search for "null" starts after the five letters of "where", so a null
                     // before the clause never triggers the rewrite.
-                    int null3 = result.IndexOf("null", where + 5, StringComparison.OrdinalIgnoreCase); //5 length "where"
-                    if (null3 >= 0)
+                    int nullPos = result.IndexOf("null", where + 5, StringComparison.OrdinalIgnoreCase); //5 length "where"
+                    if (nullPos >= 0)
                     {
                         string subString = result.Substring(where);
 

@@ -40,8 +40,8 @@ namespace Pelvitix.Util
     };
 
     private const string DEFAULT_CONFIG_FILE = @"trace.xml";
-    private const string TraceDelim3 = " : ";
-    private const string TraceDelim4 = "; ";
+    private const string ActivityDelim = " : ";
+    private const string ParameterDelim = "; ";
     /// <summary>
     /// Mask of enabled keys from the settings file. NONE means file tracing is off.
     /// </summary>
@@ -441,11 +441,11 @@ namespace Pelvitix.Util
       if (parameters != null && parameters.Length > 0)
       {
         // Parameters are joined with "; ", so ("a","b") becomes "a; b".
-        parameter = string.Join(TraceDelim4, parameters);
+        parameter = string.Join(ParameterDelim, parameters);
       }
 
       System.Diagnostics.Trace.Write(activity);
-      System.Diagnostics.Trace.WriteLine(TraceDelim3 + parameter);
+      System.Diagnostics.Trace.WriteLine(ActivityDelim + parameter);
 
       if (_TraceWriter != null && ((context & _TraceKeys) != 0))
       {
