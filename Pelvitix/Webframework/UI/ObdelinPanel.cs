@@ -130,13 +130,13 @@ namespace Pelvitix.Webframework.UI
         private void build(string title)
         {
             this.CssClass = "panel";
-            Panel p1 = new Panel();
-            p1.CssClass = "panelTitle";
-            this.Controls.Add(p1);
-            Label l1 = new Label();
-            l1.Text = title;
-            p1.Controls.Add(l1);
-            Title = p1;
+            Panel titlePanel = new Panel();
+            titlePanel.CssClass = "panelTitle";
+            this.Controls.Add(titlePanel);
+            Label titleLabel = new Label();
+            titleLabel.Text = title;
+            titlePanel.Controls.Add(titleLabel);
+            Title = titlePanel;
             refContent = this;
         }
     }

@@ -66,14 +66,14 @@ namespace Pelvitix.Webframework.UI
       t.CellSpacing = 0;
       t.CssClass = "panelTitle";
       Controls.Add(t);
-      TableRow tr1 = new TableRow();
-      t.Rows.Add(tr1);
+      TableRow titleRow = new TableRow();
+      t.Rows.Add(titleRow);
       TableCell tc = new TableCell(); // title
       tc.CssClass = "panelTitle_text";
       // An empty title becomes a non-breaking space so the title cell keeps its height.
       tc.Text = title.Length > 0 ? title : "&nbsp;";
       this.Title = tc;
-      tr1.Cells.Add(tc);
+      titleRow.Cells.Add(tc);
       // Only a list of exactly one control is shown as the cancel button; longer lists are
       // ignored.
       if (bList != null && bList.Count == 1)
@@ -82,18 +82,18 @@ namespace Pelvitix.Webframework.UI
         tc.ID = ControlIdents.CancelDialog;
         tc.CssClass = "panelButtons";
         tc.Controls.Add((WebControl) bList[0]);
-        tr1.Cells.Add(tc);
+        titleRow.Cells.Add(tc);
       }
 
-      Panel p1 = new Panel();
-      Controls.Add(p1);
+      Panel contentPanel = new Panel();
+      Controls.Add(contentPanel);
       // Redirects content so AddWebControl and column methods place controls in the body, below
       // the title table.
-      refContent = p1;
-      p1.ID = "C" + DefaultWebPage.KEY_DELIM + ident;
+      refContent = contentPanel;
+      contentPanel.ID = "C" + DefaultWebPage.KEY_DELIM + ident;
       if (scroll)
       {
-        p1.Style[HtmlTextWriterStyle.OverflowY] = ScrollBars.Auto.ToString();
+        contentPanel.Style[HtmlTextWriterStyle.OverflowY] = ScrollBars.Auto.ToString();
       }
     }
     #region static methods

@@ -32,9 +32,9 @@ namespace Pelvitix.Webframework.WebControls  {
 
             if (img != null && img.Length > 0)
             {
-                Image i = new Image();
-                i.ImageUrl = img;
-                Controls.Add(i);
+                Image image = new Image();
+                image.ImageUrl = img;
+                Controls.Add(image);
             }
             else
             {
