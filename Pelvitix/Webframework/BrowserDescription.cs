@@ -83,13 +83,13 @@ namespace Pelvitix.Webframework
         {
             get
             {
-                bool brw = true;
+                bool supported = true;
                     // where RWD is not supported
                 if (_BrwName == BRW_MSIE &&
                     _MajorVersion <= 8 && 
                     _RealMajorVersion < 9)
-                    brw = false;
-                return brw;
+                    supported = false;
+                return supported;
             }
         }
 

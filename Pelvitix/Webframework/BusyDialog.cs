@@ -207,11 +207,11 @@ public class BusyDialog : ObdelinDialog {
       filename = docProvider.CreateDocument(ref displayText);
       // A null filename from the provider counts as failure.
       rv = (filename != null);
-      string s = rv ? docProvider.GetText(DocProviderText.Finished) : docProvider.GetText(DocProviderText.Error);
+      string resultText = rv ? docProvider.GetText(DocProviderText.Finished) : docProvider.GetText(DocProviderText.Error);
       // The provider's finished or error text replaces the progress text only when it supplies
       // one.
-      if (s != null) {
-        displayText = s;
+      if (resultText != null) {
+        displayText = resultText;
       }
       parameters[Convert.ToInt32(ParamIdxDownload.Filename)] = filename;
     }

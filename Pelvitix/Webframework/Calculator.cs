@@ -79,8 +79,8 @@ namespace Pelvitix.Webframework
 				bool ok = true;
 								
 				testCases = new List<TestCase>();
-				Calculator fw = new Calculator(sessionId, new ResolveParamFct(DummyParams));
-				fw.AllowDebugOutput = true;
+				Calculator calculator = new Calculator(sessionId, new ResolveParamFct(DummyParams));
+				calculator.AllowDebugOutput = true;
 
 				testCases.Add(new TestCase("p1 + p2 / 40", 10.5));
 				testCases.Add(new TestCase("1 + 1", 2));
@@ -91,7 +91,7 @@ namespace Pelvitix.Webframework
 				testCases.Add(new TestCase("20 + RoundTo(127 + 10 * 2,10)", 170));
 
 				foreach (TestCase tc in testCases)
-					fw.RunSelfTest(tc);
+					calculator.RunSelfTest(tc);
 
 				foreach (TestCase tc in testCases)
 					if (!tc.IsValid)
@@ -333,7 +333,7 @@ namespace Pelvitix.Webframework
 		/// </summary>
 		public void Parse(string src)
 		{
-			int s = 0;
+			int pos = 0;
 			int tokenStartPos;
 			string token;
 			
@@ -347,7 +347,7 @@ namespace Pelvitix.Webframework
 
 			while (true)
 			{
-				token = GetNextToken(src,ref s,tokens,WhitespaceDelimiters,out tokenStartPos);
+				token = GetNextToken(src,ref pos,tokens,WhitespaceDelimiters,out tokenStartPos);
 
 				if (token == null) break;
 
@@ -407,9 +407,9 @@ namespace Pelvitix.Webframework
 							// Numbers are read culture-independently; anything that does not parse
 							// as a number is treated as a parameter name and resolved at
 							// calculation time.
-							object num = Format.FromCultIndepStr(token, Format.DataType.Float);
-							if (num != null)
-								value.Value = Convert.ToDouble(num);
+							object parsedNumber = Format.FromCultIndepStr(token, Format.DataType.Float);
+							if (parsedNumber != null)
+								value.Value = Convert.ToDouble(parsedNumber);
 							else
 								value.ParamName = token;
 						}
@@ -851,7 +851,7 @@ namespace Pelvitix.Webframework
 			BracketContent bracket = this._CalcLevels.Peek();
 			bracket.Steps.Add(step);
 
-			CalcValue opBefore = this.CheckPendingOperator(); 
+			this.CheckPendingOperator(); 
 
 			string stepStr = double.IsNaN(step.Value) ? step.ParamName : step.Value.ToString();
 			WriteDebugStack(stepStr==null ? "x?" : stepStr);

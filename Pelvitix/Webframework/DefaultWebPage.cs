@@ -282,8 +282,8 @@ namespace Pelvitix.Webframework
                         // Only the part before the first underscore names the command, e.g.
                         // "pbCmdSave_3" becomes "Save"; an underscore right after the prefix
                         // leaves an empty key untouched.
-                        int comma = keyname.IndexOf('_');
-                        if (comma > 0) keyname = keyname.Substring(0, comma);
+                        int separatorPos = keyname.IndexOf('_');
+                        if (separatorPos > 0) keyname = keyname.Substring(0, separatorPos);
                     }
                     if (keyname != null)
                     {
@@ -367,12 +367,12 @@ namespace Pelvitix.Webframework
                 }
             }
             // Korrektur Key-Schluessel, der haeufig falsch-escaped uebermittelt wird.
-            string vals2 = request.Params.Get("KEY");
+            string keyValue = request.Params.Get("KEY");
             // A query-string KEY always wins; the Params fallback (which also covers form fields,
             // cookies and server variables) is used only when it is missing.
-            if (vals2 != null && ! query.ContainsKey("KEY"))
+            if (keyValue != null && ! query.ContainsKey("KEY"))
             {
-                Module.AddQueryParam(query, "KEY", ExcludeEvilStrings(vals2));
+                Module.AddQueryParam(query, "KEY", ExcludeEvilStrings(keyValue));
             }
 
             return query;
@@ -438,7 +438,7 @@ namespace Pelvitix.Webframework
 
             if (_Session == null)
             {	// Neue Session erzeugen, wenn keine vorhanden ist
-                BrowserDescription browser = new BrowserDescription((string)Request.ServerVariables.Get("HTTP_USER_AGENT"));
+                BrowserDescription browser = new BrowserDescription(Request.ServerVariables.Get("HTTP_USER_AGENT"));
                 string sessionGUID = HttpContext.Current.Session.SessionID;
 
                 _Session = new Session(sessionGUID, browser);

@@ -249,8 +249,8 @@ namespace Pelvitix.Webframework
 					rootDrive = desktop;
 					
 					// mark "desktop path entries" as processed, since they're known
-					int destops = desktop.Split('\\').Length;
-					for (int i = 0; i < destops; i++)
+					int desktopDepth = desktop.Split('\\').Length;
+					for (int i = 0; i < desktopDepth; i++)
 					{
 						startupPath[i] = null;
 					}
@@ -418,11 +418,11 @@ namespace Pelvitix.Webframework
 					{
 						SortedList<string, DirectoryInfo> dirList 
 							= new SortedList<string,DirectoryInfo>();
-						foreach (DirectoryInfo di2 in subDirs)
+						foreach (DirectoryInfo subDir in subDirs)
 						{
 							// SortedList gives captions in order; Add throws on a duplicate name,
 							// and the outer catch then abandons the level.
-							dirList.Add(di2.Name, di2);
+							dirList.Add(subDir.Name, subDir);
 						}
 
 						foreach (KeyValuePair<string, DirectoryInfo> kvp in dirList)
@@ -460,9 +460,9 @@ namespace Pelvitix.Webframework
 					if (files != null && _Flags != Flags.DirOnly)
 					{
 						SortedList<string, FileInfo> fileList = new SortedList<string,FileInfo>();
-						foreach (FileInfo fi2 in files)
+						foreach (FileInfo fileInfo in files)
 						{
-							fileList.Add(fi2.Name, fi2);
+							fileList.Add(fileInfo.Name, fileInfo);
 						}
 
 						foreach (KeyValuePair<string, FileInfo> kvp in fileList)

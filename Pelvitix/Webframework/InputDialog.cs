@@ -200,7 +200,7 @@ namespace Pelvitix.Webframework
                     _Content[i]._ControlId = i.ToString();
 
                     // Zero means no DisplayType was given, since the field defaults to 0.
-                    if (tp == 0)
+                    if (tp == DisplayType.Unknown)
                     {
                         // DisplayType wasn't set
                         // - Combobox for domain values

@@ -36,7 +36,7 @@ namespace Pelvitix.Webframework {
 
 		
 		public override ServerEvents GetDataChanges(Queue queryQueue, List<WebDataStructure> resultList) {
-			Hashtable _query = (Hashtable)queryQueue.Peek();
+			Hashtable query = (Hashtable)queryQueue.Peek();
 
 			ServerEvents result = base.GetDataChanges(queryQueue, resultList);
 			if (result == ServerEvents.inProgress) {
@@ -61,8 +61,8 @@ namespace Pelvitix.Webframework {
 						// The request key holds an absolute breadcrumb level, and Navigate expects
 						// an offset from CurrentLevel. For example, key "1" at CurrentLevel 3
 						// gives an offset of -2, and Navigate adds it back to get level 1.
-						int i = Convert.ToInt32(this._requestKey) - _Session.MainMenu.CurrentLevel;
-						result = Navigate(queryQueue, resultList, i);
+						int offset = Convert.ToInt32(this._requestKey) - _Session.MainMenu.CurrentLevel;
+						result = Navigate(queryQueue, resultList, offset);
 						break;
 					case Actions.Quit:
 						result = QueryCloseApplication(resultList);
@@ -113,11 +113,11 @@ namespace Pelvitix.Webframework {
 		}
 
 		private ServerEvents NavigateBack(Queue queryQueue, List<WebDataStructure> resultList, string targetLevel) {
-			ObdelinDialog d = _Session.CurrentDialog;
+			ObdelinDialog dialog = _Session.CurrentDialog;
 			// if we are at top level, goto initial module and page - if any
-			if (!d.IsDialog && _Session.MainMenu.BreadCrumbCount <= 1) {
-				MainMenu.BreadCrumb b = _Session.MainMenu.GetBreadCrumb(0);
-				if (b != null) {
+			if (!dialog.IsDialog && _Session.MainMenu.BreadCrumbCount <= 1) {
+				MainMenu.BreadCrumb breadCrumb = _Session.MainMenu.GetBreadCrumb(0);
+				if (breadCrumb != null) {
 					WebApplication.MenuTreeNode mTNode = WebApplication.GetInitialMenuItem();
 					if (mTNode != null) {
 						string modName = mTNode.ModuleName;
@@ -126,7 +126,7 @@ namespace Pelvitix.Webframework {
 							int defPgIndex = defMod.GetPageNbr(mTNode.PageName);
 							// This redirects only when the single breadcrumb differs from the
 							// initial module or page. Otherwise the view stays where it is.
-							if (b.ModuleName != modName || b.PageNbr != defPgIndex) {
+							if (breadCrumb.ModuleName != modName || breadCrumb.PageNbr != defPgIndex) {
 								SelectMainMenuItem(queryQueue, resultList, mTNode.Key);
 								return ServerEvents.updateView;
 							}
@@ -136,8 +136,8 @@ namespace Pelvitix.Webframework {
 				return ServerEvents.updateView;
 			} else {
 				// An open dialog is closed instead of moving back a breadcrumb level.
-				if (d.IsDialog) {
-           d.Close();
+				if (dialog.IsDialog) {
+           dialog.Close();
            return ServerEvents.updateView;
         } else {
 					return Navigate(queryQueue, resultList, -1);
@@ -184,9 +184,9 @@ namespace Pelvitix.Webframework {
 		private bool SelectMainMenuItem(Queue queryQueue, List<WebDataStructure> resultList, string menuKey) {
 			Module m = _Session.MainMenu.GetModuleByMenuKey(menuKey);
 			Trace(_Session.ID, Keys.Session, "SelectMainMenuItem", (m == null ? menuKey : m.ModuleTitle));
-			Hashtable _query = (Hashtable)queryQueue.Peek();
+			Hashtable query = (Hashtable)queryQueue.Peek();
 			if (WebApplication.AppMod != null) {
-				AddFollowUpQuery(queryQueue, _query, "MODULE", WebApplication.AppMod.Name, "FORWARD", "true");
+				AddFollowUpQuery(queryQueue, query, "MODULE", WebApplication.AppMod.Name, "FORWARD", "true");
 			}
 			return _Session.MainMenu.SelectItem(queryQueue, resultList, menuKey, m);
 		}
@@ -222,14 +222,14 @@ namespace Pelvitix.Webframework {
 
 		private ServerEvents Navigate(Queue queryQueue, List<WebDataStructure> resultList, int offset) {
 			ServerEvents result = ServerEvents.updateView;
-			int i = _Session.MainMenu.CurrentLevel + offset;
-			MainMenu.BreadCrumb b = _Session.MainMenu.GetBreadCrumb(i);
-			Trace(_Session.ID, Keys.Session, "Breadcrumb", b == null ? null : b.Caption);
+			int targetLevel = _Session.MainMenu.CurrentLevel + offset;
+			MainMenu.BreadCrumb breadCrumb = _Session.MainMenu.GetBreadCrumb(targetLevel);
+			Trace(_Session.ID, Keys.Session, "Breadcrumb", breadCrumb == null ? null : breadCrumb.Caption);
 			ObdelinPage p = _Session.MainMenu.CurrentDataFramePage;
-			if (p != null && !p.BeforeLeavePage(resultList, _Session.MainMenu.CurrentLevel, i)) { return result; }
+			if (p != null && !p.BeforeLeavePage(resultList, _Session.MainMenu.CurrentLevel, targetLevel)) { return result; }
 			// jump direct to a tree node
-			if (b != null) {
-				_Session.MainMenu.Navigation.Navigate(i);
+			if (breadCrumb != null) {
+				_Session.MainMenu.Navigation.Navigate(targetLevel);
 			}
 			return result;
 		}

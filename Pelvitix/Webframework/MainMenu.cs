@@ -693,7 +693,7 @@ namespace Pelvitix.Webframework
     public WebDataStructure GetBreadCrumbWDS()
     {
       //Bc
-      WebDataStructure bc = new WebDataStructure();
+      WebDataStructure wds = new WebDataStructure();
       int curLevel = CurrentLevel;
       for (int i = 0; i < this._BreadCrumbs.Count; i++)
       {
@@ -703,7 +703,7 @@ namespace Pelvitix.Webframework
         if (breadCrumb != null && breadCrumb.Caption != null)
         {
           DomainValue dv = new DomainValue();
-          bc.Domain.Add(dv);
+          wds.Domain.Add(dv);
           dv.Ident = Convert.ToString(i);
           dv.Value = breadCrumb.Caption;
           // The current crumb is rendered as selected with no action. Every other crumb gets an
@@ -719,10 +719,10 @@ namespace Pelvitix.Webframework
         }
       }
 
-      bc.Type = DisplayType.ActionLinkList;
-      bc.Ident = ControlIdents.Breadcrumb;
-      bc.Sections["tools"] = true;
-      return bc;
+      wds.Type = DisplayType.ActionLinkList;
+      wds.Ident = ControlIdents.Breadcrumb;
+      wds.Sections["tools"] = true;
+      return wds;
     }
 
     public MenuItem GetMenuItem(string moduleName)

@@ -307,18 +307,18 @@ namespace Pelvitix.Webframework
 		{
 			if (query != null)
 			{
-				Object obj = query[key];
-				if (obj != null)
+				Object rawValue = query[key];
+				if (rawValue != null)
 				{
 					// Exact type checks: values stored in any other form, such as a boxed number,
 					// are read as null.
-					if (obj.GetType() == typeof(string))
+					if (rawValue.GetType() == typeof(string))
 					{
-						return (string)obj;
+						return (string)rawValue;
 					}
-					else if (obj.GetType() == typeof(string[]))
+					else if (rawValue.GetType() == typeof(string[]))
 					{
-						string[] value = (string[])obj;
+						string[] value = (string[])rawValue;
 						// An empty array counts as missing and gives null.
 						if (value.Length > 0)
 						{
@@ -350,22 +350,22 @@ namespace Pelvitix.Webframework
 		/// <returns>Constructed breadcrumb container</returns>
 		public MainMenu.BreadCrumb CreateBreadCrumb(int pageNbr, ObdelinPage page)
 		{
-			MainMenu.BreadCrumb bcClass = new MainMenu.BreadCrumb();
-			bcClass.Module = this;
-			bcClass.ModuleName = Definition.Name;
-			bcClass.Page = page;
-			bcClass.PageNbr = pageNbr;
+			MainMenu.BreadCrumb breadCrumb = new MainMenu.BreadCrumb();
+			breadCrumb.Module = this;
+			breadCrumb.ModuleName = Definition.Name;
+			breadCrumb.Page = page;
+			breadCrumb.PageNbr = pageNbr;
 			// With no page given, the module's factory is asked; when it returns null the
 			// breadcrumb keeps a null page and no caption.
-			if (bcClass.Page == null)
+			if (breadCrumb.Page == null)
 			{
-				bcClass.Page = CreatePageObject(pageNbr);
+				breadCrumb.Page = CreatePageObject(pageNbr);
 			}
-			if (bcClass.Page != null)
+			if (breadCrumb.Page != null)
 			{
-				bcClass.Caption = bcClass.Page.BreadCrumbCaption;
+				breadCrumb.Caption = breadCrumb.Page.BreadCrumbCaption;
 			}
-			return bcClass;
+			return breadCrumb;
 		}	
 		
 		/// <summary>

@@ -52,15 +52,13 @@ namespace Pelvitix.Webframework
         /// </summary>
         public ModuleDefinition GetModuleDefinition(string name)
         {
-            ModuleDefinition md = null;
-
             if (name != null)
             {
                 string modName = name.ToUpper();
                 if (_RegisteredModules.ContainsKey(modName))
                     return _RegisteredModules[modName].DefObj;
             }
-            return md;
+            return null;
         }
         #endregion
 
@@ -164,18 +162,18 @@ namespace Pelvitix.Webframework
             ModuleDefinition moduleDef = null;
 
             // if assembly exists in root application's bin folder, just use it
-            bool ret;
+            bool ok;
             try
             {
                 asmName.Name = Path.GetFileNameWithoutExtension(defObjData.file);
                 asm = Assembly.Load(asmName);
-                ret = true;
+                ok = true;
             }
             catch
             {
-                ret = false;
+                ok = false;
             }
-            if (!ret)
+            if (!ok)
                 // if not, try to load from file directly
             {
                 if (File.Exists(sBinPath))
@@ -184,7 +182,7 @@ namespace Pelvitix.Webframework
                     try
                     {
                         asm = Assembly.Load(asmName);
-                        ret = true;
+                        ok = true;
                     }
                     catch (Exception e)
                     {
@@ -196,9 +194,9 @@ namespace Pelvitix.Webframework
                     Pelvitix.Util.Tracing.Trace(callerSessionId, Pelvitix.Util.Tracing.Keys.INIT, "MPool.LoadModule", "module library file does not exist.", sBinPath);
                 }
             }
-            if (ret)
+            if (ok)
             {
-                ret = false;
+                ok = false;
                 Pelvitix.Util.Tracing.Trace(callerSessionId, Pelvitix.Util.Tracing.Keys.INIT, "MPool.LoadModule", "instantiating module ", defObjData.objName);
                 try
                 {
@@ -210,7 +208,7 @@ namespace Pelvitix.Webframework
                         moduleDef.Name = defObjData.name;
                         mSettings.DefObj = moduleDef;
                         AddRegisteredModule(mSettings);
-                        ret = true;
+                        ok = true;
                     }
                     else
                     {
