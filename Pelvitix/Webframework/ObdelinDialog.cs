@@ -229,9 +229,7 @@ public abstract class ObdelinDialog : ObdelinPage {
       }
     }
     else {
-      ServerEvents dataChanged = ServerEvents.unknown;
-
-      dataChanged = GetDataChanges(_QueryQueue, _ResultList);
+      ServerEvents dataChanged = GetDataChanges(_QueryQueue, _ResultList);
       _Session.AppMod.ProcessSessionStateChanges(_ResultList);
       SetSectionDefault(_ResultList);
 

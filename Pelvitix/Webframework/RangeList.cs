@@ -111,14 +111,14 @@ namespace Pelvitix.Webframework
             int minIdx;
             int maxIdx;
 
-            int addIdx = 0;
+            int matchCount = 0;
 
             if (GetRange(sessionID, searchString, out minIdx, out maxIdx))
             {
                 // Returns the total match count, even when fewer entries are added to the list.
                 // Example: 25 matches and maxValues 11 add 11 entries and return 25.
-                addIdx = (maxIdx - minIdx) + 1;// hinzugefuegte werte zaehlen
-                if (addIdx > maxValues)
+                matchCount = (maxIdx - minIdx) + 1;// hinzugefuegte werte zaehlen
+                if (matchCount > maxValues)
                     maxIdx = minIdx + maxValues - 1;
                 for (int i = minIdx; i <= maxIdx; i++)
                 {
@@ -126,7 +126,7 @@ namespace Pelvitix.Webframework
                     result.Add(item.Content);
                 }
             }
-            return addIdx;
+            return matchCount;
         }
 
         /// <summary>
@@ -155,21 +155,21 @@ namespace Pelvitix.Webframework
         /// Binary search narrows towards the search string, then a linear scan returns the first
         /// key in the remaining range with that prefix, or -1.
         /// </summary>
-        private int FindMinValue(string searchString, int min1, int max1)
+        private int FindMinValue(string searchString, int minIdx, int maxIdx)
         {
-            for (; min1 < max1; )
+            for (; minIdx < maxIdx; )
             {
-                int mid = (min1 + max1) / 2;
+                int mid = (minIdx + maxIdx) / 2;
                 string key = (string)GetKey(mid);
-                if ((mid > min1) && (key.CompareTo(searchString) <= 0))
-                    min1 = mid;
-                else if ((mid < max1) && (key.CompareTo(searchString) >= 0))
-                    max1 = mid;
+                if ((mid > minIdx) && (key.CompareTo(searchString) <= 0))
+                    minIdx = mid;
+                else if ((mid < maxIdx) && (key.CompareTo(searchString) >= 0))
+                    maxIdx = mid;
                 else
                     // Siehe http://www.dotnetperls.com/break
                     break;
             }
-            for (int i = min1; i <= max1; i++)
+            for (int i = minIdx; i <= maxIdx; i++)
             {
                 string key = (string)GetKey(i);
                 if (key.StartsWith(searchString))
@@ -178,30 +178,30 @@ namespace Pelvitix.Webframework
             return -1;
         }
 
-        private int FindMaxValue(string searchString, int min1, int max1)
+        private int FindMaxValue(string searchString, int minIdx, int maxIdx)
         {
-            for (; min1 < max1; )
+            for (; minIdx < maxIdx; )
             {
-                // Rounds up so mid moves past min1 and the loop keeps making progress.
-                int mid = (min1 + max1 + 1) / 2;
+                // Rounds up so mid moves past minIdx and the loop keeps making progress.
+                int mid = (minIdx + maxIdx + 1) / 2;
                 string key = (string)GetKey(mid);
                 bool startsWith = key.StartsWith(searchString);
-                if ((mid < max1) && !startsWith)
-                    max1 = mid;
-                else if ((mid > min1) && startsWith)
-                    min1 = mid;
+                if ((mid < maxIdx) && !startsWith)
+                    maxIdx = mid;
+                else if ((mid > minIdx) && startsWith)
+                    minIdx = mid;
                 else
                     break;
             }
-            // This loop checks only index max1 - 1 when it is at least max1, so its body never
-            // runs and min1 is always returned.
-            for (int i = max1 - 1; i >= max1; i--)
+            // This loop checks only index maxIdx - 1 when it is at least maxIdx, so its body never
+            // runs and minIdx is always returned.
+            for (int i = maxIdx - 1; i >= maxIdx; i--)
             {
                 string key = (string)GetKey(i);
                 if (key.StartsWith(searchString))
                     return i;
             }
-            return min1;
+            return minIdx;
         }
 	}
 }

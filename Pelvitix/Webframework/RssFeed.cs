@@ -52,9 +52,9 @@ namespace Pelvitix.Webframework
 				{
 					// PubDate takes pubDate first, then updated, then published. DateTime.MinValue
 					// means a field was not set.
-					DateTime xmlVer = item.XML_PubDate;
-					if( xmlVer != DateTime.MinValue)
-						item.PubDate = xmlVer;
+					DateTime xmlPubDate = item.XML_PubDate;
+					if( xmlPubDate != DateTime.MinValue)
+						item.PubDate = xmlPubDate;
 					else if (item.XML_Updated != DateTime.MinValue)
 						item.PubDate = item.XML_Updated;
 					else

@@ -46,8 +46,8 @@ namespace Pelvitix.Webframework
         {
             // Throws InvalidCastException when other is not an RssItem, and NullReferenceException
             // when other is null.
-            RssItem o2 = (RssItem)other;
-            return this.PubDate.CompareTo(o2.PubDate);
+            RssItem otherItem = (RssItem)other;
+            return this.PubDate.CompareTo(otherItem.PubDate);
         }
 
     }

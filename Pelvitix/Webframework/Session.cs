@@ -146,12 +146,12 @@ namespace Pelvitix.Webframework
             internal bool ClearTempPath(bool keepOrCreate)
             {
                 string tempPath = TempPath;
-                int num = 0;
+                int deletedCount = 0;
                 string[] excpts = null;
                 // When the folder is kept or created, its "resources" subfolder is spared.
                 if (keepOrCreate) excpts = new string[] { "resources" };
-                OFile.ClearDirectory(tempPath, keepOrCreate, true, out num, excpts);
-                Pelvitix.Util.Tracing.Trace(_SessionID, Tracing.Keys.PAGENAVIGATION, "ClearTempPath", new string[] { num.ToString(), System.Environment.UserName });
+                OFile.ClearDirectory(tempPath, keepOrCreate, true, out deletedCount, excpts);
+                Pelvitix.Util.Tracing.Trace(_SessionID, Tracing.Keys.PAGENAVIGATION, "ClearTempPath", new string[] { deletedCount.ToString(), System.Environment.UserName });
                 // Reports whether the folder exists afterwards, so with keepOrCreate false, true
                 // means it could not be removed.
                 return System.IO.Directory.Exists(tempPath);
@@ -298,8 +298,8 @@ namespace Pelvitix.Webframework
             {
                 // Post-increment then modulo gives 000..999 and wraps, e.g. the 1001st read
                 // returns "000" again. Not synchronised between threads.
-                int num = _DlgCnt++ % 1000;
-                return String.Format("{0:000}", num);
+                int counterValue = _DlgCnt++ % 1000;
+                return String.Format("{0:000}", counterValue);
             }
         }
 
@@ -433,13 +433,13 @@ namespace Pelvitix.Webframework
 
         public Translation GetTanslation(string moduleName)
         {
-            Translation Translation = null;
+            Translation translation = null;
             Module mod = GetModule(moduleName);
-            if (mod != null) Translation = mod.Translation;
+            if (mod != null) translation = mod.Translation;
             // Always returns a Translation; an empty one is used when the module or its
             // translation is missing.
-            if (Translation == null) Translation = new Translation();
-            return Translation;
+            if (translation == null) translation = new Translation();
+            return translation;
         }
 
         /// <date>2007-07-26 19:42:44.000 ApplicationRootname/Rootpath entfernt und im Web.config abgebaut</date>
@@ -483,7 +483,7 @@ namespace Pelvitix.Webframework
                     }
                 }
 
-                // Anmeldename aus Shrepoint verfügbar machen
+                // Anmeldename aus SharePoint verfügbar machen
                 _Environment.SetValue("CurrentUserLogin", GetCurrentHttpUserName());
 
                 // Initialisiert alle Elemente für dieses Objekt mit den passenden Environmentvariablen. Nach der Objekterzeugung müssen DIE Umgebungsvariablen nachgezogen werden.
@@ -624,11 +624,9 @@ namespace Pelvitix.Webframework
         private ServerEvents ProcessSessionStateChanges(List<WebDataStructure> resultList, ServerEvents currentServerEvent)
         //-------------------------------------------------------------------------
         {
-            ServerEvents newEvent = ServerEvents.updateView;
-
             //--
             // Breadcrumb
-            newEvent = _MainMenu.CreateBcAndContent(resultList);
+            ServerEvents newEvent = _MainMenu.CreateBcAndContent(resultList);
 
             if ((this.TransferRequest & TransferRequestFlags.RefreshBreadCrumbs) != 0)
             {
@@ -734,7 +732,7 @@ namespace Pelvitix.Webframework
                 // The environment is initialised again for the new user before the login name is
                 // overwritten.
                 _Environment.Init(_CurrentUser);
-                // Anmeldename aus Shrepoint verfügbar machen
+                // Anmeldename aus SharePoint verfügbar machen
                 _Environment.SetValue("CurrentUserLogin", _CurrentUser.Login);
                 isOk = true;
             }

@@ -482,9 +482,9 @@ namespace Pelvitix.Webframework
             // non-counter value for an existing key replaces it.
             if (regKey.Length > 5) // check number part
             {
-                string num = regKey.Substring(regKey.Length - 5);
-                int iNum;
-                if (num[0] == '_' && int.TryParse(num.Substring(1), out iNum))
+                string suffix = regKey.Substring(regKey.Length - 5);
+                int counterValue;
+                if (suffix[0] == '_' && int.TryParse(suffix.Substring(1), out counterValue))
                 {
                     hasCounter = true;
                     regKey = regKey.Substring(0, regKey.Length - 5);

@@ -136,8 +136,6 @@ public class SortDialog : ObdelinDialog {
     int numRows = _TabDesc.RowItems.Count;
     for (short rowIndex = 0; rowIndex < numRows; rowIndex++) {
       WebDataStructure wdsRow = _TabDesc.CreateTableRow(resultList, _TabDesc.RowItems[rowIndex], _Session);
-      // The caption cell is read but left unchanged; only the arrow cells are modified.
-      dv = wdsRow.Domain[0];
       dv = wdsRow.Domain[1];
       // The first row gets no up arrow and the last none down; stale actions are removed because
       // rows are rebuilt after moves.

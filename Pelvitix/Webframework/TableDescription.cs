@@ -742,8 +742,7 @@ namespace Pelvitix.Webframework
         return;
       }
 
-      DataRow row = null;
-      row = tabData.Rows.Add(new object[Cols.Count]);
+      DataRow row = tabData.Rows.Add(new object[Cols.Count]);
 
       for (int i = 0; i < Cols.Count; i++)
       {

@@ -309,14 +309,14 @@ namespace Pelvitix.Webframework
 			// *** create all nodes
 			if (currentlevel != null)
 			{
-				foreach (Node desc in currentlevel)
+				foreach (Node node in currentlevel)
 				{
-					if (ApplyFilter(desc))
+					if (ApplyFilter(node))
 					{
-						desc.CreateWds(resultList);
+						node.CreateWds(resultList);
 						// Descends only into expanded nodes; collapsed branches are not sent.
-						if (desc.Expanded)
-							CreateNodesWds(resultList, desc.ChildNodes);
+						if (node.Expanded)
+							CreateNodesWds(resultList, node.ChildNodes);
 					}
 				}
 			}
@@ -402,11 +402,11 @@ namespace Pelvitix.Webframework
 			CreateEditAreaWds(resultList, null, null);
 
 			// send parent node
-			WebDataStructure prnt = parent.CreateWds(resultList);
+			WebDataStructure parentWds = parent.CreateWds(resultList);
 			
 			// update parent node
 			// ATTENTION: synchronise with client function "extendNode"
-			prnt.Auxiliaries[AuxKeys.RESET_NODE] = true;
+			parentWds.Auxiliaries[AuxKeys.RESET_NODE] = true;
 
 			// send nodes
 			if (parent.ChildNodes != null)
@@ -414,8 +414,8 @@ namespace Pelvitix.Webframework
 
 			// The parent is sent a second time, flagged as commit, after its children, so the
 			// client can finish the reset.
-			prnt = parent.CreateWds(resultList);
-			prnt.Auxiliaries[AuxKeys.COMMIT_NODE] = true;
+			parentWds = parent.CreateWds(resultList);
+			parentWds.Auxiliaries[AuxKeys.COMMIT_NODE] = true;
 		}
 
 		/// <summary>

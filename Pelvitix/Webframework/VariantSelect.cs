@@ -64,22 +64,22 @@ namespace Pelvitix.Webframework
                 switch (dv.Ident)
                 {
                     case ControlIdentsVSel.ColCopy:
-                        dv.Auxiliaries["image"] = dv.Auxiliaries["image"] = WebApplication.CreateIconUrl(@"button/copy.gif");
+                        dv.Auxiliaries["image"] = WebApplication.CreateIconUrl(@"button/copy.gif");
                         break;
                     case ControlIdentsVSel.ColDelete:
-                        dv.Auxiliaries["image"] = dv.Auxiliaries["image"] = WebApplication.CreateIconUrl(@"button/delete.gif");
+                        dv.Auxiliaries["image"] = WebApplication.CreateIconUrl(@"button/delete.gif");
                         break;
                     case ControlIdentsVSel.ColUp:
                         variants = ((Modules.RacModule)_Session.AppMod).CurrentProject.Variants;
                         // No up icon for the first variant and no down icon for the last, so no
                         // move past the list ends is offered.
                         if (variants[0] != Variant)
-                            dv.Auxiliaries["image"] = dv.Auxiliaries["image"] = WebApplication.CreateIconUrl(@"button/up.gif");
+                            dv.Auxiliaries["image"] = WebApplication.CreateIconUrl(@"button/up.gif");
                         break;
                     case ControlIdentsVSel.ColDown:
                         variants = ((Modules.RacModule)_Session.AppMod).CurrentProject.Variants;
                         if (variants[variants.Count - 1] != Variant)
-                            dv.Auxiliaries["image"] = dv.Auxiliaries["image"] = WebApplication.CreateIconUrl(@"button/down.gif");
+                            dv.Auxiliaries["image"] = WebApplication.CreateIconUrl(@"button/down.gif");
                         break;
                 }
             }

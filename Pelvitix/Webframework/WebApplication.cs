@@ -253,8 +253,8 @@ namespace Pelvitix.Webframework {
 
                     _initDone = true;
                 } // try 
-                catch (Exception t) {
-                    Tracing.Trace(callerSessionId, Tracing.Keys.Error, "WebApplication.Init", t.ToString());
+                catch (Exception ex) {
+                    Tracing.Trace(callerSessionId, Tracing.Keys.Error, "WebApplication.Init", ex.ToString());
                 } // catch
             } // if
 
@@ -502,20 +502,20 @@ namespace Pelvitix.Webframework {
         /// </summary>
         public static string ReadWebCfgAppSetting(string key)
         {
-            string c2 = "";
+            string value = "";
             if (File.Exists(_AppDirectory + "\\web.config")) {
                 ExeConfigurationFileMap confFileMap = new ExeConfigurationFileMap();
                 confFileMap.ExeConfigFilename = _AppDirectory + "\\web.config";
                 Configuration cfg = ConfigurationManager.OpenMappedExeConfiguration(confFileMap, ConfigurationUserLevel.None);
                 KeyValueConfigurationCollection keyValColl = cfg.AppSettings.Settings;
                 try {
-                    c2 = keyValColl[key].Value;
+                    value = keyValColl[key].Value;
                 }
                 catch {
-                    c2 = "";
+                    value = "";
                 }
             }
-            return c2;
+            return value;
         }
 
       #endregion
@@ -599,8 +599,8 @@ namespace Pelvitix.Webframework {
                     break;
             } // switch
 
-            string t = string.Format(TEMP_PATH, ext);
-            return CreateIconUrl(t);
+            string iconPath = string.Format(TEMP_PATH, ext);
+            return CreateIconUrl(iconPath);
         } // end func
 
 
@@ -679,10 +679,10 @@ namespace Pelvitix.Webframework {
         /// when the session root does not exist yet.
         /// </summary>
         public static int CheckSessionDirectory(string sessionID, int daysToClear) {
-            string t = WebApplication.SessionRootPath;
+            string rootPath = WebApplication.SessionRootPath;
             DirectoryInfo[] dirs = null;
-            if (t != null) {
-                DirectoryInfo diTmp = new DirectoryInfo(t);
+            if (rootPath != null) {
+                DirectoryInfo diTmp = new DirectoryInfo(rootPath);
                 dirs = diTmp.Exists ? diTmp.GetDirectories() : null;
                 if ( (dirs != null) && (daysToClear >= 0) ) {
                     Thread th = new Thread(ClearSessionDirectory);
@@ -713,17 +713,17 @@ namespace Pelvitix.Webframework {
         /// hours old, e.g. 2 days means 48 hours. Errors are traced, not rethrown.
         /// </summary>
         private static void ClearSessionDirectory(object o) {
-            ClearSessionDirParams o2 = o as ClearSessionDirParams;
-            if (o2 != null) {
+            ClearSessionDirParams dirParams = o as ClearSessionDirParams;
+            if (dirParams != null) {
                 try {
-                    Tracing.Trace(o2.SessionID, Tracing.Keys.Info, "ClearSessionDirectory.Start", o2.SessionDirs.Length.ToString());
+                    Tracing.Trace(dirParams.SessionID, Tracing.Keys.Info, "ClearSessionDirectory.Start", dirParams.SessionDirs.Length.ToString());
 
                     int cntDeleted = 0; int cntSkipped = 0;
                     DateTime heute = DateTime.Now;
-                    foreach (DirectoryInfo di in o2.SessionDirs) {
+                    foreach (DirectoryInfo di in dirParams.SessionDirs) {
                         DateTime created = di.CreationTime;
                         TimeSpan dt = heute - created;
-                        if (dt.TotalHours >= (24 * o2.DaysToClear)) {
+                        if (dt.TotalHours >= (24 * dirParams.DaysToClear)) {
                             if (Pelvitix.Util.OFile.ClearDirectory(di.FullName, false, true)) {
                                 cntDeleted++;
                             } else {
@@ -735,10 +735,10 @@ namespace Pelvitix.Webframework {
 
                     } // each
 
-                    Tracing.Trace(o2.SessionID, Tracing.Keys.Info, "ClearSessionDirectory.Finished", "Deleted:", cntDeleted.ToString(), "Skipped:", cntSkipped.ToString());
+                    Tracing.Trace(dirParams.SessionID, Tracing.Keys.Info, "ClearSessionDirectory.Finished", "Deleted:", cntDeleted.ToString(), "Skipped:", cntSkipped.ToString());
                 } // try
                 catch (Exception e) {
-                    Tracing.Trace(o2.SessionID, e);
+                    Tracing.Trace(dirParams.SessionID, e);
                 } // catch
             } // if
         } // method
@@ -795,24 +795,24 @@ namespace Pelvitix.Webframework {
         /// that fails to load keeps its old cached copy.
         /// </summary>
         private static void LoadFeeds(Object o) {
-            FeedLoaderParams o2 = o as FeedLoaderParams;
-            if (o2 != null) {
-                foreach (string url in o2.UpdateList) {
+            FeedLoaderParams feedParams = o as FeedLoaderParams;
+            if (feedParams != null) {
+                foreach (string url in feedParams.UpdateList) {
                     try {
-                        Tracing.Trace(o2.SessionId, Tracing.Keys.Info, "LoadFeeds", url);
-                        string infMsg; RssFeed x = XMLFile.CreateFromUrl<RssFeed>(url, out infMsg);
-                        if (x != null) {
-                            x.ReadTime = DateTime.Now;
+                        Tracing.Trace(feedParams.SessionId, Tracing.Keys.Info, "LoadFeeds", url);
+                        string infMsg; RssFeed feed = XMLFile.CreateFromUrl<RssFeed>(url, out infMsg);
+                        if (feed != null) {
+                            feed.ReadTime = DateTime.Now;
                             lock (_Feeds) {
-                                _Feeds[url] = x;
+                                _Feeds[url] = feed;
                             }
                         } else {
                             if (infMsg != null) {
-                                Tracing.Trace(o2.SessionId, Tracing.Keys.Info, "LoadFeeds", infMsg);
+                                Tracing.Trace(feedParams.SessionId, Tracing.Keys.Info, "LoadFeeds", infMsg);
                             }
                         } // else
                     } catch (Exception e) {
-                        Tracing.Trace(o2.SessionId, e);
+                        Tracing.Trace(feedParams.SessionId, e);
                     }
                 }
             } // if
@@ -824,19 +824,19 @@ namespace Pelvitix.Webframework {
         /// skipped. Null gives an empty feed.
         /// </summary>
         public static RssFeed GetFeeds(List<string> urls) {
-            RssFeed x = new RssFeed();
+            RssFeed merged = new RssFeed();
             if (urls != null) {
                 lock (_Feeds) {
                     foreach (string url in urls) {
                         RssFeed tmp;
                         if (_Feeds.TryGetValue(url, out tmp)) {
-                            x.Channels.AddRange(tmp.Channels);
+                            merged.Channels.AddRange(tmp.Channels);
                         } // if
                     } // each
                 } // lock
             } // if
 
-            return x;
+            return merged;
         } // func
         
 

@@ -261,11 +261,11 @@ namespace Pelvitix.Webframework
 			}
 			if (Domain != null)
 			{
-				foreach (DomainValue go in Domain)
+				foreach (DomainValue dv in Domain)
 				{
-					if (go != null)
+					if (dv != null)
 					{
-						sb.Append(go.ToString(level));
+						sb.Append(dv.ToString(level));
 					}
 				}
 			}

@@ -203,9 +203,8 @@ namespace Pelvitix.Webframework {
 			#region IComparer<DomainValue> Members
 
 			public int Compare(DomainValue a, DomainValue b) {
-				// The null check is redundant because both arguments are already DomainValue; a
-				// null argument throws at its Value.
-				DomainValue dv1 = (a as DomainValue), dv2 = (b as DomainValue);
+				// A null argument throws at its Value.
+				DomainValue dv1 = a, dv2 = b;
 				double d1, d2;
 				// A value that does not parse, such as a quoted number, sorts as Double.MaxValue,
 				// after every number and equal to other values that do not parse.

@@ -110,7 +110,7 @@ namespace Pelvitix.Webframework
 		{
 			StringBuilder	retval	= new StringBuilder();
 			Hashtable		nextCntrl;
-			Hashtable		cntrlList2;
+			Hashtable		actions;
 			bool			first;
 
 			// Writes every registered id, including those with no actions, so the notifyAlways
@@ -123,20 +123,20 @@ namespace Pelvitix.Webframework
 				retval.Append(key);
 				retval.Append("\"] = {actions:{");
 
-				cntrlList2	= (Hashtable)nextCntrl[ACTIONS];
-				if (cntrlList2 != null && cntrlList2.Count > 0)
+				actions	= (Hashtable)nextCntrl[ACTIONS];
+				if (actions != null && actions.Count > 0)
 				{
 					first	= true;
-					foreach(string key2 in cntrlList2.Keys)
+					foreach(string type in actions.Keys)
 					{
 						if (!first)
 							retval.Append(",");
 						else
 							first	= false;
 
-						retval.Append(key2);
+						retval.Append(type);
 						retval.Append(":");
-						retval.Append(cntrlList2[key2]);
+						retval.Append(actions[type]);
 					}
 				}
 

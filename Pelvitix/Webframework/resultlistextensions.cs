@@ -62,12 +62,12 @@ namespace Pelvitix.Webframework {
 						// Decoder keys are the part of the combobox ident before the first "_"
 						// plus "_" and the option ident; e.g. ident "state_3" with option "1"
 						// gives "state_1".
-						string s = wds.Ident.Split('_')[0];
+						string identPrefix = wds.Ident.Split('_')[0];
 						// Default: Decoder basiert auf dem Array der Special-WebDataStructure.Domain[]
 						foreach (DomainValue dv in wds.Domain) {
 							// check id must be a primary key!
-							if (!checkboxDecoder.ContainsKey(String.Join("_", s, dv.Ident))) {
-								checkboxDecoder.Add(String.Join("_", s, dv.Ident), dv.Value);
+							if (!checkboxDecoder.ContainsKey(String.Join("_", identPrefix, dv.Ident))) {
+								checkboxDecoder.Add(String.Join("_", identPrefix, dv.Ident), dv.Value);
 							}
 						}
 					}
