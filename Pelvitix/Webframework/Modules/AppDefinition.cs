@@ -226,11 +226,11 @@ namespace Pelvitix.Webframework.Modules
     public override ObdelinPage CreatePageObject(int pageId)
     {
       RacDefinition.Pages thePage = (RacDefinition.Pages)pageId;
-      string idx = Convert.ToString(thePage);
+      string pageKey = Convert.ToString(thePage);
       ObdelinPage pageObject = null;
       // Page objects are cached by enum name, so each page is created only once per module. An
       // unknown id returns null and is not cached.
-      if(!_Pages.TryGetValue(idx, out pageObject))
+      if(!_Pages.TryGetValue(pageKey, out pageObject))
       {
         switch(thePage)
         {
@@ -243,7 +243,7 @@ namespace Pelvitix.Webframework.Modules
             break;
         }
         if(pageObject != null)
-          _Pages[idx] = pageObject;
+          _Pages[pageKey] = pageObject;
       }
 
       return pageObject;
@@ -274,8 +274,8 @@ namespace Pelvitix.Webframework.Modules
         case(Actions.Initialize):
           {
             CurrentProject = null;
-            ObdelinPage page = CreatePageObject(0);
-            _Session.MainMenu.Navigation.Append(this, 0, page);
+            ObdelinPage page = CreatePageObject((int)RacDefinition.Pages.Home);
+            _Session.MainMenu.Navigation.Append(this, (int)RacDefinition.Pages.Home, page);
             CreateHeader(resultList, true);
             CreateFooterInfo(resultList);
             if(IsVersionValid(false) != LicenceKey.ValidityStates.Ok)

@@ -333,14 +333,14 @@ namespace Pelvitix.Webframework.Modules {
                     if (sgmPerRoom > sgmPerDistr) {
                         // When a room spans more segments than one unit serves, each room needs
                         // sgmPerRoom/sgmPerDistr units, e.g. 1.5/1 gives 1.5 units per room.
-                        double factor = Convert.ToDouble(sgmPerRoom) / Convert.ToDouble(sgmPerDistr);
-                        CountComponent(rm.Components, distrFound.Id, Convert.ToDouble(roomCount * factor), null);
+                        double factor = sgmPerRoom / Convert.ToDouble(sgmPerDistr);
+                        CountComponent(rm.Components, distrFound.Id, roomCount * factor, null);
 
                     } else {
                         // Otherwise units are shared between rooms, e.g. 10 rooms with 1 segment
                         // each and 3 segments per unit give 10/3 units, and FillFrac then
                         // completes the fractional count.
-                        RapHardware distr = CountComponent(rm.Components, distrFound.Id, Convert.ToDouble(roomCount * sgmPerRoom) / Convert.ToDouble(sgmPerDistr), null);
+                        RapHardware distr = CountComponent(rm.Components, distrFound.Id, roomCount * sgmPerRoom / Convert.ToDouble(sgmPerDistr), null);
                         distr.FillFrac();
                     }
 				} else {
@@ -359,9 +359,9 @@ namespace Pelvitix.Webframework.Modules {
 				List<RoomFunction> sortedRf = new List<RoomFunction>();
 
 				foreach (string rfcKey in functionTables) {
-					List<DbStdNorm> rooms = db.GetRecords<DbStdNorm>(rfcKey);
+					List<DbStdNorm> functionValues = db.GetRecords<DbStdNorm>(rfcKey);
 
-					foreach (DbStdNorm rfctVal in rooms) {
+					foreach (DbStdNorm rfctVal in functionValues) {
 						RoomFunction rf = new RoomFunction();
 						rf.RfctId = rfcKey;
 						rf.RfctVal = rfctVal;
@@ -421,11 +421,11 @@ namespace Pelvitix.Webframework.Modules {
 						CountComponent(rm.Components, cnp.HwId, noDistr-noContr, null);
 					}
 				} else if (noContr>noDistr) {
-					string empl = _Session.AppModTranslation.Text("result_moreController", noContr, noDistr);
+					string moreControllerNote = _Session.AppModTranslation.Text("result_moreController", noContr, noDistr);
 					RapHardware cnp = FindFirstHardware(rm.Components, tab, "controller");
 					// A count of 0 adds no hardware and only attaches a note that there are more
 					// controllers than distribution units.
-					CountComponent(rm.Components, cnp.HwId, 0, empl);
+					CountComponent(rm.Components, cnp.HwId, 0, moreControllerNote);
 				}
 			}
 			
@@ -438,10 +438,10 @@ namespace Pelvitix.Webframework.Modules {
 				cp.RoomAutomation = CalcCoPriceSum(var.Rooms[i].Components, var.Content);
 			}
 			_BldgCostParts.RoomAutomation = CalcCoPriceSum(var.Components, var.Content);
-			double serv = this.RoomAutomation;
+			double roomAutomation = this.RoomAutomation;
 			// Must match the sum of CostPart.CalcTotal over all parts; services are computed once
 			// on the total, not per part.
-			_MainResult = serv+RacCalculator.FuCost.CalcServiceCost(this.CurrentProject, serv)+this.WiringDevices+this.WiringNetwork+this.LicenseOp+this.LicenseSunPosTrck;
+			_MainResult = roomAutomation+RacCalculator.FuCost.CalcServiceCost(this.CurrentProject, roomAutomation)+this.WiringDevices+this.WiringNetwork+this.LicenseOp+this.LicenseSunPosTrck;
 			return success;
 		}
 
@@ -449,11 +449,11 @@ namespace Pelvitix.Webframework.Modules {
 			DbRoomFunction rfcVal1 = r1.RfctVal as DbRoomFunction;
 			DbRoomFunction rfcVal2 = r2.RfctVal as DbRoomFunction;
 
-			int num1 = rfcVal1 != null ? rfcVal1.Connection.Count : 0;
-			int num2 = rfcVal2 != null ? rfcVal2.Connection.Count : 0; 
+			int channels1 = rfcVal1 != null ? rfcVal1.Connection.Count : 0;
+			int channels2 = rfcVal2 != null ? rfcVal2.Connection.Count : 0; 
 			// Arguments are swapped so the sort is descending; functions that are not room
 			// functions count as 0 and end up last.
-			return num2.CompareTo(num1);
+			return channels2.CompareTo(channels1);
 		}
 
 		private double CalcCoPriceSum(List<RapHardware> components, RacProject.AttValues priceModifications) {
@@ -576,7 +576,7 @@ namespace Pelvitix.Webframework.Modules {
 		/// <param name="room"></param>
 		/// <param name="components"></param>
 		private void CollectController(RapRoom room, Dictionary<DbHardware.SignalTypes, ChannelRequest> requiredChannels, List<RapHardware> components) {
-			int[] freeChannels = new int[14]; // max hw id.
+			int[] freeChannels = new int[(int)DbHardware.SignalTypes.SignalTypesCount];
 			Database db = this.Database;
 			DbTable hardwareTab = db.GetTable("Hardware");
 			List<DbHardware> availableController = new List<DbHardware>();
@@ -841,9 +841,9 @@ namespace Pelvitix.Webframework.Modules {
 		/// <returns></returns>
 		private DbHardware FindFirst(List<DbHardware> hwl, DbHardware.SignalTypes signal, int count) {
 			foreach (DbHardware dhw in hwl) {
-				List<DbHardware.Connection> rtl = dhw.Connections;
+				List<DbHardware.Connection> connections = dhw.Connections;
 				// Needs an exact match on the count; a unit with more connections is not picked.
-				if (rtl.Find(delegate (DbHardware.Connection r) { return r.SignalType==signal && r.Count==count; })!=null) {
+				if (connections.Find(delegate (DbHardware.Connection r) { return r.SignalType==signal && r.Count==count; })!=null) {
 					return dhw;
 				}
 			}
@@ -861,9 +861,9 @@ namespace Pelvitix.Webframework.Modules {
 			#region IComparer<DbHardware.SignalTypes> Member
 
 			public int Compare(DbHardware.SignalTypes stp1, DbHardware.SignalTypes stp2) {
-				int num1 = GetCount(stp1);
-				int num2 = GetCount(stp2);
-				return num1.CompareTo(num2);
+				int controllers1 = GetCount(stp1);
+				int controllers2 = GetCount(stp2);
+				return controllers1.CompareTo(controllers2);
 			}
 			#endregion
 			
@@ -891,9 +891,9 @@ namespace Pelvitix.Webframework.Modules {
 			#region IComparer<DbHardware> Member
 
 			public int Compare(DbHardware hw1, DbHardware hw2) {
-				int num1 = hw1.GetConnectionCount(_Stp);
-				int num2 = hw2.GetConnectionCount(_Stp);
-				return num1.CompareTo(num2);
+				int channels1 = hw1.GetConnectionCount(_Stp);
+				int channels2 = hw2.GetConnectionCount(_Stp);
+				return channels1.CompareTo(channels2);
 			}
 			#endregion
 		}

@@ -39,7 +39,7 @@ namespace Pelvitix.Webframework.Modules
             _MaxWidth = 400;
             Translation transl = module.Translation;
 
-            _ContentTable = new TableDescription(this, ControlIdents.TabResults, 0);
+            _ContentTable = new TableDescription(this, ControlIdents.TabResults, TabFlags.None);
             _ContentTable.Cols.Add (new TableDescription.Column("caption", 100, null, AlignType.Left, -1));
             _ContentTable.Cols.Add (new TableDescription.Column("value",   100, null, AlignType.Right, -1));
             _ContentTable.Cols.Add (new TableDescription.Column("unit",     40, null, AlignType.Left, -1));

@@ -73,34 +73,33 @@ namespace Pelvitix.Webframework.Modules
             wds.Auxiliaries["count"] = list.Count;
             wds.AddButton(ControlIdents.BtnCancel, Transl.Text("btnClose"), AlignType.Right, true);
 
-            foreach (string tmp in list)
+            foreach (string dbKey in list)
             {
-                categ = tmp.Split('.');
+                categ = dbKey.Split('.');
                 // Keys without a dot are skipped; parts after the second dot are ignored.
                 if (categ.Length >= 2)
                 {
                     countryKey = categ[0];
                     langKey = categ[1];
 
-                    string comp = countryKey;
                     if (prevCountry != countryKey)
                     {
                         // Neues Land, Gruppe anlegen
-                        wds = WebDataStructure.AddActionLinkList(resultList, comp, null);
+                        wds = WebDataStructure.AddActionLinkList(resultList, countryKey, null);
                         wds.Auxiliaries["parent_id"] = ControlIdents.VsMain;
                         prevCountry = countryKey;
 
                         // Gruppenlabel
-                        dv = wds.AddDomVal(comp + "0", LocalTransl.Text("RC_" + countryKey));
+                        dv = wds.AddDomVal(countryKey + "0", LocalTransl.Text("RC_" + countryKey));
                         // The group label carries the action of the first language seen, so
                         // clicking the country picks that language.
                         dv.Auxiliaries["action"] = ClientAction.CreateActionString(null, null, null, Convert.ToString(Actions.KeyPress), countryKey, langKey, null);
                         // The country key is also the CSS class, and " c" marks the caption entry.
-                        dv.Auxiliaries["css"] = comp + " c";
+                        dv.Auxiliaries["css"] = countryKey + " c";
                     }
 
                     // Im Grunde Eintrag für eine Sprache
-                    dv = wds.AddDomVal(comp + "_" + langKey, _AppMod.GetLangName(langKey));
+                    dv = wds.AddDomVal(countryKey + "_" + langKey, _AppMod.GetLangName(langKey));
                     dv.Auxiliaries["action"] = ClientAction.CreateActionString(null, null, null, Convert.ToString(Actions.KeyPress), countryKey, langKey, null);
                 }
             }

@@ -293,19 +293,19 @@ namespace Pelvitix.Webframework.Modules
             Actions action = Actions.ItemSelect; // the default client action on a list entry
 
             var translation = this._Module.Translation;
-            IList o;
+            IList entries;
             string src;
             string caption;
 
             if (isSourceList)
             {
-                o = _SourceList;
+                entries = _SourceList;
                 src = ControlIdents.List_SourceEntries;
                 caption = CaptionSourceList;
             }
             else
             {
-                o = _AssignedList;
+                entries = _AssignedList;
                 src = ControlIdents.List_SelectedEntries;
                 caption = CaptionAssignedList;
             }
@@ -316,11 +316,11 @@ namespace Pelvitix.Webframework.Modules
 
             // Each entry's identifier is its current position, which is what the item click sends
             // back; this is why selections must be cleared once positions change.
-            for (int i = 0; i < o.Count; i++)
+            for (int i = 0; i < entries.Count; i++)
             {
                 DomainValue domVal = new DomainValue();
                 domVal.Ident = (i).ToString();
-                domVal.Value = o[i].ToString();
+                domVal.Value = entries[i].ToString();
                 domVal.Auxiliaries["action"] = ClientAction.CreateActionString(action.ToString(), src, domVal.Ident, null);
                 if (CheckIfListEntrySelected(i, isSourceList))
                     domVal.Selected = true;

@@ -78,8 +78,8 @@ namespace Pelvitix.Webframework.Modules
             if (_Mode == Mode.ChangePwd || _Mode == Mode.MustChangePwd)
             {
 
-                DomainValue tempVar = wdsViewpanel.AddButton(ControlIdents.BtnOk, _Session.KernelTranslation.Text("btnAccept"), AlignType.Right, true);
-                tempVar.Auxiliaries["defaultButton"] = "true";
+                DomainValue okButton = wdsViewpanel.AddButton(ControlIdents.BtnOk, _Session.KernelTranslation.Text("btnAccept"), AlignType.Right, true);
+                okButton.Auxiliaries["defaultButton"] = "true";
                 wdsViewpanel.AddButton(ControlIdents.BtnCancel, _Session.KernelTranslation.Text("btnCancel"), AlignType.Right, true);
 
                 wds = new WebDataStructure(resultList, DisplayType.PbInpLogin, "pbInpLogin");
@@ -101,8 +101,8 @@ namespace Pelvitix.Webframework.Modules
             }
             else
             {
-                DomainValue tempVar2 = wdsViewpanel.AddButton(ControlIdents.BtnOk, transl.Text("btnLogin"), AlignType.Right, true);
-                tempVar2.Auxiliaries["defaultButton"] = "true";
+                DomainValue okButton = wdsViewpanel.AddButton(ControlIdents.BtnOk, transl.Text("btnLogin"), AlignType.Right, true);
+                okButton.Auxiliaries["defaultButton"] = "true";
                 wdsViewpanel.AddButton(ControlIdents.BtnCancel, _Session.KernelTranslation.Text("btnCancel"), AlignType.Right, true);
 
                 wds = new WebDataStructure(resultList, DisplayType.PbInpLogin, "pbInpLogin");
@@ -115,9 +115,9 @@ namespace Pelvitix.Webframework.Modules
 
                 CreateLnkChgPwd(resultList);
                 CreateLnkSendPwd(resultList);
-                string s = ClientAction.CreateActionString(this.ModuleName, null, this.DialogIdent, Convert.ToString(Actions.GetDataChanges),
+                string registerAction = ClientAction.CreateActionString(this.ModuleName, null, this.DialogIdent, Convert.ToString(Actions.GetDataChanges),
                                                             ControlIdents.LnkRegister, null, null);
-                wds = WebDataStructure.AddActionLink(resultList, ControlIdents.LnkRegister, transl.Text("ldlgRegister"), s, ControlIdents.VsMain, false);
+                wds = WebDataStructure.AddActionLink(resultList, ControlIdents.LnkRegister, transl.Text("ldlgRegister"), registerAction, ControlIdents.VsMain, false);
             }
 
             WebDataStructure.AddPostbackParam(resultList, "ACTION", Convert.ToString(Actions.GetDataChanges), ControlIdents.VsMain);
@@ -128,14 +128,12 @@ namespace Pelvitix.Webframework.Modules
 
         void CreateLnkSendPwd(List<WebDataStructure> resultList)
         {
-            WebDataStructure wds;
-            wds = WebDataStructure.AddCheckBoxSingle(resultList, "pbInpchkSendPwd", _Module.Translation.Text("ldlgPwdForgotten"), false, ControlIdents.VsMain);
+            WebDataStructure.AddCheckBoxSingle(resultList, "pbInpchkSendPwd", _Module.Translation.Text("ldlgPwdForgotten"), false, ControlIdents.VsMain);
         }
 
         void CreateLnkChgPwd(List<WebDataStructure> resultList)
         {
-            WebDataStructure wds;
-            wds = WebDataStructure.AddCheckBoxSingle(resultList, "pbInpchkChgPwd", _Module.Translation.Text("lnkChgPasswd"), false, ControlIdents.VsMain);
+            WebDataStructure.AddCheckBoxSingle(resultList, "pbInpchkChgPwd", _Module.Translation.Text("lnkChgPasswd"), false, ControlIdents.VsMain);
         }
 
 
@@ -148,11 +146,11 @@ namespace Pelvitix.Webframework.Modules
                 se = ServerEvents.ToBeUpdatedDatabase;
 
                 Hashtable query = (Hashtable) queryQueue.Peek();
-                string cParam;
-                string pParam;
-                string p2Param;
-                string sParam;
-                string pwParam;
+                string loginParam;
+                string pwdParam;
+                string pwd2Param;
+                string sendPwdParam;
+                string chgPwdParam;
                 Actions actions = (Actions)_requestAction;
                 switch (actions)
                 {
@@ -160,30 +158,30 @@ namespace Pelvitix.Webframework.Modules
                         switch (_requestKey)
                         {
                             case ControlIdents.BtnOk:
-                                cParam = Webframework.Module.GetQueryParam(query, ControlIdents.InpLogin);
-                                pParam = Webframework.Module.GetQueryParam(query, ControlIdents.InpPwd);
-                                p2Param = Webframework.Module.GetQueryParam(query, ControlIdents.InpPwd2);
-                                sParam = Webframework.Module.GetQueryParam(query, ControlIdents.ChkSendPwd);
-                                pwParam = Webframework.Module.GetQueryParam(query, ControlIdents.ChkChgPwd);
+                                loginParam = Webframework.Module.GetQueryParam(query, ControlIdents.InpLogin);
+                                pwdParam = Webframework.Module.GetQueryParam(query, ControlIdents.InpPwd);
+                                pwd2Param = Webframework.Module.GetQueryParam(query, ControlIdents.InpPwd2);
+                                sendPwdParam = Webframework.Module.GetQueryParam(query, ControlIdents.ChkSendPwd);
+                                chgPwdParam = Webframework.Module.GetQueryParam(query, ControlIdents.ChkChgPwd);
                                 if (_Mode == Mode.Login)
                                 {
-                                    if (!string.IsNullOrEmpty(sParam))
+                                    if (!string.IsNullOrEmpty(sendPwdParam))
                                     {
                                         // send password by mail
-                                        SendPwd(cParam);
+                                        SendPwd(loginParam);
                                         // uncheck checkbox "send mail" again
                                         CreateLnkSendPwd(resultList);
                                     }
                                     else
                                     {
-                                        _User = LoadUser(cParam, pParam, !string.IsNullOrEmpty(pwParam));
+                                        _User = LoadUser(loginParam, pwdParam, !string.IsNullOrEmpty(chgPwdParam));
                                         if (_User != null)
                                         {
                                             _User.SetLoginDate();
                                             Pelvitix.Util.Tracing.Trace(_Session.ID, Pelvitix.Util.Tracing.Keys.Login, "Login", _User.Login);
                                             Close();
                                         }
-                                        else if (!string.IsNullOrEmpty(pwParam))
+                                        else if (!string.IsNullOrEmpty(chgPwdParam))
                                         {
                                             // changing of pwd canceled, so uncheck checkbox
                                             CreateLnkChgPwd(resultList);
@@ -192,7 +190,7 @@ namespace Pelvitix.Webframework.Modules
                                 }
                                 else
                                 {
-                                    if (ChangePwd(pParam, p2Param))
+                                    if (ChangePwd(pwdParam, pwd2Param))
                                     {
                                         Close();
                                     }
@@ -255,8 +253,8 @@ namespace Pelvitix.Webframework.Modules
                 string mssgKey = null;
 
                 // check if the given user is registered
-                User xu = User.Load(login, null, _Session, false);
-                if (xu == null)
+                User user = User.Load(login, null, _Session, false);
+                if (user == null)
                 {
                     mssgKey = "ldlgErr_WrongLogin";
                 }
@@ -278,12 +276,12 @@ namespace Pelvitix.Webframework.Modules
 
                         if (mailText != null)
                         {
-                            bool seted = xu.SetPwd(newPwd, false);
-                            if (!seted)
+                            bool pwdSet = user.SetPwd(newPwd, false);
+                            if (!pwdSet)
                             {
                                 mssgKey = "ldlgErr_Write";
                             }
-                            else if (!xu.SendMail(_Session, transl.Text("ldlg_PwdForgottenMailSubject"), mailText))
+                            else if (!user.SendMail(_Session, transl.Text("ldlg_PwdForgottenMailSubject"), mailText))
                             {
                                 mssgKey = "ldlgErr_ChangePwd";
                             }

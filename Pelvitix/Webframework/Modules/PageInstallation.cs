@@ -33,10 +33,10 @@ namespace Pelvitix.Webframework.Modules {
 				{
 					if (rangeSection != null) {
 						PropertyTable		propTable					=	rangeSection.ContentTable;
-						TableDescription.Column	role				=	propTable.Cols.Find (r => r.Name == "val");
+						TableDescription.Column	colVal				=	propTable.Cols.Find (r => r.Name == "val");
 						
-						if (role != null) {
-							role.Caption		=	_Module.Translation.Text ("col_WireType");
+						if (colVal != null) {
+							colVal.Caption		=	_Module.Translation.Text ("col_WireType");
 						}
 					}
 				}

@@ -42,8 +42,6 @@ namespace Pelvitix.Webframework.Modules {
 				}
 
 				//	2. Tabelle erstellen.
-				int			tabCnt				=	categories.Count;
-				
 				// The first category is the initial one; an empty category list makes this index
 				// throw.
 				_SelectionTable	=	new SelectionTable (this, ControlIdents.TabRequirements, categories [0]);

@@ -258,17 +258,17 @@ namespace Pelvitix.Webframework.Modules {
 			if (condMatch.Count > 0) {
 				// Wiring rows test project-level attributes on the current variant.
 				if (inProj) {
-					var		richProject						=	_AppMod.CurrentProject;
+					var		project						=	_AppMod.CurrentProject;
 					
-					var		currVariant						=	richProject.CurrentVariant;
+					var		currVariant						=	project.CurrentVariant;
 					
 					foreach (KeyValuePair<string, object> kvp in condMatch) {
 						attId	=	kvp.Key;
 						cmpVal	=	kvp.Value;
 						
-						object	rA					=	currVariant.Content.GetValue (attId);
+						object	actualVal					=	currVariant.Content.GetValue (attId);
 
-						if (Object.Equals (rA, cmpVal)) {
+						if (Object.Equals (actualVal, cmpVal)) {
 							result	=	true;
 							break;
 						}
@@ -284,9 +284,9 @@ namespace Pelvitix.Webframework.Modules {
 						// checked but cannot reset the result.
 						foreach (RapRoom	tRm in _AppMod.CurrentProject.CurrentVariant.Rooms) {
 							if (room == null || tRm == room) {
-								object	rA					=	tRm.Content.GetValue (attId);
+								object	actualVal					=	tRm.Content.GetValue (attId);
 									
-								if (Object.Equals (rA, cmpVal)) {
+								if (Object.Equals (actualVal, cmpVal)) {
 									result	=	true;
 									break;
 								}
@@ -347,7 +347,6 @@ namespace Pelvitix.Webframework.Modules {
 		/// indices across groups.
 		/// </summary>
 		private void ShowDebugTable (List<WebDataStructure> resultList) {
-			var						database				=	_AppMod.DataBase;
 			Translation				trnsl					=	_Module.Translation;
 			
 			_AppMod.CalcCtrl.Run ();
@@ -386,13 +385,13 @@ namespace Pelvitix.Webframework.Modules {
 			
 			var						database				=	_AppMod.DataBase;
 			
-			bool					rtTitleShown			=	true;
+			bool					showGroupName			=	true;
 
 			foreach (RapHardware hw in components) {
 				WebDataStructure	dataList			=	tab.CreateTableRow (resultList, rowIdx++, false);
 				DbHardware			hwDef				=	database.GetRecord<DbHardware> ("Hardware", hw.HwId);
 
-				dataList.Domain [0].Value	=	rtTitleShown ? groupName : string.Empty;
+				dataList.Domain [0].Value	=	showGroupName ? groupName : string.Empty;
 				dataList.Domain [1].Value	=	hw.Count.ToString ();
 				// Falls back to the raw hardware id when no hardware record exists.
 				dataList.Domain [2].Value	=	(hwDef == null) ? hw.HwId : hwDef.Name;
@@ -401,7 +400,7 @@ namespace Pelvitix.Webframework.Modules {
 					dataList.Domain [4].Value	=	hw.Source;
 				}
 				
-				rtTitleShown	=	false;
+				showGroupName	=	false;
 			}
 
 			return	rowIdx;

@@ -125,7 +125,7 @@ namespace Pelvitix.Webframework.Modules {
 		private void InitTableDescr(bool saveAsSelectMode) {
 			Translation tl = _Module.Translation;
 			this._SaveAsSelectMode = saveAsSelectMode;
-			this._TabValues = new TableDescription(this, ControlIdents.TblValues, 0);
+			this._TabValues = new TableDescription(this, ControlIdents.TblValues, TabFlags.None);
 
 			//columns
 			if (this._SaveAsSelectMode) {
@@ -164,7 +164,7 @@ namespace Pelvitix.Webframework.Modules {
 			ServerEvents events = base.GetDataChanges(queryQueue, resultList);
 			// Zero means the base class did not consume the request, so this dialog claims it as
 			// owner-handled.
-			if (events == 0) {
+			if (events == ServerEvents.None) {
 				events = ServerEvents.OwnerHandled;
 				switch ((Actions)this._requestAction) {
 					case Actions.rowSelect :

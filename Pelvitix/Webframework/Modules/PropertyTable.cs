@@ -106,7 +106,7 @@ namespace Pelvitix.Webframework.Modules {
 		// -------------------------------------------------------------------
 		public bool GetDataChanges(List<WebDataStructure> resultList, Actions action, string key, string value, string colName) {
 			bool ok = false;
-			PtTabRowItem ri, sri;
+			PtTabRowItem ri, typeRow;
 
 			switch (action) {
 
@@ -126,11 +126,11 @@ namespace Pelvitix.Webframework.Modules {
 									case "hc2TypeCount" :
 									case "opTypeCount" :
 										if (value == "0") {
-											string xId = ri.AttDef.Id.Substring(0, ri.AttDef.Id.Length - "Count".Length);
+											string typeId = ri.AttDef.Id.Substring(0, ri.AttDef.Id.Length - "Count".Length);
 											// in this case also reset list box to empty
-											sri = _RowItems.Find(r => ((PtTabRowItem)r).AttDef.Id == xId) as PtTabRowItem;
-											if (sri != null) {
-												SetValue(resultList, sri.RowKey, COL_PROP_VALUE, null, _Session.Format);
+											typeRow = _RowItems.Find(r => ((PtTabRowItem)r).AttDef.Id == typeId) as PtTabRowItem;
+											if (typeRow != null) {
+												SetValue(resultList, typeRow.RowKey, COL_PROP_VALUE, null, _Session.Format);
 												}
 											}
 										break;

@@ -50,7 +50,7 @@ namespace Pelvitix.Webframework.Modules {
 			if(spi != null){
 				// If current page is not in this variable, but one switch would change to another 
 				// Variant --> change, too
-				if (""+spi.Key == ControlIdents.TabRooms || ""+spi.Key == ControlIdents.TabInstallation || spi.Key == ControlIdents.TabCost)
+				if (spi.Key == ControlIdents.TabRooms || spi.Key == ControlIdents.TabInstallation || spi.Key == ControlIdents.TabCost)
 					return true;
 				}	
 			return false;
@@ -58,7 +58,7 @@ namespace Pelvitix.Webframework.Modules {
 			
 		public override ServerEvents GetDataChanges(System.Collections.Queue queryQueue, System.Collections.Generic.List<WebDataStructure> resultList) {
 			ServerEvents events = base.GetDataChanges(queryQueue, resultList);
-			if (events == 0) {
+			if (events == ServerEvents.None) {
 				switch ((Actions)_requestAction) {
 					case Actions.ButtonClick :
 						switch(_requestKey) {
@@ -87,8 +87,8 @@ namespace Pelvitix.Webframework.Modules {
 			}
 
 		private void Home(System.Collections.Generic.List<WebDataStructure> resultList) {
-			ObdelinPage op = this._Module.CreatePageObject(0);	// Startseite
-			base._Session.MainMenu.Navigation.Append(base._Module, 0, op, 0);
+			ObdelinPage op = this._Module.CreatePageObject((int)RacDefinition.Pages.Home);	// Startseite
+			base._Session.MainMenu.Navigation.Append(base._Module, (int)RacDefinition.Pages.Home, op, 0);
 			_AppMod.CreateHeader(resultList, true);
 			// The current project is cleared after navigating and building the header.
 			_AppMod.CurrentProject = null;
@@ -131,9 +131,9 @@ namespace Pelvitix.Webframework.Modules {
 				}
 			else
 				if (op is PageResults) {
-				string to = ((PageResults)op).GetDbgBtnText();
-				if (to != null)
-					result.AddButton("btnDbgCols", to, AlignType.Right, true);
+				string dbgBtnText = ((PageResults)op).GetDbgBtnText();
+				if (dbgBtnText != null)
+					result.AddButton("btnDbgCols", dbgBtnText, AlignType.Right, true);
 				}
 			bool isCreateDocEnabled = true;
 			result.AddButton(ControlIdents.BtnCreateDoc, _AppMod.Translation.Text("btnCreateDoc"), AlignType.Right, isCreateDocEnabled);

@@ -72,17 +72,17 @@ namespace Pelvitix.Webframework.Modules
             // Warnings from a previous run are dropped so the count below only reflects this
             // generation.
             ResetWarnings();
-            bool reportSstatus = CreateReport();
+            bool reportOk = CreateReport();
             int warningCount = _Warnings.Count;
             // Discrepancies are only logged when the report still succeeded; a failed run already
             // reported its own error.
-            if (reportSstatus && warningCount > 0)
+            if (reportOk && warningCount > 0)
             {
                 ReportMessage(String.Format("...while generating {0} discrepancies appeared.", warningCount), false);
             }
 
             string resultFilename = null;
-            if (reportSstatus)
+            if (reportOk)
             {
                 // The returned path is the TargetFileName set in the constructor, so repeated
                 // reports in one session reuse the same name in the user's temp directory.
@@ -271,7 +271,7 @@ namespace Pelvitix.Webframework.Modules
             ISubPage page = null;
             // Passed as the subpage data selector: null for the plain pages, and a cost section
             // key in the results case.
-            string dummy = null;
+            string pageKey = null;
 
 
             List<WebDataStructure> resultList = new List<WebDataStructure>();
@@ -294,8 +294,8 @@ namespace Pelvitix.Webframework.Modules
                 case "createPagePrj":
                     // Each event field name maps to one page subpage; unknown names fall through
                     // and the field is just removed.
-                    page = _RacModule.CreatePageObject(1).FindSubPage("tabProject");
-                    page.GetPageData(resultList, dummy, false);
+                    page = _RacModule.CreatePageObject((int)RacDefinition.Pages.PageContainer).FindSubPage("tabProject");
+                    page.GetPageData(resultList, pageKey, false);
                     insertAfterNode = e.EventField.ParentParagraph;
                     InsertTableText(ref insertAfterNode, resultList,
                                     Enum.GetName(typeof(EnReport), EnReport.pInf),
@@ -303,8 +303,8 @@ namespace Pelvitix.Webframework.Modules
                     break;
 
                 case "createPageRequirements":
-                    page = _RacModule.CreatePageObject(1).FindSubPage("tabRequirements");
-                    page.GetPageData(resultList, dummy, false);
+                    page = _RacModule.CreatePageObject((int)RacDefinition.Pages.PageContainer).FindSubPage("tabRequirements");
+                    page.GetPageData(resultList, pageKey, false);
                     insertAfterNode = e.EventField.ParentParagraph;
                     InsertTableText(ref insertAfterNode, resultList,
                                     Enum.GetName(typeof(EnReport), EnReport.requiHeader),
@@ -313,8 +313,8 @@ namespace Pelvitix.Webframework.Modules
                     break;
 
                 case "createPageBuilding":
-                    page = _RacModule.CreatePageObject(1).FindSubPage("tabBuilding");
-                    page.GetPageData(resultList, dummy, false);
+                    page = _RacModule.CreatePageObject((int)RacDefinition.Pages.PageContainer).FindSubPage("tabBuilding");
+                    page.GetPageData(resultList, pageKey, false);
                     insertAfterNode = e.EventField.ParentParagraph;
                     InsertTableText(ref insertAfterNode, resultList,
                                     Enum.GetName(typeof(EnReport), EnReport.building),
@@ -360,8 +360,8 @@ namespace Pelvitix.Webframework.Modules
                                         // variant caption.
                                         InsertCaption(ref insertAfterNode, currentRoom.Name, (k > 0), (isSingle ? heading2Style : heading3Style));
                                         resultList.Clear();
-                                        page = _RacModule.CreatePageObject(1).FindSubPage("tabRooms");
-                                        page.GetPageData(resultList, dummy, false);
+                                        page = _RacModule.CreatePageObject((int)RacDefinition.Pages.PageContainer).FindSubPage("tabRooms");
+                                        page.GetPageData(resultList, pageKey, false);
                                         InsertTableText(ref insertAfterNode, resultList, Enum.GetName(typeof(EnReport), EnReport.rooms),
                                                         null,
                                                         offSetForHeading + 1, false, substList);
@@ -370,8 +370,8 @@ namespace Pelvitix.Webframework.Modules
 
                                 case "createPageInstallation":
                                     resultList.Clear();
-                                    page = _RacModule.CreatePageObject(1).FindSubPage("tabInstallation");
-                                    page.GetPageData(resultList, dummy, false);
+                                    page = _RacModule.CreatePageObject((int)RacDefinition.Pages.PageContainer).FindSubPage("tabInstallation");
+                                    page.GetPageData(resultList, pageKey, false);
                                     InsertTableText(ref insertAfterNode, resultList,
                                                     Enum.GetName(typeof(EnReport), EnReport.installation_senHeader),
                                                     Enum.GetName(typeof(EnReport), EnReport.installation),
@@ -380,34 +380,34 @@ namespace Pelvitix.Webframework.Modules
                                     break;
 
                                 case "createPageResults":
-                                    page = _RacModule.CreatePageObject(1).FindSubPage("tabCost");
+                                    page = _RacModule.CreatePageObject((int)RacDefinition.Pages.PageContainer).FindSubPage("tabCost");
                                     resultList.Clear();
-                                    dummy = EnReport.tcpBuilding.ToString();
-                                    String captionBldg = Translator.Text(dummy);
+                                    pageKey = EnReport.tcpBuilding.ToString();
+                                    String captionBldg = Translator.Text(pageKey);
                                     InsertCaption(ref insertAfterNode, captionBldg, false, isSingle ? heading2Style : heading3Style);
-                                    // dummy now selects which cost section the page returns:
+                                    // pageKey now selects which cost section the page returns:
                                     // building, cost or components.
-                                    page.GetPageData(resultList, dummy, false);
+                                    page.GetPageData(resultList, pageKey, false);
                                     InsertTableText(ref insertAfterNode, resultList, Enum.GetName(typeof(EnReport), EnReport.building),
                                                     null,
                                                     -1, false, substList);
                                     // Create the costing overview tables in three passes: building, cost and components.
                                     resultList.Clear();        // forget result of previous pass
-                                    dummy = EnReport.tcpCost.ToString();
-                                    String captionCost = Translator.Text(dummy);
+                                    pageKey = EnReport.tcpCost.ToString();
+                                    String captionCost = Translator.Text(pageKey);
                                     InsertCaption(ref insertAfterNode, captionCost, true, isSingle ? heading2Style : heading3Style);
-                                    page.GetPageData(resultList, dummy, false);
+                                    page.GetPageData(resultList, pageKey, false);
                                     InsertTableText(ref insertAfterNode, resultList,
                                                     Enum.GetName(typeof(EnReport), EnReport.results_cost),
                                                     null,
                                                     offSetForHeading + 1, false, substList);
 
-                                    dummy = EnReport.tcpComp.ToString();
+                                    pageKey = EnReport.tcpComp.ToString();
                                     resultList.Clear();        // forget result of previous pass
 
-                                    String captionComp = Translator.Text(dummy);
+                                    String captionComp = Translator.Text(pageKey);
                                     InsertCaption(ref insertAfterNode, captionComp, true, isSingle ? heading2Style : heading3Style);
-                                    page.GetPageData(resultList, dummy, false);
+                                    page.GetPageData(resultList, pageKey, false);
                                     string debugColName = null;
                                     // Four or more domain values in the last component record
                                     // switch on the extra debug columns from the template.

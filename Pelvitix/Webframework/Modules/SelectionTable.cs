@@ -50,7 +50,7 @@ namespace Pelvitix.Webframework.Modules
         /// <param name="tabId">The ID for this instance, used to relate it with page instance and to request data.</param>
         /// <param name="format">Format of the table.</param>
         public SelectionTable(ObdelinPage page, string tabId, string format)
-            : base(page, tabId, 0)
+            : base(page, tabId, TabFlags.None)
         {
             _Transl = page.Module.Translation;
             _Session = page.Session;

@@ -233,11 +233,11 @@ namespace Pelvitix.Webframework.Modules
                 {
                     if (mailServer.Contains(":"))
                     {
-                        string[] tmp = mailServer.Split(':');
-                        if ((tmp != null) && (tmp.Length >= 2))
+                        string[] serverParts = mailServer.Split(':');
+                        if ((serverParts != null) && (serverParts.Length >= 2))
                         {
-                            mailServer = tmp[0].Trim();
-                            int.TryParse(tmp[1], out mailPort);
+                            mailServer = serverParts[0].Trim();
+                            int.TryParse(serverParts[1], out mailPort);
                         }
                     }
                     if (_Login != null && _Login != string.Empty && _Login.Contains("@"))

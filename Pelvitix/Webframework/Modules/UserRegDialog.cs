@@ -99,13 +99,12 @@ namespace Pelvitix.Webframework.Modules
         private WebDataStructure SetButtonsEnabled(List<WebDataStructure> resultList, bool initial)
         {
             Translation transl = _Module.Translation;
-            DomainValue wds;
             WebDataStructure wdsVP =
                 WebDataStructure.AddViewPanel(resultList, ControlIdents.VsMain,
                     transl.Text("uregCaption"));
-            wds = wdsVP.AddButton(ControlIdents.BtnNext, transl.Text(ControlIdents.BtnNext),
+            wdsVP.AddButton(ControlIdents.BtnNext, transl.Text(ControlIdents.BtnNext),
                 AlignType.Right, _Agree);
-            wds = wdsVP.AddButton(ControlIdents.BtnCancel, 
+            wdsVP.AddButton(ControlIdents.BtnCancel, 
                 _Session.KernelTranslation.Text(ControlIdents.BtnCancel),
                     AlignType.Right, true);
             return wdsVP;
@@ -197,11 +196,11 @@ namespace Pelvitix.Webframework.Modules
                     }
                     else
                     {
-                        SessionEnv db = new SessionEnv(_Session);
-                        db.Init(user);
+                        SessionEnv userEnv = new SessionEnv(_Session);
+                        userEnv.Init(user);
                         // The new user's saved settings start with the language of the current
                         // session.
-                        db.SetValue("Language", _Session.Environment.GetValue("Language"),
+                        userEnv.SetValue("Language", _Session.Environment.GetValue("Language"),
                             SessionEnv.SvFlags.SaveValue);
                         string fileName = System.IO.Path.Combine(dataBase.DBDir,
                             @"UI\ValidationMail.txt");
