@@ -252,10 +252,7 @@ namespace Pelvitix.Webframework
                         List<string> cmdList = new List<string>();
                         // A list is stored as numbered rows key_0001, key_0002 and so on. The
                         // plain key and all its numbered rows are deleted first.
-                        cmdList.Add("delete from " + _EnvTabName + " where (EKey=" +
-                                            SqlClient.MakeSqlString(SqlClient.DataTypeGroups.NTATYP, key) + " or EKey like " +
-                                            SqlClient.MakeSqlString(SqlClient.DataTypeGroups.NTATYP, GetListKeyPattern(key)) + ") and UserId=" +
-                                            SqlClient.MakeSqlString(SqlClient.DataTypeGroups.IDATYP, _User.Id));
+                        cmdList.Add(GetDeleteSql(key));
                         int cnt = 1;
                         foreach (string val in (List<string>)value)
                         {
@@ -308,14 +305,7 @@ namespace Pelvitix.Webframework
                         ORegistry.SetValue(WebApplication.RegRootKey, GetListKey(key, ref cnt), val);
                     }
 
-                    while (true)
-                    {
-                        string regKey = GetListKey(key, ref cnt);
-                        object regVal = ORegistry.GetValue(WebApplication.RegRootKey, regKey, false);
-                        if (regVal == null)
-                            break;
-                        ORegistry.RemoveKey(WebApplication.RegRootKey, regKey);
-                    }
+                    RemoveListKeys(key, cnt);
                     return;
                 }
                 ORegistry.SetValue(WebApplication.RegRootKey, key, value);
@@ -329,9 +319,32 @@ namespace Pelvitix.Webframework
             return key + "_" + string.Format("{0:0000}", cnt++);
         }
 
-        private static string GetListKeyPattern(string key)
+        /// <summary>
+        /// Removes the offline list values of key from number cnt on, up to the first missing number.
+        /// </summary>
+        private static void RemoveListKeys(string key, int cnt)
         {
-            return key.Replace("[", "[[]").Replace("%", "[%]").Replace("_", "[_]") + "[_][0-9][0-9][0-9][0-9]";
+            while (true)
+            {
+                string regKey = GetListKey(key, ref cnt);
+                object regVal = ORegistry.GetValue(WebApplication.RegRootKey, regKey, false);
+                if (regVal == null)
+                    break;
+                ORegistry.RemoveKey(WebApplication.RegRootKey, regKey);
+            }
+        }
+
+        /// <summary>
+        /// Deletes the user's row of key and its numbered list rows (key_0001 and so on), but no
+        /// other key that merely starts with the same text.
+        /// </summary>
+        private string GetDeleteSql(string key)
+        {
+            string listKeyPattern = key.Replace("[", "[[]").Replace("%", "[%]").Replace("_", "[_]") + "[_][0-9][0-9][0-9][0-9]";
+            return "delete from " + _EnvTabName + " where UserId=" +
+                   SqlClient.MakeSqlString(SqlClient.DataTypeGroups.IDATYP, _User.Id) + " and (EKey=" +
+                   SqlClient.MakeSqlString(SqlClient.DataTypeGroups.NTATYP, key) + " or EKey like " +
+                   SqlClient.MakeSqlString(SqlClient.DataTypeGroups.NTATYP, listKeyPattern) + ")";
         }
 
         /// <summary>
@@ -344,25 +357,14 @@ namespace Pelvitix.Webframework
             {
                 if (_User != null)
                 {
-                    string cmd = "delete from " + _EnvTabName + " where UserId=" +
-                                            SqlClient.MakeSqlString(SqlClient.DataTypeGroups.IDATYP, _User.Id) + " and (EKey=" +
-                                            SqlClient.MakeSqlString(SqlClient.DataTypeGroups.NTATYP, key) + " or EKey like " +
-                                            SqlClient.MakeSqlString(SqlClient.DataTypeGroups.NTATYP, GetListKeyPattern(key)) + ")";
                     string err;
-                    WebApplication.SqlClient.Execute(cmd, _Session.ID, out err);
+                    WebApplication.SqlClient.Execute(GetDeleteSql(key), _Session.ID, out err);
                 }
             }
             else
             {
                 ORegistry.RemoveKey(WebApplication.RegRootKey, key);
-                int cnt = 1;
-                while (true)
-                {
-                    string regKey = GetListKey(key, ref cnt);
-                    if (ORegistry.GetValue(WebApplication.RegRootKey, regKey, false) == null)
-                        break;
-                    ORegistry.RemoveKey(WebApplication.RegRootKey, regKey);
-                }
+                RemoveListKeys(key, 1);
             }
         }
         public void RemoveValue(string key, bool save = false)
