@@ -44,8 +44,7 @@ namespace Pelvitix.Webframework
                 int level = 0;
 
                 KeyCollector collector = new KeyCollector();
-                collector.Collect(src, level, _Relations);
-                list = _Relations.Where(rec => rec.Src == src).Select(rec => rec.Target).Distinct().ToList();
+                collector.Collect(src, level, _Relations, list);
 
                 // start the loop: loop until the number of elements in the collector hasn't grown anymore
                 while (currCount != collector.Count)
@@ -53,11 +52,11 @@ namespace Pelvitix.Webframework
                     level++;
                     currCount = collector.Count;
                     // Only the keys reached on the previous level are expanded with the higher level.
-                    List<string> next = _Relations.Where(rec => list.Contains(rec.Src)).Select(rec => rec.Target).Distinct().ToList();
+                    List<string> next = new List<string>();
                     // add all new relations per source key
                     foreach (string src_i in list)
                     {
-                        collector.Collect(src_i, level, _Relations);
+                        collector.Collect(src_i, level, _Relations, next);
                     }
                     list = next;
                 }
@@ -104,7 +103,10 @@ namespace Pelvitix.Webframework
             }
 
             private Dictionary<string, int> _Order = new Dictionary<string, int>();
-            internal void Collect(string src, int step, List<DepItem> relations)
+            /// <summary>
+            /// Stores step for every target of src and adds each target once to reached.
+            /// </summary>
+            internal void Collect(string src, int step, List<DepItem> relations, List<string> reached)
             {
                 foreach (DepItem item in relations)
                 {
@@ -113,6 +115,8 @@ namespace Pelvitix.Webframework
                         // Overwriting rather than adding keeps each key once and lets a later,
                         // deeper pass move it further back.
                         _Order[item.Target] = step;
+                        if (!reached.Contains(item.Target))
+                            reached.Add(item.Target);
                     }
                 }
             }
