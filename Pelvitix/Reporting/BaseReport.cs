@@ -319,50 +319,43 @@ namespace Pelvitix.Reporting
 			int position = -1;
 			foreach (Section srcSection in srcDoc)
 			{
-				try
+				Node importedSection = document.ImportNode(srcSection, true, ImportFormatMode.KeepSourceFormatting);
+				if (sectionPosition == -1)
 				{
-					Node importedSection = document.ImportNode(srcSection, true, ImportFormatMode.KeepSourceFormatting);
-					if (sectionPosition == -1)
+					if (useOnlyContentOfBody)
 					{
-						if (useOnlyContentOfBody)
-						{
-							insertedSection = InsertBodyNodes(document, insertBefore: false, srcSection, (Section)anchorNode);
-						}
-						else
-						{
-							insertedSection = anchorNode.ParentNode.InsertAfter(importedSection, anchorNode);
-						}
-					}
-					else if (useOnlyContentOfBody)
-					{
-						insertedSection = InsertBodyNodes(document, insertBefore: true, srcSection, (Section)anchorNode);
+						insertedSection = InsertBodyNodes(document, insertBefore: false, srcSection, (Section)anchorNode);
 					}
 					else
 					{
-						insertedSection = document.InsertBefore(importedSection, anchorNode);
-					}
-					// Takes the section break type of the source even when only its body was
-					// copied.
-					if (((Section)insertedSection).PageSetup.SectionStart != srcSection.PageSetup.SectionStart)
-					{
-						((Section)insertedSection).PageSetup.SectionStart = srcSection.PageSetup.SectionStart;
-					}
-					// The rBegin field is placed only at the start of the first inserted section.
-					if (isFirstSection)
-					{
-						if (nameOfRange != null)
-						{
-							position = document.Sections.IndexOf(insertedSection);
-							Pen.MoveToSection(position);
-							Pen.InsertField($" MERGEFIELD rBegin:{nameOfRange} ", $"«rBegin:{nameOfRange}»");
-							Pen.InsertParagraph();
-						}
-						isFirstSection = false;
+						insertedSection = anchorNode.ParentNode.InsertAfter(importedSection, anchorNode);
 					}
 				}
-				catch (Exception)
+				else if (useOnlyContentOfBody)
 				{
-					throw;
+					insertedSection = InsertBodyNodes(document, insertBefore: true, srcSection, (Section)anchorNode);
+				}
+				else
+				{
+					insertedSection = document.InsertBefore(importedSection, anchorNode);
+				}
+				// Takes the section break type of the source even when only its body was
+				// copied.
+				if (((Section)insertedSection).PageSetup.SectionStart != srcSection.PageSetup.SectionStart)
+				{
+					((Section)insertedSection).PageSetup.SectionStart = srcSection.PageSetup.SectionStart;
+				}
+				// The rBegin field is placed only at the start of the first inserted section.
+				if (isFirstSection)
+				{
+					if (nameOfRange != null)
+					{
+						position = document.Sections.IndexOf(insertedSection);
+						Pen.MoveToSection(position);
+						Pen.InsertField($" MERGEFIELD rBegin:{nameOfRange} ", $"«rBegin:{nameOfRange}»");
+						Pen.InsertParagraph();
+					}
+					isFirstSection = false;
 				}
 				if (usePageFormat)
 				{
