@@ -6,6 +6,7 @@ using System.Text;
 using System.Text.RegularExpressions;
 using MySqlConnector;
 using Pelvitix.Util;
+using Pelvitix.Webframework.Modules;
 using Xunit;
 
 namespace RAC.Tests
@@ -39,9 +40,23 @@ namespace RAC.Tests
                 conn.Open();
                 MySqlCommand cmd = new MySqlCommand("insert into rac_Users(Login, RC, Pwd, ValidationKey) values (@l, 'GB', @p, @k)", conn);
                 cmd.Parameters.AddWithValue("@l", login);
-                cmd.Parameters.AddWithValue("@p", Cryptography.Encrypt(pwd));
+                cmd.Parameters.AddWithValue("@p", User.HashPwd(pwd));
                 cmd.Parameters.AddWithValue("@k", mustChange ? "new" : null);
                 cmd.ExecuteNonQuery();
+            }
+        }
+
+        /// <summary>
+        /// The password as the database holds it.
+        /// </summary>
+        public string StoredPwd(string login)
+        {
+            using (MySqlConnection conn = new MySqlConnection(Db))
+            {
+                conn.Open();
+                MySqlCommand cmd = new MySqlCommand("select Pwd from rac_Users where Login=@l", conn);
+                cmd.Parameters.AddWithValue("@l", login);
+                return (string)cmd.ExecuteScalar();
             }
         }
 
@@ -213,6 +228,8 @@ namespace RAC.Tests
             string dlg = c.Do("MODULE=RAC&ACTION=ServerEvent&KEY=lnkLogInOut").Dialog("postBox");
             Reply change = Ok(c, dlg, "Login", "rita@example.com", "Pwd", "Old1", "chkChgPwd", "on");
             Assert.NotEqual(loggedOut, Menu(Ok(c, change.Dialog("postBox"), "Pwd", "New1", "inpPwd2", "New1")));
+            // Stored as a salted hash, which gives no way back to the password.
+            Assert.NotEqual("New1", Cryptography.Decrypt(_Site.StoredPwd("rita@example.com")));
             c.Do("MODULE=RAC&ACTION=ServerEvent&KEY=lnkLogInOut");
             Assert.Equal(Text("msgAccessDenied"), Login(c, "rita@example.com", "Old1").Field("itm0", "Value"));
             Client d = new Client(_Site);

@@ -6,8 +6,8 @@ using System.Text;
 namespace Pelvitix.Util
 {
     /// <summary>
-    /// Reversible, deterministic encryption of short texts (passwords, settings, licence data).
-    /// The same text always gives the same result, so encrypted values can be compared in SQL.
+    /// Reversible, deterministic encryption of short texts (the settings' mail and SQL passwords,
+    /// licence data). The same text always gives the same result.
     /// </summary>
     public static class Cryptography
     {

@@ -118,10 +118,6 @@ namespace Pelvitix.Webframework.Modules
                     _ValidationKey = (string)qr.GetValue(4, null);
                     _ValidUntil = (DateTime)qr.GetValue(5, DateTime.MaxValue);
                     _Pwd = (string)qr.GetValue(6, null);
-                    if (_Pwd != null)
-                    {
-                        _Pwd = Cryptography.Decrypt(_Pwd);
-                    }
                     if ((bool)qr.GetValue(7, false))
                     {
                         _Permission |= Permissions.ShowDeepLinks;
@@ -140,18 +136,14 @@ namespace Pelvitix.Webframework.Modules
             {
                 string sqlCmd = "select UserId from " + GetUsrTabname() + " where Login=" +
                     SqlClient.MakeSqlString(SqlClient.DataTypeGroups.Text, login);
-                if (checkPwd)
-                {
-                    string encPwd = Cryptography.Encrypt(pwd);
-                    sqlCmd += " and Pwd=" + SqlClient.MakeSqlString(SqlClient.DataTypeGroups.Text, encPwd);
-                }
                 if (WebApplication.SqlClient != null)
                 {
                     object val = WebApplication.SqlClient.GetValue(sqlCmd, session.ID);
                     if (val != null)
                     {
                         usr = new User(session);
-                        if (!usr.Load((int)val))
+                        // The password is checked against the stored salted hash.
+                        if (!usr.Load((int)val) || (checkPwd && !CheckPwd(pwd, usr._Pwd)))
                         {
                             usr = null;
                         }
@@ -192,7 +184,7 @@ namespace Pelvitix.Webframework.Modules
                     "(Login, RC, Pwd, DateCreated, LastAccess, ValidUntil, ValidationKey) values (" +
                     SqlClient.MakeSqlString(SqlClient.DataTypeGroups.Text, login) + ", " +
                     SqlClient.MakeSqlString(SqlClient.DataTypeGroups.Text, rc) + ", " +
-                    SqlClient.MakeSqlString(SqlClient.DataTypeGroups.Text, Cryptography.Encrypt(pwd)) + ", " +
+                    SqlClient.MakeSqlString(SqlClient.DataTypeGroups.Text, HashPwd(pwd)) + ", " +
                     SqlClient.MakeSqlNow() + ", " + SqlClient.MakeSqlNow() + ", " +
                     SqlClient.MakeSqlString(SqlClient.DataTypeGroups.Date, validUntil) + ", " +
                     SqlClient.MakeSqlString(SqlClient.DataTypeGroups.Text, validationKey) + ")";
@@ -332,8 +324,9 @@ namespace Pelvitix.Webframework.Modules
         {
             string valKey = userChange ? null : _Session.ID;
             string valKeyStr = SqlClient.MakeSqlString(SqlClient.DataTypeGroups.Text, valKey);
+            string pwdHash = HashPwd(pwd);
             string cmd = "update " + GetUsrTabname() + " set Pwd=" +
-                SqlClient.MakeSqlString(SqlClient.DataTypeGroups.Text, Cryptography.Encrypt(pwd)) +
+                SqlClient.MakeSqlString(SqlClient.DataTypeGroups.Text, pwdHash) +
                 ", ValidationKey=" + valKeyStr +
                 " where UserId=" + SqlClient.MakeSqlString(SqlClient.DataTypeGroups.IntNumeric, _Id);
             string sqlError;
@@ -341,9 +334,35 @@ namespace Pelvitix.Webframework.Modules
             if (sqlError == null)
             {
                 _ValidationKey = valKey;
-                _Pwd = pwd;
+                _Pwd = pwdHash;
             }
             return sqlError == null;
+        }
+
+        /// <summary>
+        /// The stored form of a password: a random salt and the PBKDF2 hash of the password with it
+        /// (both Base64, joined by ':'); with a salt given, the hash with that salt.
+        /// </summary>
+        public static string HashPwd(string pwd, byte[] salt = null)
+        {
+            if (salt == null)
+            {
+                salt = new byte[16];
+                using (RandomNumberGenerator gen = RandomNumberGenerator.Create())
+                {
+                    gen.GetBytes(salt);
+                }
+            }
+            using (Rfc2898DeriveBytes kdf = new Rfc2898DeriveBytes(pwd, salt, 10000))
+            {
+                return Convert.ToBase64String(salt) + ":" + Convert.ToBase64String(kdf.GetBytes(32));
+            }
+        }
+
+        private static bool CheckPwd(string pwd, string stored)
+        {
+            int separatorPos = stored == null ? -1 : stored.IndexOf(':');
+            return separatorPos > 0 && HashPwd(pwd, Convert.FromBase64String(stored.Substring(0, separatorPos))) == stored;
         }
 
         public bool SetChangedRegistration(string newRC)
