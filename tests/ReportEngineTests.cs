@@ -2,6 +2,8 @@ using System.Collections.Generic;
 using System.Data;
 using System.Linq;
 using Aspose.Words;
+using Aspose.Words.Drawing;
+using Aspose.Words.Fields;
 using Aspose.Words.Tables;
 using Pelvitix.Reporting;
 using Xunit;
@@ -61,6 +63,18 @@ namespace RAC.Tests
         }
 
         [Fact]
+        public void RangeEndingInATableCellIsMerged()
+        {
+            P(Body, "@rBegin:titlepage");
+            T(Body, "@tr:Cap|@rEnd:titlepage");
+            P(Body, "@rBegin:unused");
+            P(Body, "Gone");
+            P(Body, "@rEnd:unused");
+            Run("titlepage");
+            Assert.Equal("[Cap|]", Text());
+        }
+
+        [Fact]
         public void TableFieldFillsOneRowPerRecordFromTheLastRow()
         {
             P(Body, "@rBegin:titlepage");
@@ -73,15 +87,35 @@ namespace RAC.Tests
         }
 
         [Fact]
-        public void FieldOptionsPrePostTextUpperAndHtml()
+        public void FieldOptionsPrePostTextUpperFirstCapAndHtml()
         {
-            Table table = T(Body, "@table:opt+@col:Name \\b \"Tel \" \\f \" ok\" \\* Upper|@col[AllowHtml=t;]:2");
+            Table table = T(Body, "@table:opt+@col:Name \\b \"Tel \" \\f \" ok\" \\* Upper|@col[AllowHtml=t;]:2|@col:Name \\* FirstCap");
             _R.MergeEngine.AddDataSource(Data("opt", "Name,Note", new object[] { "ann", "<B>Total</B> 12" }, new object[] { "", "plain" }));
             Run();
-            Assert.Equal("[TEL ANN OK|Total 12][|plain]", Text());
+            Assert.Equal("[TEL ANN OK|Total 12|Ann][|plain|]", Text());
             Run[] runs = table.Rows[0].Cells[1].GetChildNodes(NodeType.Run, true).ToArray().Cast<Run>().ToArray();
             Assert.Equal(new[] { "Total" }, runs.Where(r => r.Font.Bold).Select(r => r.Text));
             Assert.Equal(" 12", runs.Single(r => !r.Font.Bold).Text);
+        }
+
+        [Fact]
+        public void FieldCodeSplitIntoRunsStaysWholeAndImageLabelsGiveEventTypeAndName()
+        {
+            P(Body, "@tr:Cap");
+            FieldStart start = (FieldStart)Body.GetChildNodes(NodeType.FieldStart, true)[0];
+            Run code = (Run)start.NextSibling;
+            code.Text = " MERGEFIELD tr:";
+            code.ParentNode.InsertAfter(new Run(_R.Document, "Cap "), code);
+            Assert.Equal(" MERGEFIELD tr:Cap ", ReportField.Create(start).MergeFieldCode);
+            Paragraph images = new Paragraph(_R.Document);
+            Body.AppendChild(images);
+            images.AppendChild(new Shape(_R.Document, ShapeType.Image) { AlternativeText = "ied:Logo" });
+            images.AppendChild(new Shape(_R.Document, ShapeType.Image) { AlternativeText = "Photo" });
+            List<string> events = new List<string>();
+            _R.MergeEngine.TemplateImageCallback += e => { events.Add(e.EventTyp + "/" + e.EventName); return true; };
+            Run();
+            Assert.Equal(new[] { "ied/Logo", "/Photo" }, events);
+            Assert.Equal("Cap\n", Text());
         }
 
         /// <summary>The steps of RacReport.CreateReport after its ranges; no merge error and no field may remain.</summary>

@@ -273,9 +273,9 @@ namespace Pelvitix.Reporting
 
                 while (!isEnd)
                 {
-                    // The walk stops after the paragraph holding the range end field, so its
+                    // The walk stops after the top-level node holding the range end field, so its
                     // fields are still included.
-                    if (currentNode == range.RangeEnd.ParentParagraph)
+                    if (currentNode == endNode)
                     {
                         isEnd = true; // letzter Durchlauf
                     }
@@ -1130,7 +1130,9 @@ namespace Pelvitix.Reporting
                         content = content.ToLower();
                         break;
                     case "FirstCap":
-                        // Throws on empty content, since the first character is taken unchecked.
+                        // Empty content has no first character and stays as it is.
+                        if (string.IsNullOrEmpty(content))
+                            break;
                         string firstChar = content.Substring(0, 1).ToUpper();
                         content = content.Remove(0, 1);
                         content = content.Insert(0, firstChar);

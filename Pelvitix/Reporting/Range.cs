@@ -96,10 +96,12 @@ namespace Pelvitix.Reporting
                     int endsectIdx = endsect.ParentNode.IndexOf(endsect);
                     if (begsectidx == endsectIdx)
                     {//Selbe Section
-                        // Only top-level body indexes are compared; if a field's paragraph sits in
-                        // a table, IndexOf on the body yields -1 and the order check is not
-                        // meaningful.
-                        if (begSect.Body.IndexOf(_RangeBegin.ParentParagraph) > endsect.Body.IndexOf(_RangeEnd.ParentParagraph))
+                        // Only top-level body indexes are compared, so a field in a table counts
+                        // at the place of its table.
+                        Node begNode = StartNode, endNode = EndNode;
+                        while (begNode.ParentNode.NodeType != NodeType.Body) begNode = begNode.ParentNode;
+                        while (endNode.ParentNode.NodeType != NodeType.Body) endNode = endNode.ParentNode;
+                        if (begSect.Body.IndexOf(begNode) > endsect.Body.IndexOf(endNode))
                         {//Start liegt nach ende, ein Formatfehler im Template
                             // A misordered range is reported as a non-throwing error and treated
                             // as unverified, so callers skip it instead of walking backwards.

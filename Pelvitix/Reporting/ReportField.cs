@@ -22,6 +22,10 @@ namespace Pelvitix.Reporting
         private Node _FieldStart = null;
         private Node _FieldSeparator = null;
         private Node _FieldEnd = null;
+        /// <summary>
+        /// The field code of a field created from a string, which has no nodes.
+        /// </summary>
+        private string _MergeFieldCode = null;
 
         /// <summary>
         /// Zeichenkette, mit der das Feld ersetzt wird
@@ -64,8 +68,11 @@ namespace Pelvitix.Reporting
                 reportField = new ReportField();
                 try
                 {
-                    // This path sets no nodes, so the setters that rewrite the field code can fail
-                    // on _FieldStart and end up in the catch, which returns null.
+                    // This path sets no nodes: the field code is kept as text. A string that does
+                    // not match the convention leaves the setters nothing to replace, so they
+                    // throw and the catch returns null.
+                    reportField._MergeFieldCode = "MERGEFIELD " + fieldString;
+                    reportField.UpdateRegEx();
                     reportField.MergeFieldName = fieldString;
 
                     // Only the first two parts of "Typ:Name" are used; any further colons are
@@ -188,13 +195,16 @@ namespace Pelvitix.Reporting
         public string MergeFieldCode
         {
             // The code text is every node between the FieldStart and the separator; both must
-            // share a parent or an ArgumentException is thrown.
-            get { return GetTextSameParent(_FieldStart.NextSibling,_FieldSeparator); }
+            // share a parent or an ArgumentException is thrown. A field without nodes keeps it as text.
+            get { return _FieldStart == null ? _MergeFieldCode : GetTextSameParent(_FieldStart.NextSibling,_FieldSeparator); }
             set
             {
-                // Only the first run after the FieldStart is overwritten; if Word split the code
-                // into several runs, the others keep their text and the code ends up doubled.
-                ReplaceFieldCode(value);
+                // The code goes into the first run after the FieldStart; the runs Word may have
+                // split it into after that are removed.
+                if (_FieldStart == null)
+                    _MergeFieldCode = value;
+                else
+                    ReplaceFieldCode(value);
             }
         }
 
@@ -458,13 +468,16 @@ namespace Pelvitix.Reporting
         }
 
         /// <summary>
-        /// Overwrites the text of the run following the FieldStart with the given field code.
+        /// Overwrites the text of the run following the FieldStart with the given field code and
+        /// removes the other nodes of the code up to the separator.
         /// </summary>
         private void ReplaceFieldCode(string mergeFieldCode)
         {
             //Get Span Element, perhaps its wise to change text element if it is only one element after start field separator
             Run txt = (Run)_FieldStart.NextSibling;
             txt.Text = mergeFieldCode;
+            while (txt.NextSibling != _FieldSeparator)
+                txt.NextSibling.Remove();
         }
 
         /// <summary>

@@ -35,15 +35,21 @@ public class TemplateImageEventArgs {
 
    /// <summary>
    /// IsTemplateImage is true only for image shapes with a non-empty AlternativeText; in every
-   /// other case EventName stays null but the shape and image are still stored.
+   /// other case EventTyp and EventName stay null but the shape and image are still stored.
    /// </summary>
    public TemplateImageEventArgs(Shape shape, System.Drawing.Image targetImage) {
       IsTemplateImage = false;
-      // The alternative text serves as the event name, so two images with the same text raise
-      // events under the same name.
+      // A label "Typ:Name" in the alternative text gives the event's type and name; any other
+      // text serves as the event name, so two images with the same text raise events under the
+      // same name.
       if (shape.IsImage && !string.IsNullOrEmpty(shape.AlternativeText)) {
          IsTemplateImage = true;
          EventName = shape.AlternativeText;
+         ReportField label = ReportField.Create(shape.AlternativeText);
+         if (label != null) {
+            EventTyp = label.FieldTyp;
+            EventName = label.FieldName;
+         }
       }
       SourceShape = shape;
       TargetImage = targetImage;
