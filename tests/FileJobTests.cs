@@ -153,7 +153,22 @@ namespace RAC.Tests
             Assert.Equal("GB", req.RC);
             Assert.Equal("RAC-Tool", req.ApplicationName);
             // Still no key: the next check shows the message with the order button again.
-            Assert.True(c.Do("MODULE=RAC&ACTION=ServerEvent&KEY=btnLicenceCheck").Has("btnOk"));
+            msg = c.Do("MODULE=RAC&ACTION=ServerEvent&KEY=btnLicenceCheck");
+            Assert.True(msg.Has("btnOk"));
+            // Where the mail program fails (its outbox can't be written), the message links to the mail.
+            Directory.Move(outbox, outbox + ".off");
+            File.WriteAllText(outbox, "");
+            try
+            {
+                sent = c.Do("DLGID=" + msg.Dialog("msg") + "&ACTION=ButtonClick&KEY=btnOk");
+                Reply link = c.Do("DLGID=" + sent.Dialog("msg") + "&ACTION=ButtonClick&KEY=Ok");
+                Assert.StartsWith("mailto:", link.Field("id1", "action"));
+            }
+            finally
+            {
+                File.Delete(outbox);
+                Directory.Move(outbox + ".off", outbox);
+            }
         }
     }
 }

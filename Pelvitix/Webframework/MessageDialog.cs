@@ -255,6 +255,8 @@ namespace Pelvitix.Webframework
                 for (int i = 0; i < this._BulletList.Length; i++)
                     wds.AddDomVal("itm" + (i + 1), this._BulletList[i]);
             }
+            if (this._Link != null)
+                wds.AddExternalLink(this._Link.ID, this._Link.Caption, this._Link.Url);
 
             // Returns false, unlike the list dialog, which returns true after building.
             return false;
