@@ -52,6 +52,12 @@ namespace RAC.Tests
         }
 
         [Fact]
+        public void JavascriptEscapingKeepsBackslashesAndQuotes()
+        {
+            Assert.Equal("C:\\\\dir \\\"x\\\"", new OString().ProcessString("C:\\dir \"x\"", OString.convertTypes.javascript));
+        }
+
+        [Fact]
         public void MakeSqlStringPerTypeGroup()
         {
             Assert.Equal("'O''Brien'", SqlClient.MakeSqlString(SqlClient.DataTypeGroups.String, "O'Brien"));

@@ -61,7 +61,7 @@ namespace Pelvitix.Util {
             map.Put('\n', "\\n");
             map.Put('\"', "\\\"");
             map.Put('\'', "\\'");
-            map.Put('\\', "\\&#92;");
+            map.Put('\\', "\\\\");
             return map;
         }
 
